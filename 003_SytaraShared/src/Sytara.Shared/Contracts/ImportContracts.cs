@@ -1,0 +1,6 @@
+namespace Sytara.Shared.Contracts;
+
+/// <summary>
+/// Результат импорта: сколько записей импортировано.
+/// </summary>
+public sealed record ImportResult(int Imported);

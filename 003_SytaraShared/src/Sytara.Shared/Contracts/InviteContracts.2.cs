@@ -1,0 +1,21 @@
+namespace Sytara.Shared.Contracts;
+
+/// <summary>
+/// Публичная инфа по инвайту — что показывать до заполнения формы.
+/// </summary>
+public sealed record InviteInfoResponse(
+    bool Valid,
+    string InvitedBy,
+    string Department,
+    List<string> GroupTitles,
+    DateTimeOffset? ExpiresAt);
+
+public sealed record InviteRegisterRequest(
+    string DisplayName,
+    string Phone,
+    string Code,
+    string? Username = null,
+    string? Password = null,
+    string? JobTitle = null,
+    string? Department = null,
+    string? Email = null);

@@ -1,0 +1,9 @@
+namespace Sytara.Shared.Contracts;
+
+public enum ActivityType
+{
+    Mention,
+    Reply,
+    Reaction,
+    Pin
+}

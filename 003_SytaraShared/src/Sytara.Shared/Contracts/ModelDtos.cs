@@ -1,0 +1,7 @@
+namespace Sytara.Shared.Contracts
+{
+    public sealed record ClientSecurityPolicy(
+            bool BlockScreenshots, int IdleLogoutMinutes,
+            int SessionMaxDays, string PasswordRules,
+            bool TwoFactorRequired, bool TwoFactorEnabled, int RecoveryCodesLeft);
+}
