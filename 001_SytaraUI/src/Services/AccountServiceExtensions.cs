@@ -13,7 +13,7 @@ public static class AccountServiceExtensions
     }
 
     /// <summary>Every known account paired with its service; accounts without one are skipped.</summary>
-    public static IEnumerable<(OrgAccount, ApiChatService)> AccountServices(this IChatService chat, AccountManager accounts)
+    public static IEnumerable<(OrgAccount Account, ApiChatService Service)> AccountServices(this IChatService chat, AccountManager accounts)
     {
         foreach (var account in accounts.Accounts)
         {

@@ -207,7 +207,7 @@ public class GlobalSearch : ComponentBase, IDisposable
         {
             await Task.Delay(280, ct);   // debounce: nie wysyłam zapytania przy każdej literze
             _hint = null;
-            var hits = await Svc.SearchMessagesAsync(q, limit: 60);
+            var hits = await Svc.SearchMessagesAsync(q, take: 60);
             if (ct.IsCancellationRequested) return;
             if (hits.Count == 0)
             {

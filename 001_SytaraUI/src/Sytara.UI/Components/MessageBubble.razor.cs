@@ -996,7 +996,7 @@ public class MessageBubble : ComponentBase, IAsyncDisposable
         {
             Highlighted(b, ref seq, text[pos..l.Start]);
             var href = l.Href;
-            var internalLink = l.Kind == Sytara.UI.Services.LinkTarget.None
+            var internalLink = l.Kind == Sytara.UI.Services.LinkText.LinkKind.Web
                 && Sytara.UI.Services.LinkText.IsOwnAppLink(href, Chat.ServerUrlFor(Message.ChatId), Nav.BaseUri);
             b.OpenElement(seq++, "a");
             b.AddAttribute(seq++, "class", "mb-link");
@@ -1006,7 +1006,7 @@ public class MessageBubble : ComponentBase, IAsyncDisposable
                 b.AddAttribute(seq++, "onclick", EventCallback.Factory.Create(this, () => OpenOwnLink(href)));
                 b.AddEventPreventDefaultAttribute(seq++, "onclick", true);
             }
-            else if (l.Kind == Sytara.UI.Services.LinkTarget.None)
+            else if (l.Kind == Sytara.UI.Services.LinkText.LinkKind.Web)
             {
                 b.AddAttribute(seq++, "target", "_blank");
                 b.AddAttribute(seq++, "rel", "noopener noreferrer nofollow");

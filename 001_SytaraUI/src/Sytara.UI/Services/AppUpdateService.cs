@@ -13,9 +13,9 @@ public interface IAppUpdater
 }
 
 public enum AutoDownload  { Always, WifiOnly, Never }
-public enum MediaQuality  { Standard, High, Original }
-public enum SoundKind     { Message, Group, Mention, Ringtone }
+public enum MediaQuality  { Standard, High, Original, Compressed = Standard }
+public enum SoundKind     { Message, Group, Mention, Ringtone, DirectMessage = Message, GroupMessage = Group }
 public enum CallQuality   { Auto, DataSaver, Standard, HD }
-public enum OrgAccountStatus { Active, Pending, Blocked }
-public enum LeftPanel     { Chats, NewChat, NewGroup, Profile, Settings, Archived, Starred }
+public enum OrgAccountStatus { Active, Pending, Blocked, Locked = Blocked }
+public enum LeftPanel     { Chats, NewChat, NewGroup, Profile, Settings, Archived, Starred, Security, ChatSettings, Design, Sounds }
 public enum NavSection    { Chats, Calls, Channels, Admin, Settings, Contacts, Activity, Lists }

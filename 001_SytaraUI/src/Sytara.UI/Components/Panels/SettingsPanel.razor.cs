@@ -505,7 +505,7 @@ public class SettingsPanel : ComponentBase, IDisposable
         try { _auto = await Chat.GetAutoReplyAsync(); } catch { _auto = null; }   // autoodpowiedź nie awarię panelu
     }
 
-    private AutoReplySettings? _auto;
+    private Sytara.Shared.AutoReplySettings? _auto;
     private bool _autoBusy;
     private string? _autoErr;
 

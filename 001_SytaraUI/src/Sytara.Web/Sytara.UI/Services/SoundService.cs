@@ -141,3 +141,5 @@ public sealed class SoundService
              : $"Nie przeszkadzać do {local:dd.MM HH:mm}";
     }
 }
+
+public sealed record SoundOption(string Id, string Name, string? File);

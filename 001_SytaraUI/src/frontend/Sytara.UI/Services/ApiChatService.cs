@@ -91,10 +91,10 @@ public interface IChatService
 
     public ApiChatService? ServiceForChat(string chatId) => this as ApiChatService;
     public ApiChatService? ServiceForUser(string userId) => this as ApiChatService;
-    public IEnumerable<(string AccountId, ApiChatService Service)> AllAccounts
+    public IEnumerable<(string Key, ApiChatService Svc)> AllAccounts
         => this is ApiChatService self
             ? new[] { (string.Empty, self) }
-            : Array.Empty<(string AccountId, ApiChatService Service)>();
+            : Array.Empty<(string Key, ApiChatService Svc)>();
 
     public Task SendMediaAsync(string chatId, List<Attachment> items, string? caption, string? replyToId)
     {

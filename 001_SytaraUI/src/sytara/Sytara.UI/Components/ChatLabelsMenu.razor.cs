@@ -55,7 +55,7 @@ public partial class ChatLabelsMenu : ComponentBase
         var name = _name.Trim();
         if (name.Length == 0) return;
         _name = ""; _adding = false;
-        var l = await Svc.CreateListAsync(name, chatIds: [ChatId]);   // nowa i zaraz z tym czatem
+        var l = await Svc.CreateListAsync(name, null, [ChatId]);   // nowa i zaraz z tym czatem
         if (l != null && !l.ChatIds.Contains(ChatId)) await Set(l.Id, true);
     }
 }

@@ -1314,7 +1314,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
         return s;
     }
 
-    public async Task<(Sytara.Shared.Contracts.MyOrgStatus? Status, string? Error)> CompleteProfileAsync(Sytara.Shared.Contracts.ProfileCompletion data)
+    public async Task<(Sytara.Shared.Contracts.MyOrgStatus? Org, string? Error)> CompleteProfileAsync(Sytara.Shared.Contracts.ProfileCompletion data)
     {
         try
         {
@@ -1484,7 +1484,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
 
     // ── Statusy odbioru wiadomości ──
     private event Action<string>? _receiptsChanged;
-    event Action<string>? IChatService.ReceiptsChanged
+    public event Action<string>? ReceiptsChanged
     {
         add => _receiptsChanged += value;
         remove => _receiptsChanged -= value;

@@ -410,7 +410,7 @@ public sealed class MultiOrgChatService : IChatService
         get { return Sec(_ui.ActiveChatId) is { } s ? s.Svc.UploadToken : _primary.UploadToken; }
     }
     /// <summary>Adres/token właściwe dla czatu (załączniki trafiają do organizacji czatu).</summary>
-    public (string Endpoint, string Token) GetUploadTarget(string chatId)
+    public (string? endpoint, string? token) GetUploadTarget(string chatId)
     { var svc = For(chatId); return (svc.UploadEndpoint, svc.UploadToken); }
     public Task<string> UploadFileAsync(string chatId, IBrowserFile file) => For(chatId).UploadFileAsync(file);
 
@@ -847,7 +847,7 @@ public sealed class MultiOrgChatService : IChatService
     public Task<string?> SetUserBlockedAsync(string userId, bool blocked) => For(userId).SetUserBlockedAsync(Raw(userId)!, blocked);
     public Task<bool> ReportUserAsync(string userId, string reason, string? chatId = null) =>
         For(userId).ReportUserAsync(Raw(userId)!, reason, chatId is null ? null : Raw(chatId));
-    public Task<(byte[] Json, string FileName)?> ExportChatAsync(string chatId, string format = "txt") => For(chatId).ExportChatAsync(Raw(chatId)!, format);
+    public Task<(byte[] Bytes, string FileName)?> ExportChatAsync(string chatId, string format = "txt") => For(chatId).ExportChatAsync(Raw(chatId)!, format);
     public Task<UserStatusInfo> GetUserStatusAsync(string userId) => For(userId).GetUserStatusAsync(Raw(userId)!);
 
     // ---------- zaawansowane ----------
