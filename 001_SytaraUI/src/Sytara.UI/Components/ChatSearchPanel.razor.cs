@@ -284,7 +284,7 @@ public class ChatSearchPanel : ComponentBase, IDisposable
 			if (res.Count == 0)
 			{
 				res = Chat.GetMessages(ChatId).Where(
-						m => !m.Deleted && m.Kind != MessageKind.Forwarded
+						m => !m.Deleted && !m.Forwarded
 							 && m.Text.Contains(q, StringComparison.OrdinalIgnoreCase))
 					.Select(m => new SearchHit
 					{

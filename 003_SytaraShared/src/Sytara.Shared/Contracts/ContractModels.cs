@@ -38,9 +38,12 @@ public enum HistoryAccess
     None,
     Days7,
     Days30,
+    Sixty,
     Days90,
     Days365,
-    All
+    All,
+    Everything = All,
+    FromNow = None
 }
 
 /// <summary>Flagi czatu.</summary>

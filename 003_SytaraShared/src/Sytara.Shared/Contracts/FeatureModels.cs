@@ -7,7 +7,8 @@ public enum AutoReplySchedule
 
     /// <summary>Poza godzinami pracy</summary>
     OutsideWork,
-    Period
+    Period,
+    OutOfHours = OutsideWork
 }
 
 public enum AutoReplyAudience
@@ -18,7 +19,9 @@ public enum AutoReplyAudience
     EveryoneExcept,
 
     /// <summary>Tylko lista.</summary>
-    Only
+    Only,
+    ExcludeSelected = EveryoneExcept,
+    OnlySelected = Only
 }
 
 public enum CallState
@@ -27,14 +30,21 @@ public enum CallState
     Active,
     Ended,
     Missed,
-    Declined
+    Declined,
+    Outgoing = Ringing,
+
+    /// <summary>Dzwoniący zrezygnował przed odebraniem.</summary>
+    Cancelled
 }
 
 public enum ChatKind
 {
     Direct,
     Group,
-    Channel
+    Channel,
+    OneToOne = Direct,
+    Personal = Direct,
+    Announcement = Channel
 }
 
 public enum MessageKind
@@ -49,7 +59,10 @@ public enum MessageKind
     Gif,
     Event,
     Sticker,
-    ContactCard
+    ContactCard,
+
+    /// <summary>Plik dźwiękowy – odtwarzany jak nagranie głosowe.</summary>
+    Audio = Voice
 }
 
 public enum MessageStatus
@@ -65,7 +78,9 @@ public enum Presence
     Online,
     Away,
     Busy,
-    Offline
+    Offline,
+    Available = Online,
+    DoNotDisturb = Busy
 }
 
 public enum UserRole
@@ -73,5 +88,11 @@ public enum UserRole
     Admin,
     Manager,
     Employee,
-    Guest
+    Guest,
+    Administrator = Admin,
+    SysAdmin = Admin,
+    HrAdmin = Admin,
+    Supervisor = Manager,
+    Member = Employee,
+    User = Employee
 }

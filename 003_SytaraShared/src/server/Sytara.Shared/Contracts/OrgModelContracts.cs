@@ -10,6 +10,17 @@ public static class OrgModelText {
 
     public static string Label(this AccountStatus s) =>
         s == AccountStatus.Pending ? "Oczekuje na akceptację" : "Aktywne";
+
+    public static string Label(this HistoryAccess a) => a switch
+    {
+        HistoryAccess.None => "brak historii",
+        HistoryAccess.Days7 => "ostatnie 7 dni",
+        HistoryAccess.Days30 => "ostatnie 30 dni",
+        HistoryAccess.Sixty => "ostatnie 60 dni",
+        HistoryAccess.Days90 => "ostatnie 90 dni",
+        HistoryAccess.Days365 => "ostatni rok",
+        _ => "cała historia"
+    };
 }
 
 /// Ścieżki i klucze modelu organizacyjnego.

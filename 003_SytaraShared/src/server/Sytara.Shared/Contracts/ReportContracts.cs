@@ -71,4 +71,8 @@ public static class OrgRoutes
         string.IsNullOrEmpty(companyId)
             ? ReportCsv
             : ReportCsv + "?companyId=" + Uri.EscapeDataString(companyId);
+
+    /// Eksport czatu do pliku ("txt" albo "json").
+    public static string Export(string chatId, string format) =>
+        "api/admin/chats/" + Uri.EscapeDataString(chatId) + "/export?format=" + Uri.EscapeDataString(format);
 }
