@@ -6,7 +6,7 @@ namespace Sytara.UI.Components;
 public static class ChatNav
 {
     /// <summary>Oczekujący skok: chatId + messageId. Odbiorca po załadowaniu przewija do wiadomości i wywołuje ConsumeJump.</summary>
-    public static (string ChatId, string MessageId)? PendingJump { get; private set; }
+    public static (string chat, string msg)? PendingJump { get; private set; }
 
     public static event Action? Changed;
 
@@ -42,7 +42,7 @@ public static class ChatNav
     public static void ClosePoll() { PollChatId = null; Changed?.Invoke(); }
 
     /// <summary>Żądanie informacji o wiadomości: chatId + messageId.</summary>
-    public static (string ChatId, string MessageId)? InfoRequest { get; private set; }
+    public static (string chat, string msg)? InfoRequest { get; private set; }
     public static void RequestInfo(string chatId, string messageId) { InfoRequest = (chatId, messageId); Changed?.Invoke(); }
     public static void ConsumeInfo() => InfoRequest = null;
 }

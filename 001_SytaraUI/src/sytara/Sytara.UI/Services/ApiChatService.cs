@@ -6,6 +6,7 @@ using Microsoft.JSInterop;
 using Sytara.Shared;
 using Sytara.Shared.Contracts;
 using Sytara.UI.Components;
+using AutoReplySettings = Sytara.Shared.AutoReplySettings;
 
 namespace Sytara.UI.Services;
 

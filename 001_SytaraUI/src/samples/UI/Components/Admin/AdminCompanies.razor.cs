@@ -57,7 +57,7 @@ public partial class AdminCompanies : ComponentBase
     }
 
     void Edit(Company? c) => (editing,error) = c is null
-        ? (new Company { Id = "", Name = "", Color = Palette[Companies.Count % Palette.Length] }, null)
+        ? (new Company { Id = "", Name = "", Color = Palette[Companies.Count % Palette.Length] }, (string?)null)
         : (new Company { Id = c.Id, Name = c.Name, ShortName = c.ShortName, Color = c.Color, Domain = c.Domain, EntraTenantId = c.EntraTenantId, IsActive = c.IsActive }, null);
 
     async Task Save()
