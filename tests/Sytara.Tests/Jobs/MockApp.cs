@@ -42,7 +42,7 @@ public abstract class MockApp : BunitContext, IAsyncLifetime
     {
         var app = await SignedInAsync();
         Ui.OpenChat(chatId);
-        app.WaitForElement(".col-main .msg", Wait);
+        app.WaitForElement(".col-main .mb-row", Wait);
         return app;
     }
 

@@ -1,0 +1,31 @@
+using Bunit;
+
+namespace Sytara.Tests.Jobs;
+
+public class ChatViewTests : MockApp
+{
+    [Fact]
+    public async Task Job09_HistoryWithDaySeparatorsAndTheUnreadMarker()
+    {
+        var app = await OpenChatAsync("c-anna");
+        var msgs = Chat.GetMessages("c-anna");
+        Assert.Equal(msgs.Count, app.FindAll(".cv .mb-row").Count);
+        Assert.Equal(msgs.Select(m => m.SentAt.LocalDateTime.Date).Distinct().Count(), app.FindAll(".cv-day").Count);
+        var marker = app.Find(".cv-unread");
+        Assert.Equal("2 nieprzeczytanych", marker.TextContent);
+        Assert.Equal("msg-" + msgs[^2].Id, marker.NextElementSibling!.Id);
+        Assert.Equal(0, Chat.GetChat("c-anna")!.Unread);
+    }
+
+    [Fact]
+    public async Task Job09_DraftStaysOnTheChatAndThePeerIsSeenTyping()
+    {
+        var app = await OpenChatAsync("c-anna");
+        app.Find(".cp-input").Input("Szkic odpowiedzi");
+        Ui.OpenChat("c-tomek");
+        app.WaitForAssertion(() => Assert.Contains("Szkic odpowiedzi", app.Find(".cli[title='Anna Kowalska'] .cli-preview").TextContent), Wait);
+
+        await Chat.SendTextAsync("c-tomek", "Jesteś?");
+        app.WaitForElement(".cv-sub.typing", TimeSpan.FromSeconds(8));
+    }
+}
