@@ -49,7 +49,7 @@ namespace Microsoft.AspNetCore.Components.WebView.Maui
     /// element, "tag::after" goes before its end tag), interactive on the server, and the window's visibility reported.
     /// </summary>
     [Route("/")]
-    [Route("/{*path}")]
+    [Route("/{*path:nonfile}")]
     public sealed class BlazorWebViewHostPage : ComponentBase
     {
         private static readonly IComponentRenderMode Interactive = new InteractiveServerRenderMode(prerender: false);

@@ -111,12 +111,11 @@ namespace Microsoft.Maui
             _app = CreateMauiApp();
             var app = (Controls.Application)(Application = Services.GetRequiredService<IApplication>());
             var window = app.OpenWindow();
-            var platform = new Microsoft.UI.Xaml.Window();
-            window.Handler = new ElementHandler(platform);
             app.QuitAction = _app.Stop;
             var view = (window.Page as Controls.ContentPage)?.Content as Microsoft.AspNetCore.Components.WebView.Maui.BlazorWebView
                 ?? throw new InvalidOperationException("The window's page holds no BlazorWebView.");
             _app.Serve(view);
+            window.Handler = new ElementHandler(new Microsoft.UI.Xaml.Window());
         }
 
         internal override void Run() => _app?.WaitForShutdown();
