@@ -24,7 +24,9 @@ public sealed class AppWindow
     public AppWindowPresenter Presenter { get; } = new OverlappedPresenter();
     public bool IsVisible { get; private set; } = true;
 
+#pragma warning disable CS0067 // a browser tab cannot be kept from closing: nothing raises Closing here
     public event TypedEventHandler<AppWindow, AppWindowClosingEventArgs>? Closing;
+#pragma warning restore CS0067
 
     public void Show() => IsVisible = true;
     public void Hide() => IsVisible = false;
