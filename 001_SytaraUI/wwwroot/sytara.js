@@ -1,0 +1,81 @@
+// Sytara: the global helpers the C# calls by dotted name (window.sytara.*, window.sytaraPush.*).
+// A classic script: the host page loads it with <script src="_content/Sytara.UI/sytara.js"></script>.
+(() => {
+    const local = (fn, fallback) => { try { return fn(); } catch { return fallback; } };
+
+    // Enter without Shift (and outside an IME composition) sends, unless the setting is off or a picker holds the keys.
+    // Only the newline is kept out here: the send itself is Blazor's onkeydown.
+    const sendsOnEnter = (e, el) => e.key === 'Enter' && !e.shiftKey && !e.isComposing
+        && el.dataset.enterSend === '1' && el.dataset.mention !== '1';
+
+    const patterns = {
+        dots: 'radial-gradient(rgba(128,128,128,.22) 1px, transparent 1.5px) 0 0 / 18px 18px',
+        grid: 'linear-gradient(rgba(128,128,128,.14) 1px, transparent 1px) 0 0 / 24px 24px, linear-gradient(90deg, rgba(128,128,128,.14) 1px, transparent 1px) 0 0 / 24px 24px',
+        stars: 'radial-gradient(rgba(128,128,128,.3) 1.5px, transparent 2px) 0 0 / 46px 46px, radial-gradient(rgba(128,128,128,.2) 1px, transparent 1.5px) 23px 23px / 46px 46px',
+    };
+
+    window.sytara = {
+        storage: {
+            get: key => local(() => localStorage.getItem(key), null),
+            set: (key, value) => local(() => localStorage.setItem(key, value)),
+            remove: key => local(() => localStorage.removeItem(key)),
+        },
+        autoGrow(el) {
+            if (!el) return;
+            const max = parseFloat(getComputedStyle(el).maxHeight) || 200;
+            el.style.height = 'auto';
+            el.style.height = Math.min(el.scrollHeight, max) + 'px';
+            el.style.overflowY = el.scrollHeight > max ? 'auto' : 'hidden';
+        },
+        enterToSend(el) {
+            if (!el || el._sytaraEnter) return;
+            el._sytaraEnter = true;
+            el.addEventListener('keydown', e => { if (sendsOnEnter(e, el)) e.preventDefault(); });
+        },
+        focus: el => el?.focus(),
+        scrollIntoView: id => document.getElementById(id)?.scrollIntoView({ behavior: 'smooth', block: 'center' }),
+        isNearBottom: el => el.scrollHeight - el.scrollTop - el.clientHeight < 80,
+        scrollToBottom: (el, smooth) => el?.scrollTo({ top: el.scrollHeight, behavior: smooth ? 'smooth' : 'auto' }),
+        setTheme(dark) {
+            const html = document.documentElement;
+            html.classList.toggle('dark', !!dark);
+            html.dataset.theme = dark ? 'dark' : 'light';
+            html.style.colorScheme = dark ? 'dark' : 'light';
+        },
+        setWallpaper(name) {
+            const html = document.documentElement;
+            html.dataset.wallpaper = name;
+            html.style.setProperty('--bg-pattern', patterns[name] ?? 'none');
+        },
+        setFontScale: scale => (document.getElementById('app') ?? document.documentElement).style.setProperty('--msg-scale', String(scale)),
+        downloadText(fileName, text, mime) {
+            const url = URL.createObjectURL(new Blob([text], { type: mime }));
+            const a = Object.assign(document.createElement('a'), { href: url, download: fileName });
+            document.body.appendChild(a);
+            a.click();
+            a.remove();
+            setTimeout(() => URL.revokeObjectURL(url), 10000);
+        },
+        // Duration and the 0-100 peaks of an audio file picked in an <input type=file>, drawn like a voice message.
+        async audioInfo(input) {
+            const file = input?.files?.[0];
+            if (!file) return null;
+            try {
+                const buf = await new OfflineAudioContext(1, 1, 44100).decodeAudioData(await file.arrayBuffer());
+                const { waveform } = await import('./sytara-voice.js');
+                return { duration: Math.round(buf.duration), waveform: waveform(buf.getChannelData(0)) };
+            } catch { return null; }
+        },
+    };
+
+    window.sytaraPush = {
+        isHidden: () => document.hidden,
+        // A system notification while the app is in the background; true = shown. Clicking it brings the app forward.
+        show(title, body, tag, chatId, icon, ring) {
+            if (!('Notification' in window) || Notification.permission !== 'granted') return false;
+            const n = new Notification(title, { body, tag, icon: icon || undefined, requireInteraction: !!ring });
+            n.onclick = () => { window.focus(); n.close(); };
+            return true;
+        },
+    };
+})();
