@@ -34,7 +34,7 @@ export async function thumbnail(url, width) {
         canvas.height = Math.floor(vp.height);
         await page.render({ canvas, viewport: vp }).promise;
         return { dataUrl: canvas.toDataURL('image/jpeg', 0.75), pages: doc.numPages };
-    } finally { doc.destroy(); }
+    } finally { doc.loadingTask.destroy(); }
 }
 
 // ---- viewer: one canvas per page, drawn when it comes near the screen; the page most in view is reported ----
@@ -106,7 +106,7 @@ export function closePdf(id) {
     if (!d) return;
     d.nearIo.disconnect();
     d.seenIo.disconnect();
-    d.doc.destroy();
+    d.doc.loadingTask.destroy();
     docs.delete(id);
 }
 
