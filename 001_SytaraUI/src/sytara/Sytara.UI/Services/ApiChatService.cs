@@ -6,6 +6,7 @@ using Microsoft.JSInterop;
 using Sytara.Shared;
 using Sytara.Shared.Contracts;
 using Sytara.UI.Components;
+using AutoReplySettings = Sytara.Shared.AutoReplySettings;
 
 namespace Sytara.UI.Services;
 
@@ -1314,7 +1315,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
         return s;
     }
 
-    public async Task<(Sytara.Shared.Contracts.MyOrgStatus? Status, string? Error)> CompleteProfileAsync(Sytara.Shared.Contracts.ProfileCompletion data)
+    public async Task<(Sytara.Shared.Contracts.MyOrgStatus? Org, string? Error)> CompleteProfileAsync(Sytara.Shared.Contracts.ProfileCompletion data)
     {
         try
         {
@@ -1484,7 +1485,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
 
     // ── Statusy odbioru wiadomości ──
     private event Action<string>? _receiptsChanged;
-    event Action<string>? IChatService.ReceiptsChanged
+    public event Action<string>? ReceiptsChanged
     {
         add => _receiptsChanged += value;
         remove => _receiptsChanged -= value;
