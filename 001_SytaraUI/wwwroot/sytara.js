@@ -2,6 +2,7 @@
 // A classic script: the host page loads it with <script src="_content/Sytara.UI/sytara.js"></script>.
 (() => {
     const local = (fn, fallback) => { try { return fn(); } catch { return fallback; } };
+    const worker = new URL('sytara-sw.js', document.currentScript.src).href;
 
     // Enter without Shift (and outside an IME composition) sends, unless the setting is off or a picker holds the keys.
     // Only the newline is kept out here: the send itself is Blazor's onkeydown.
@@ -76,6 +77,23 @@
             const n = new Notification(title, { body, tag, icon: icon || undefined, requireInteraction: !!ring });
             n.onclick = () => { window.focus(); n.close(); };
             return true;
+        },
+        // Web Push for the server's VAPID key, through the service worker beside this script: the subscription's
+        // {endpoint, p256dh, auth}, or null where the browser or the host gives no push.
+        async subscribe(vapidKey) {
+            try {
+                const reg = await navigator.serviceWorker.register(worker);
+                const sw = reg.installing ?? reg.waiting;
+                if (!reg.active) await new Promise(ok => sw.addEventListener('statechange', () => { if (sw.state === 'activated') ok(); }));
+                const sub = await reg.pushManager.getSubscription()
+                    ?? await reg.pushManager.subscribe({ userVisibleOnly: true, applicationServerKey: vapidKey });
+                const { endpoint, keys } = sub.toJSON();
+                return { endpoint, p256dh: keys.p256dh, auth: keys.auth };
+            } catch { return null; }
+        },
+        async unsubscribe() {
+            const reg = await navigator.serviceWorker?.getRegistration(worker);
+            await (await reg?.pushManager.getSubscription())?.unsubscribe();
         },
     };
 })();

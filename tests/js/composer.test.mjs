@@ -19,7 +19,8 @@ function textarea(data) {
 
 test('Enter sends only when the setting is on, without Shift, outside IME composition and with no picker open', () => {
     const window = {};
-    vm.runInNewContext(readFileSync(new URL('sytara.js', ui), 'utf8'), { window });
+    const document = { currentScript: { src: new URL('sytara.js', ui).href } };
+    vm.runInNewContext(readFileSync(new URL('sytara.js', ui), 'utf8'), { window, document, URL });
     const el = textarea({ enterSend: '1', mention: '0' });
     window.sytara.enterToSend(el);
     assert.equal(el.press('Enter'), true);
