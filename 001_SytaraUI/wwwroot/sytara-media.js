@@ -64,29 +64,19 @@ export function fit(w, h, max) {
     return { width: Math.max(1, Math.round(w * s)), height: Math.max(1, Math.round(h * s)) };
 }
 
+// Listens on the document, so the drop target may be rendered anew (another chat) without attaching again.
 export function attach(selector, ref) {
     detach(selector);
-    const el = document.querySelector(selector);
-    if (!el) return;
-    const hasFiles = e => [...(e.dataTransfer?.types ?? [])].includes('Files');
-    const over = e => { if (hasFiles(e)) e.preventDefault(); };
-    const drop = e => { if (!hasFiles(e)) return; e.preventDefault(); add(e.dataTransfer.files, ref); };
-    const paste = e => {
-        const files = e.clipboardData?.files;
-        if (!files?.length) return;
+    const files = e => (e.target.closest?.(selector) && [...(e.dataTransfer ?? e.clipboardData)?.types ?? []].includes('Files'));
+    const over = e => { if (files(e)) e.preventDefault(); };
+    const take = e => {
+        if (!files(e)) return;
         e.preventDefault();
-        add(files, ref);
+        add((e.dataTransfer ?? e.clipboardData).files, ref);
     };
-    el.addEventListener('dragover', over);
-    el.addEventListener('drop', drop);
-    el.addEventListener('paste', paste);
-    attached.set(selector, {
-        off() {
-            el.removeEventListener('dragover', over);
-            el.removeEventListener('drop', drop);
-            el.removeEventListener('paste', paste);
-        },
-    });
+    const on = { dragover: over, drop: take, paste: take };
+    for (const k in on) document.addEventListener(k, on[k]);
+    attached.set(selector, { off: () => { for (const k in on) document.removeEventListener(k, on[k]); } });
 }
 
 export function detach(selector) {
