@@ -21,9 +21,14 @@
             set: (key, value) => local(() => localStorage.setItem(key, value)),
             remove: key => local(() => localStorage.removeItem(key)),
         },
+        // The browser sizes the field to its text (so also when Blazor empties it after sending), up to its max height.
         autoGrow(el) {
             if (!el) return;
             const max = parseFloat(getComputedStyle(el).maxHeight) || 200;
+            if (window.CSS?.supports('field-sizing', 'content')) {
+                Object.assign(el.style, { fieldSizing: 'content', maxHeight: max + 'px' });
+                return;
+            }
             el.style.height = 'auto';
             el.style.height = Math.min(el.scrollHeight, max) + 'px';
             el.style.overflowY = el.scrollHeight > max ? 'auto' : 'hidden';
