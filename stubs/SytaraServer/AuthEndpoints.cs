@@ -25,11 +25,11 @@ public static class AuthEndpoints
         {
             lock (s.Gate)
             {
-                if (s.ByPhone(r.Phone) is not { } a || !s.Codes.TryGetValue("login|" + ServerStore.Digits(a.User.Phone), out var c)
+                if (s.ByPhone(r.Phone) is not { } a || !s.Codes.TryGetValue(ServerStore.CodeKey("login", a.User.Phone), out var c)
                     || c.Code != r.Code?.Trim() || c.ExpiresAt < DateTimeOffset.UtcNow)
                     return Api.Problem(400, "Nieprawidłowy lub wygasły kod");
                 if (SecondFactor(s, a, r.TotpCode, sms: true) is { } fail) return fail;
-                s.Codes.Remove("login|" + ServerStore.Digits(a.User.Phone));
+                s.Codes.Remove(ServerStore.CodeKey("login", a.User.Phone));
                 return SignIn(s, a, ctx);
             }
         });

@@ -37,11 +37,8 @@ public sealed class ServerStore
     public static string Digits(string? phone) => new((phone ?? "").Where(char.IsDigit).ToArray());
 
     // ── accounts and sessions ──
-    public Account? ByPhone(string? phone)
-    {
-        var d = Digits(phone);
-        return d.Length == 0 ? null : Accounts.Values.FirstOrDefault(a => Digits(a.User.Phone) is { Length: > 0 } p && (p == d || p.EndsWith(d) || d.EndsWith(p)) && Math.Abs(p.Length - d.Length) <= 2);
-    }
+    public Account? ByPhone(string? phone) =>
+        Digits(phone).Length == 0 ? null : Accounts.Values.FirstOrDefault(a => a.User.Phone == Api.NormalizePhone(phone));
 
     public Account? ByLogin(string login) =>
         Accounts.Values.FirstOrDefault(a => string.Equals(a.User.Username, login, StringComparison.OrdinalIgnoreCase))
@@ -93,14 +90,16 @@ public sealed class ServerStore
     public string IssueCode(string purpose, string phone)
     {
         var code = RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
-        Codes[purpose + "|" + Digits(phone)] = new SmsCode(code, DateTimeOffset.UtcNow.AddMinutes(10));
+        Codes[CodeKey(purpose, phone)] = new SmsCode(code, DateTimeOffset.UtcNow.AddMinutes(10));
         Console.WriteLine($"SYTARA SMS to {phone}: kod {code}");
         return code;
     }
 
+    public static string CodeKey(string purpose, string phone) => purpose + "|" + Api.NormalizePhone(phone);
+
     public bool TakeCode(string purpose, string phone, string code)
     {
-        var key = purpose + "|" + Digits(phone);
+        var key = CodeKey(purpose, phone);
         if (!Codes.TryGetValue(key, out var c) || c.ExpiresAt < DateTimeOffset.UtcNow || c.Code != code.Trim()) return false;
         Codes.Remove(key);
         return true;
