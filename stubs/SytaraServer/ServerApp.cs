@@ -22,7 +22,7 @@ public static class ServerApp
             .AddScheme<AuthenticationSchemeOptions, TokenAuth>(TokenAuth.Name, null);
         builder.Services.AddAuthorization();
         builder.Services.AddProblemDetails();
-        builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.SetIsOriginAllowed(_ => true).AllowAnyHeader().AllowAnyMethod()
+        builder.Services.AddCors(o => o.AddDefaultPolicy(p => p.SetIsOriginAllowed(_ => true).AllowAnyHeader().AllowAnyMethod().AllowCredentials()
             .WithExposedHeaders("Content-Disposition")));
         builder.Services.AddSignalR(o => o.MaximumReceiveMessageSize = 1024 * 1024);
         builder.Services.Configure<FormOptions>(o => o.MultipartBodyLengthLimit = 60L * 1024 * 1024);

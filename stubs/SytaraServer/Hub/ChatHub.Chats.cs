@@ -23,7 +23,7 @@ public sealed partial class ChatHub
                 CreatedBy = Uid,
             };
             store.Chats[r.Chat.Id] = r;
-            PushChat(box, r, [userId]);
+            r.State(userId).Hidden = true; // the peer sees it with the first message
         }
         r.State(Uid).Hidden = false;
         return store.ChatView(r, Uid);
