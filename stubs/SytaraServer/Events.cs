@@ -16,10 +16,10 @@ public sealed class Events(IHubContext<ChatHub> hub)
 {
     public async Task SendAsync(Outbox box)
     {
-        foreach (var (user, method, args) in box)
-            await hub.Clients.User(user).SendCoreAsync(method, args);
+        foreach (var (to, method, args) in box)
+            await (to.StartsWith(SessionGroup) ? hub.Clients.Group(to) : hub.Clients.User(to)).SendCoreAsync(method, args);
     }
 
-    /// <summary>Ends a session's live connections.</summary>
-    public Task RevokeAsync(string sessionId, string reason) => hub.Clients.Group("session:" + sessionId).SendAsync("SessionRevoked", reason);
+    /// <summary>The group of one session's connections; an outbox address like a user id.</summary>
+    public const string SessionGroup = "session:";
 }

@@ -66,6 +66,7 @@ public static class InviteEndpoints
                 a.Org.RegisteredVia = "invite:" + r.Invite.Id;
                 a.Org.AutoApproved = r.AutoApprove;
                 if (!string.IsNullOrEmpty(req.Password)) ServerStore.SetPassword(a, req.Password);
+                s.QueueWebhooks("user.created", null);
                 r.Invite = r.Invite.Init(nameof(Invite.Uses), r.Invite.Uses + 1);
                 foreach (var chat in r.Invite.GroupIds.Select(s.ChatOf).OfType<ChatRecord>())
                 {

@@ -39,6 +39,7 @@ public static class ServerApp
         app.MapFileEndpoints();
         app.MapInviteEndpoints();
         app.MapDataEndpoints();
+        app.MapAdminEndpoints();
         app.MapHub<ChatHub>("/hubs/chat").RequireAuthorization();
 
         var store = app.Services.GetRequiredService<ServerStore>();

@@ -8,7 +8,7 @@ using Sytara.Shared.Contracts;
 
 namespace SytaraServer;
 
-public sealed class ServerStore
+public sealed partial class ServerStore
 {
     public readonly object Gate = new();
 
@@ -180,6 +180,43 @@ public sealed class ServerStore
                 Id = p.Id, ChatId = p.ChatId, MessageId = p.MessageId, Scope = p.Scope, PinnedBy = p.PinnedBy,
                 PinnedAt = p.PinnedAt, ExpiresAt = p.ExpiresAt, Message = MessageView(r, r.Find(p.MessageId)!, uid),
             }).ToList();
+
+    public void PushMessage(Outbox box, ChatRecord r, Message m)
+    {
+        foreach (var u in r.Chat.MemberIds)
+            if (Visible(r, u).Contains(m)) box.To(u, "MessageUpserted", MessageView(r, m, u));
+    }
+
+    public Message NewMessage(ChatRecord r, string senderId, MessageKind kind, string text, string? replyToId = null, Attachment? attachment = null,
+        List<string>? mentions = null, bool noPreview = false, string? albumId = null, Poll? poll = null, EventInfo? ev = null,
+        ContactCardInfo? contact = null, bool forwarded = false, bool autoReply = false)
+    {
+        var now = DateTimeOffset.UtcNow;
+        var last = r.Messages.LastOrDefault()?.SentAt;
+        if (last >= now) now = last.Value.AddTicks(1);
+        var disappearing = r.Chat.DisappearSeconds > 0 && kind != MessageKind.System && !r.Chat.DisappearExemptUserIds.Contains(senderId);
+        return new Message
+        {
+            Id = ServerStore.NewId("m"), ChatId = r.Chat.Id, SenderId = senderId, Kind = kind, Text = text, ReplyToId = replyToId,
+            SentAt = now, Attachment = attachment, Mentions = mentions is { Count: > 0 } ? [.. mentions] : null, NoPreview = noPreview,
+            AlbumId = albumId, Poll = poll, Event = ev, Contact = contact, Forwarded = forwarded, IsAutoReply = autoReply,
+            Disappearing = disappearing, ExpiresAt = disappearing ? now.AddSeconds(r.Chat.DisappearSeconds) : null, Status = MessageStatus.Sent,
+        };
+    }
+
+    /// <summary>Stores a message and sends it to the members; a direct chat hidden by a member comes back for them.</summary>
+    public void Deliver(Outbox box, ChatRecord r, Message m)
+    {
+        r.Messages.Add(m);
+        foreach (var u in r.Chat.MemberIds)
+            if (r.State(u) is { Hidden: true } st)
+            {
+                st.Hidden = false;
+                box.To(u, "ChatUpserted", ChatView(r, u));
+            }
+        PushMessage(box, r, m);
+        if (m.Kind != MessageKind.System) QueueWebhooks("message.created", r.Chat.Id);
+    }
 
     public ChatRecord? ChatOf(string chatId) => Chats.GetValueOrDefault(chatId);
 

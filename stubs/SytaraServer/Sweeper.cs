@@ -1,4 +1,5 @@
-// Stand-in for the Sytara server: the timers — disappearing messages expire, timed pins end.
+// Stand-in for the Sytara server: the timers — unanswered calls are missed, disappearing messages expire, timed pins end.
+using Sytara.Shared;
 using Sytara.Shared.Contracts;
 
 namespace SytaraServer;
@@ -16,8 +17,16 @@ public sealed class Sweeper(ServerStore store, Events events) : BackgroundServic
         }
     }
 
+    public const int RingSeconds = 45;
+
     public void Sweep(Outbox box, DateTimeOffset now)
     {
+        foreach (var c in store.Calls.Values.Where(c => c.State == CallState.Ringing && now - c.StartedAt > TimeSpan.FromSeconds(RingSeconds)))
+        {
+            c.State = CallState.Missed;
+            c.EndedAt = now;
+            if (store.ChatOf(c.ChatId) is { } chat) box.To(chat.Chat.MemberIds, "CallUpdated", store.CallView(c));
+        }
         foreach (var r in store.Chats.Values)
         {
             var gone = r.Messages.Where(m => m.ExpiresAt <= now && !r.Expired.Contains(m.Id)).Select(m => m.Id).ToList();

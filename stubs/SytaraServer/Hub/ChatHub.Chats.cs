@@ -306,7 +306,7 @@ public sealed partial class ChatHub
         {
             r.Expired.Remove(m.Id);
             m.Init(nameof(Message.ExpiresAt), null).Init(nameof(Message.Disappearing), false);
-            PushMessage(box, r, m);
+            store.PushMessage(box, r, m);
         }
         return back.Count;
     });
@@ -322,13 +322,13 @@ public sealed partial class ChatHub
         return ServerStore.Clone(l);
     });
 
-    public Task UpdateList(string listId, string name, string? emoji, List<string> chatIds) => Lists(() =>
+    public Task<ChatFolder> UpdateList(string listId, string name, string? emoji, List<string> chatIds) => Lists(() =>
     {
         var l = List(listId);
         if (!string.IsNullOrWhiteSpace(name)) l.Name = name.Trim();
         l.Emoji = emoji;
         l.ChatIds = (chatIds ?? []).Distinct().ToList();
-        return l;
+        return ServerStore.Clone(l);
     });
 
     public Task DeleteList(string listId) => Lists(() => Me.Lists.RemoveAll(l => l.Id == listId));

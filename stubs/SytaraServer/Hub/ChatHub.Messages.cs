@@ -69,7 +69,7 @@ public sealed partial class ChatHub
             o.VoterIds.Remove(Uid);
             if (chosen.Contains(o.Id)) o.VoterIds.Add(Uid);
         }
-        PushMessage(box, r, m);
+        store.PushMessage(box, r, m);
     });
 
     public Task ClosePoll(string chatId, string messageId) => Run(box =>
@@ -78,7 +78,7 @@ public sealed partial class ChatHub
         if (m.Poll is not { } poll) throw Fail("To nie jest ankieta");
         if (poll.CreatorId != Uid && !RolePermissions.IsChatManager(Me.User, r.Chat)) throw Fail("Ankietę zamyka jej autor albo administrator czatu");
         poll.Closed = true;
-        PushMessage(box, r, m);
+        store.PushMessage(box, r, m);
     });
 
     public Task<Message> CreateEvent(string chatId, EventInfo ev, string? replyToId)
@@ -94,7 +94,7 @@ public sealed partial class ChatHub
         var (r, m) = Find(chatId, messageId);
         if (m.Event is not { } ev) throw Fail("To nie jest wydarzenie");
         if (string.IsNullOrEmpty(answer)) ev.Responses.Remove(Uid); else ev.Responses[Uid] = answer;
-        PushMessage(box, r, m);
+        store.PushMessage(box, r, m);
     });
 
     public Task EditMessage(string chatId, string messageId, string newText) => Run(box =>
@@ -104,7 +104,7 @@ public sealed partial class ChatHub
         if (string.IsNullOrWhiteSpace(newText)) throw Fail("Wiadomość jest pusta");
         m.Text = newText.Trim();
         m.Edited = true;
-        PushMessage(box, r, m);
+        store.PushMessage(box, r, m);
     });
 
     public Task DeleteMessage(string chatId, string messageId) => Run(box =>
@@ -117,7 +117,7 @@ public sealed partial class ChatHub
         m.Poll = null;
         m.Init(nameof(Message.Attachment), null).Init(nameof(Message.Event), null).Init(nameof(Message.Contact), null);
         r.Pins.RemoveAll(p => p.MessageId == m.Id);
-        PushMessage(box, r, m);
+        store.PushMessage(box, r, m);
     });
 
     public Task ToggleReaction(string chatId, string messageId, string emoji) => Run(box =>
@@ -138,7 +138,7 @@ public sealed partial class ChatHub
             x.UserIds.Add(Uid);
             AddActivity(box, m.SenderId, r, ActivityType.Reaction, m, emoji);
         }
-        PushMessage(box, r, m);
+        store.PushMessage(box, r, m);
     });
 
     public Task ToggleStar(string chatId, string messageId) => Run(box =>
@@ -282,8 +282,8 @@ public sealed partial class ChatHub
             && (User(peer).Blocked.Contains(Uid) || Me.Blocked.Contains(peer)))
             throw Fail("Nie możesz wysłać wiadomości do tej osoby");
         if (replyToId is not null && r.Find(replyToId) is null) replyToId = null;
-        var m = NewMessage(r, Uid, kind, text, replyToId, attachment, mentions, noPreview, albumId, poll, ev, contact, forwarded);
-        Deliver(box, r, m);
+        var m = store.NewMessage(r, Uid, kind, text, replyToId, attachment, mentions, noPreview, albumId, poll, ev, contact, forwarded);
+        store.Deliver(box, r, m);
         if (mentions is { Count: > 0 })
             foreach (var id in mentions.Contains("*") ? r.Chat.MemberIds : mentions)
                 AddActivity(box, id, r, ActivityType.Mention, m);
@@ -293,38 +293,8 @@ public sealed partial class ChatHub
         return store.MessageView(r, m, Uid);
     }
 
-    Message NewMessage(ChatRecord r, string senderId, MessageKind kind, string text, string? replyToId = null, Attachment? attachment = null,
-        List<string>? mentions = null, bool noPreview = false, string? albumId = null, Poll? poll = null, EventInfo? ev = null,
-        ContactCardInfo? contact = null, bool forwarded = false, bool autoReply = false)
-    {
-        var now = DateTimeOffset.UtcNow;
-        var last = r.Messages.LastOrDefault()?.SentAt;
-        if (last >= now) now = last.Value.AddTicks(1);
-        var disappearing = r.Chat.DisappearSeconds > 0 && kind != MessageKind.System && !r.Chat.DisappearExemptUserIds.Contains(senderId);
-        return new Message
-        {
-            Id = ServerStore.NewId("m"), ChatId = r.Chat.Id, SenderId = senderId, Kind = kind, Text = text, ReplyToId = replyToId,
-            SentAt = now, Attachment = attachment, Mentions = mentions is { Count: > 0 } ? [.. mentions] : null, NoPreview = noPreview,
-            AlbumId = albumId, Poll = poll, Event = ev, Contact = contact, Forwarded = forwarded, IsAutoReply = autoReply,
-            Disappearing = disappearing, ExpiresAt = disappearing ? now.AddSeconds(r.Chat.DisappearSeconds) : null, Status = MessageStatus.Sent,
-        };
-    }
-
-    /// <summary>Stores a message and sends it to the members; a direct chat hidden by a member comes back for them.</summary>
-    void Deliver(Outbox box, ChatRecord r, Message m)
-    {
-        r.Messages.Add(m);
-        foreach (var u in r.Chat.MemberIds)
-            if (r.State(u) is { Hidden: true } st)
-            {
-                st.Hidden = false;
-                box.To(u, "ChatUpserted", store.ChatView(r, u));
-            }
-        PushMessage(box, r, m);
-    }
-
     /// <summary>A system line in the chat ("X dołączył(a)").</summary>
-    void SystemLine(Outbox box, ChatRecord r, string text) => Deliver(box, r, NewMessage(r, Uid, MessageKind.System, text));
+    void SystemLine(Outbox box, ChatRecord r, string text) => store.Deliver(box, r, store.NewMessage(r, Uid, MessageKind.System, text));
 
     /// <summary>The other member's away message in a direct chat, as their schedule and audience say, at most once per cooldown.</summary>
     void AutoReply(Outbox box, ChatRecord r)
@@ -336,7 +306,7 @@ public sealed partial class ChatHub
         if (peer.AutoReplied.TryGetValue(r.Chat.Id, out var last)
             && (cooldown > TimeSpan.Zero ? now - last < cooldown : r.Messages.LastOrDefault(m => m.SenderId == peerId)?.IsAutoReply == true)) return;
         peer.AutoReplied[r.Chat.Id] = now;
-        Deliver(box, r, NewMessage(r, peerId, MessageKind.Text, peer.AutoReply.Text, autoReply: true));
+        store.Deliver(box, r, store.NewMessage(r, peerId, MessageKind.Text, peer.AutoReply.Text, autoReply: true));
     }
 
     static bool AutoReplyActive(Account a, string? toUserId)

@@ -6,17 +6,18 @@ using Sytara.Shared.Contracts;
 
 namespace SytaraServer;
 
-public sealed partial class ChatHub(ServerStore store, Events events) : Hub
+public sealed partial class ChatHub(ServerStore store, Events events, IConfiguration config) : Hub, IChatHubServer, IChatHubExtras
 {
     string Uid => Context.UserIdentifier!;
     Account Me => store.Accounts[Uid];
 
     public override async Task OnConnectedAsync()
     {
-        await Groups.AddToGroupAsync(Context.ConnectionId, "session:" + Context.User!.Sid());
+        await Groups.AddToGroupAsync(Context.ConnectionId, Events.SessionGroup + Context.User!.Sid());
         await Run(box =>
         {
             var first = (store.Online[Uid] = store.Online.GetValueOrDefault(Uid) + 1) == 1;
+            store.SessionConnections[Context.User!.Sid()] = store.SessionConnections.GetValueOrDefault(Context.User!.Sid()) + 1;
             Me.User.LastSeen = DateTimeOffset.UtcNow;
             if (first) SetPresence(box, Me, Presence.Online);
         });
@@ -27,6 +28,7 @@ public sealed partial class ChatHub(ServerStore store, Events events) : Hub
     {
         await Run(box =>
         {
+            store.SessionConnections[Context.User!.Sid()] = store.SessionConnections.GetValueOrDefault(Context.User!.Sid()) - 1;
             var left = store.Online[Uid] = store.Online.GetValueOrDefault(Uid) - 1;
             if (left > 0 || !store.Accounts.ContainsKey(Uid)) return;
             store.Online.Remove(Uid);
@@ -75,12 +77,6 @@ public sealed partial class ChatHub(ServerStore store, Events events) : Hub
     {
         foreach (var u in (to ?? r.Chat.MemberIds).Distinct().ToList())
             box.To(u, "ChatUpserted", store.ChatView(r, u));
-    }
-
-    void PushMessage(Outbox box, ChatRecord r, Message m)
-    {
-        foreach (var u in r.Chat.MemberIds)
-            if (store.Visible(r, u).Contains(m)) box.To(u, "MessageUpserted", store.MessageView(r, m, u));
     }
 
     void PushUser(Outbox box, Account a) => box.To(store.Accounts.Keys, "UserUpserted", store.UserView(a));
