@@ -72,7 +72,9 @@ public sealed partial class ServerStore
     /// <summary>The live session of a token, or (null, blocked?) when it ended or the account is blocked.</summary>
     public (Session? Session, bool Blocked) Resolve(string token)
     {
-        if (!Sessions.TryGetValue(token, out var s) || s.RevokedAt is not null) return (null, false);
+        if (!Sessions.TryGetValue(token, out var s)) return (null, false);
+        if (Accounts.TryGetValue(s.UserId, out var owner) && !owner.User.IsActive) return (null, true);
+        if (s.RevokedAt is not null) return (null, false);
         var now = DateTimeOffset.UtcNow;
         if ((Security.SessionMaxDays > 0 && now - s.CreatedAt > TimeSpan.FromDays(Security.SessionMaxDays))
             || (Security.IdleLogoutMinutes > 0 && now - s.LastSeenAt > TimeSpan.FromMinutes(Security.IdleLogoutMinutes)))
@@ -80,8 +82,7 @@ public sealed partial class ServerStore
             s.RevokedAt = now;
             return (null, false);
         }
-        if (!Accounts.TryGetValue(s.UserId, out var a)) return (null, false);
-        if (!a.User.IsActive) return (null, true);
+        if (owner is null) return (null, false);
         s.LastSeenAt = now;
         return (s, false);
     }

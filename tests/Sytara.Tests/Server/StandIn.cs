@@ -31,7 +31,7 @@ sealed class StandIn : IAsyncDisposable
 
     public static async Task<StandIn> StartAsync()
     {
-        var app = ServerApp.Build([], "http://127.0.0.1:0");
+        var app = ServerApp.Build(["--Logging:LogLevel:Default=Warning"], "http://127.0.0.1:0");
         await app.StartAsync();
         var s = new StandIn(app);
         using var http = new HttpClient { BaseAddress = new Uri(s.BaseUrl + "/") };
@@ -49,9 +49,9 @@ sealed class StandIn : IAsyncDisposable
     }
 
     /// <summary>The code the stand-in "sent" by SMS (it prints it to its console).</summary>
-    public string SmsCode(string phone)
+    public string SmsCode(string phone, string purpose = "login")
     {
-        lock (Store.Gate) return Store.Codes[ServerStore.CodeKey("login", phone)].Code;
+        lock (Store.Gate) return Store.Codes[ServerStore.CodeKey(purpose, phone)].Code;
     }
 
     public ApiChatService Client()
