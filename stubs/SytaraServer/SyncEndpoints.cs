@@ -1,5 +1,6 @@
 // Stand-in for the Sytara server: the session snapshot (api/sync) and the files (api/files, capability URLs).
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.Net.Http.Headers;
 using Sytara.Shared;
 using Sytara.Shared.Contracts;
 
@@ -47,11 +48,15 @@ public static class SyncEndpoints
         }).RequireAuthorization().DisableAntiforgery();
 
         // Read without a header (<img>, downloads, pdf.js): the unguessable id is the capability.
-        app.MapGet("files/{id}/{name}", (string id, ServerStore s) =>
+        app.MapGet("files/{id}/{name}", (string id, ServerStore s, HttpContext ctx) =>
         {
             StoredFile? f;
             lock (s.Gate) f = s.Files.GetValueOrDefault(id);
-            return f is null ? Results.NotFound() : Results.File(f.Bytes, f.ContentType, f.FileName, enableRangeProcessing: true);
+            if (f is null) return Results.NotFound();
+            var cd = new ContentDispositionHeaderValue("inline");
+            cd.SetHttpFileName(f.FileName);
+            ctx.Response.Headers.ContentDisposition = cd.ToString();
+            return Results.File(f.Bytes, f.ContentType, enableRangeProcessing: true);
         });
 
         app.MapGet("api/link-preview", (string? url) =>
