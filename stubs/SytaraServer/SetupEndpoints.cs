@@ -1,4 +1,5 @@
-// Stand-in for the Sytara server: first-admin setup, organisation and app info, terms, auth providers.
+// Stand-in for the Sytara server: first-admin setup, organisation and app info, terms, auth providers; push answers
+// "not configured".
 using Sytara.Shared;
 using Sytara.Shared.Contracts;
 
@@ -76,6 +77,12 @@ public static class SetupEndpoints
             lock (s.Gate) { if (s.Me(ctx) is { } a) a.TermsAcceptedAt = DateTimeOffset.UtcNow; }
             return Results.Ok();
         }).RequireAuthorization();
+
+        // Web Push needs VAPID keys and a push service outside: not configured here.
+        const string push = "Powiadomienia push nie są skonfigurowane na tym serwerze";
+        app.MapGet("api/push/vapid", () => Api.Problem(501, push)).RequireAuthorization();
+        app.MapPost("api/push/subscribe", (PushSubscribeRequest _) => Api.Problem(501, push)).RequireAuthorization();
+        app.MapPost("api/push/unsubscribe", (PushUnsubscribeRequest _) => Api.Problem(501, push)).RequireAuthorization();
 
         app.MapGet("api/auth/providers", (ServerStore s) =>
         {
