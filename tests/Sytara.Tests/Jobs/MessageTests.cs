@@ -5,7 +5,7 @@ namespace Sytara.Tests.Jobs;
 
 public class MessageTests : MockApp
 {
-    static IElement Row(Bunit.IRenderedComponent<Sytara.UI.Components.SytaraApp> app, string messageId) => app.Find("#msg-" + messageId);
+    static IElement Row(Bunit.IRenderedComponent<Sytara.UI.Components.SytaraRoot> app, string messageId) => app.Find("#msg-" + messageId);
 
     [Fact]
     public async Task Job10_SendReplyEditAndDelete()

@@ -1,7 +1,6 @@
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.JSInterop;
 using Sytara.UI.Components;
 using Sytara.UI.Services;
 
@@ -16,29 +15,30 @@ public abstract class MockApp : BunitContext, IAsyncLifetime
     protected MockApp()
     {
         JSInterop.Mode = JSRuntimeMode.Loose;
-        Services.AddSingleton<UiState>();
-        Services.AddSingleton<UserPrefs>();
-        Services.AddSingleton<IChatService>(sp => new MockChatService(sp.GetRequiredService<UiState>()));
-        Services.AddSingleton(sp => new AccountManager(sp.GetRequiredService<IJSRuntime>(), "http://localhost:5181"));
-        Services.AddSingleton<IPushService, PushService>();
-        Services.AddSingleton<ICallService, CallService>();
-        Services.AddSingleton<IAppUpdater, NoAppUpdater>();
+        Services.AddSytaraClient("http://localhost:5181", "mock");
     }
 
     protected IChatService Chat => Services.GetRequiredService<IChatService>();
     protected UiState Ui => Services.GetRequiredService<UiState>();
 
+    /// <summary>Starts the client as the host does (accounts, then SytaraRoot).</summary>
+    protected async Task<IRenderedComponent<SytaraRoot>> StartAsync()
+    {
+        await ServiceCollectionExtensions.InitSytaraAccountsAsync(Services);
+        return Render<SytaraRoot>();
+    }
+
     /// <summary>Signs in as the demo user and renders the shell.</summary>
-    protected async Task<IRenderedComponent<SytaraApp>> SignedInAsync()
+    protected async Task<IRenderedComponent<SytaraRoot>> SignedInAsync()
     {
         await Chat.VerifyCodeAsync("+48600100200", MockChatService.DemoCode);
-        var app = Render<SytaraApp>();
+        var app = await StartAsync();
         app.WaitForElement("nav.nav-rail", Wait);
         return app;
     }
 
     /// <summary>Signs in and opens a chat from the list.</summary>
-    protected async Task<IRenderedComponent<SytaraApp>> OpenChatAsync(string chatId)
+    protected async Task<IRenderedComponent<SytaraRoot>> OpenChatAsync(string chatId)
     {
         var app = await SignedInAsync();
         Ui.OpenChat(chatId);
@@ -53,7 +53,7 @@ public abstract class MockApp : BunitContext, IAsyncLifetime
         cut.FindAll(selector).First(e => e.TextContent.Contains(text)).Click();
     }
 
-    protected static IEnumerable<string> Titles(IRenderedComponent<SytaraApp> app, string scope = ".col-left") =>
+    protected static IEnumerable<string> Titles(IRenderedComponent<SytaraRoot> app, string scope = ".col-left") =>
         app.FindAll(scope + " .cli").Select(e => e.GetAttribute("title")!);
 
     public Task InitializeAsync() => Task.CompletedTask;

@@ -6,9 +6,9 @@ namespace Sytara.Tests.Jobs;
 public class SignInTests : MockApp
 {
     [Fact]
-    public void Job03_DemoNumberAndCodeOpenTheShellAndSignOutReturnsToLogin()
+    public async Task Job03_DemoNumberAndCodeOpenTheShellAndSignOutReturnsToLogin()
     {
-        var app = Render<SytaraApp>();
+        var app = await StartAsync();
         app.WaitForElement("#phone", Wait).Input("600 100 200");
         app.Find("form").Submit();
         app.WaitForElement(".otp-input", Wait).Input("123456");
