@@ -37,6 +37,19 @@ public class MessageTests : MockApp
     }
 
     [Fact]
+    public async Task Job10_MentionPickerPutsTheNameIntoTheMessage()
+    {
+        JSInterop.SetupModule("./_content/Sytara.UI/sytara-mention.js").Setup<int>("caret", _ => true).SetResult(3);
+        var app = await OpenChatAsync("c-it");
+        app.Find(".cp-input").Input("@Pa");
+        Click(app, ".mp .mp-item", "Paweł Jankowski");
+        app.WaitForAssertion(() => Assert.Equal("@Paweł Jankowski ", app.Find(".cp-input").GetAttribute("value")), Wait);
+        app.Find(".cp-input").Input("@Paweł Jankowski sprawdzisz?");
+        app.Find(".cp-send").Click();
+        Assert.Equal("@Paweł Jankowski sprawdzisz?", Chat.GetMessages("c-it").Last().Text);
+    }
+
+    [Fact]
     public async Task Job10_ReactStarAndForward()
     {
         var app = await OpenChatAsync("c-tomek");

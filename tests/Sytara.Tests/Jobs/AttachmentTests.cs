@@ -1,0 +1,63 @@
+using System.Reflection;
+using Bunit;
+using Sytara.Shared;
+using Sytara.UI.Components;
+
+namespace Sytara.Tests.Jobs;
+
+public class AttachmentTests : MockApp
+{
+    [Fact]
+    public async Task Job11_SendADocumentAndBrowseImagesInTheLightbox()
+    {
+        var app = await OpenChatAsync("c-prod");
+        app.FindComponent<Composer>().FindComponents<Microsoft.AspNetCore.Components.Forms.InputFile>()[0]
+            .UploadFiles(InputFileContent.CreateFromText("Plan zmiany", "plan.txt"));
+        var doc = Chat.GetMessages("c-prod").Last();
+        Assert.Equal((MessageKind.File, "plan.txt"), (doc.Kind, doc.Attachment!.FileName));
+        app.WaitForAssertion(() => Assert.Contains("plan.txt", app.Find($"#msg-{doc.Id}").TextContent), Wait);
+
+        var images = Chat.GetMessages("c-prod").Where(m => m.Kind == MessageKind.Image).ToList();
+        app.FindAll(".cv .mm")[0].Click();
+        app.WaitForAssertion(() => Assert.Equal(images[0].Attachment!.Url, app.Find(".lb .lb-img").GetAttribute("src")), Wait);
+        app.Find(".lb button[aria-label='Następne']").Click();
+        app.WaitForAssertion(() => Assert.Equal(images[1].Attachment!.Url, app.Find(".lb .lb-img").GetAttribute("src")), Wait);
+        app.Find(".lb button[aria-label=Zamknij]").Click();
+        app.WaitForAssertion(() => Assert.Empty(app.FindAll(".lb")), Wait);
+    }
+
+    [Fact]
+    public async Task Job12_RecordSendAndPlayAVoiceMessage()
+    {
+        var voice = JSInterop.SetupModule("./_content/Sytara.UI/sytara-voice.js");
+        var recType = typeof(Composer).GetNestedType("VoiceRec", BindingFlags.NonPublic)!;
+        var rec = Activator.CreateInstance(recType)!;
+        foreach (var (name, value) in new (string, object)[] { ("Key", "r1"), ("Url", "blob:r1"), ("Type", "audio/webm"), ("Duration", 4) })
+            recType.GetProperty(name)!.SetValue(rec, value);
+        var stop = typeof(BunitJSInteropSetupExtensions).GetMethod("Setup", [typeof(BunitJSInterop), typeof(string), typeof(object[])])!
+            .MakeGenericMethod(recType).Invoke(null, [voice, "stop", Array.Empty<object>()])!;
+        stop.GetType().GetMethod("SetResult")!.Invoke(stop, [rec]);
+
+        var app = await OpenChatAsync("c-kasia");
+        app.Find("button[aria-label='Nagraj wiadomość głosową']").Click();
+        app.WaitForElement("button[aria-label='Wyślij nagranie']", Wait).Click();
+        var sent = Chat.GetMessages("c-kasia").Last();
+        Assert.Equal((MessageKind.Voice, "blob:r1", 4), (sent.Kind, sent.Attachment!.Url, sent.Attachment.DurationSeconds));
+
+        app.WaitForElement($"#msg-{sent.Id} .vm-play", Wait).Click();
+        Assert.Contains(voice.Invocations, i => i.Identifier == "toggle");
+    }
+
+    [Fact]
+    public async Task Job13_ContactCardGoesAsTextInTheDemo()
+    {
+        var app = await OpenChatAsync("c-tomek");
+        app.Find("button[aria-label='Załącz plik']").Click();
+        Click(app, ".cp-att", "Kontakt");
+        app.WaitForElement(".cp-contacts input", Wait).Input("Ewa");
+        Click(app, ".cp-contact", "Ewa Woźniak");
+        var sent = Chat.GetMessages("c-tomek").Last();
+        Assert.StartsWith("👤 Kontakt: Ewa Woźniak\n", sent.Text);
+        app.WaitForAssertion(() => Assert.Contains("+48609012345", app.Find($"#msg-{sent.Id}").TextContent), Wait);
+    }
+}
