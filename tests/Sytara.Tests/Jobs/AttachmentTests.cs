@@ -18,11 +18,11 @@ public class AttachmentTests : MockApp
         app.WaitForAssertion(() => Assert.Contains("plan.txt", app.Find($"#msg-{doc.Id}").TextContent), Wait);
 
         var images = Chat.GetMessages("c-prod").Where(m => m.Kind == MessageKind.Image).ToList();
-        app.FindAll(".cv .mm")[0].Click();
+        await Tap(app.FindAll(".cv .mm")[0]);
         app.WaitForAssertion(() => Assert.Equal(images[0].Attachment!.Url, app.Find(".lb .lb-img").GetAttribute("src")), Wait);
-        app.Find(".lb button[aria-label='Następne']").Click();
+        await Tap(app.Find(".lb button[aria-label='Następne']"));
         app.WaitForAssertion(() => Assert.Equal(images[1].Attachment!.Url, app.Find(".lb .lb-img").GetAttribute("src")), Wait);
-        app.Find(".lb button[aria-label=Zamknij]").Click();
+        await Tap(app.Find(".lb button[aria-label=Zamknij]"));
         app.WaitForAssertion(() => Assert.Empty(app.FindAll(".lb")), Wait);
     }
 
@@ -39,12 +39,12 @@ public class AttachmentTests : MockApp
         stop.GetType().GetMethod("SetResult")!.Invoke(stop, [rec]);
 
         var app = await OpenChatAsync("c-kasia");
-        app.Find("button[aria-label='Nagraj wiadomość głosową']").Click();
-        app.WaitForElement("button[aria-label='Wyślij nagranie']", Wait).Click();
+        await Tap(app.Find("button[aria-label='Nagraj wiadomość głosową']"));
+        await Tap(app.WaitForElement("button[aria-label='Wyślij nagranie']", Wait));
         var sent = Chat.GetMessages("c-kasia").Last();
         Assert.Equal((MessageKind.Voice, "blob:r1", 4), (sent.Kind, sent.Attachment!.Url, sent.Attachment.DurationSeconds));
 
-        app.WaitForElement($"#msg-{sent.Id} .vm-play", Wait).Click();
+        await Tap(app.WaitForElement($"#msg-{sent.Id} .vm-play", Wait));
         Assert.Contains(voice.Invocations, i => i.Identifier == "toggle");
     }
 
@@ -52,10 +52,10 @@ public class AttachmentTests : MockApp
     public async Task Job13_ContactCardGoesAsTextInTheDemo()
     {
         var app = await OpenChatAsync("c-tomek");
-        app.Find("button[aria-label='Załącz plik']").Click();
-        Click(app, ".cp-att", "Kontakt");
-        app.WaitForElement(".cp-contacts input", Wait).Input("Ewa");
-        Click(app, ".cp-contact", "Ewa Woźniak");
+        await Tap(app.Find("button[aria-label='Załącz plik']"));
+        await ClickOn(app, ".cp-att", "Kontakt");
+        await Type(app.WaitForElement(".cp-contacts input", Wait), "Ewa");
+        await ClickOn(app, ".cp-contact", "Ewa Woźniak");
         var sent = Chat.GetMessages("c-tomek").Last();
         Assert.StartsWith("👤 Kontakt: Ewa Woźniak\n", sent.Text);
         app.WaitForAssertion(() => Assert.Contains("+48609012345", app.Find($"#msg-{sent.Id}").TextContent), Wait);

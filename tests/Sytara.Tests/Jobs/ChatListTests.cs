@@ -11,14 +11,14 @@ public class ChatListTests : MockApp
         Assert.Contains("Anna Kowalska", Titles(app));
         Assert.DoesNotContain("Aleksandra Zielińska", Titles(app));        // archived
 
-        Click(app, ".cl-chips button", "Grupy");
+        await ClickOn(app, ".cl-chips button", "Grupy");
         Assert.All(Titles(app), t => Assert.Equal(Sytara.Shared.ChatKind.Group, Chat.Chats.First(c => c.Title == t).Kind));
-        Click(app, ".cl-chips button", "Nieprzeczytane");
+        await ClickOn(app, ".cl-chips button", "Nieprzeczytane");
         Assert.Equal(5, app.FindAll(".col-left .cli.unread").Count);
         Assert.Equal(5, Titles(app).Count());
 
-        app.Find(".cl-search input").Input("tomasz");
-        app.WaitForElement(".gs .cli[title='Tomasz Wójcik']", Wait).Click();
+        await Type(app.Find(".cl-search input"), "tomasz");
+        await Tap(app.WaitForElement(".gs .cli[title='Tomasz Wójcik']", Wait));
         Assert.Equal("c-tomek", Ui.ActiveChatId);
         app.WaitForAssertion(() => Assert.Contains("Tomasz Wójcik", app.Find(".col-main").TextContent), Wait);
     }
@@ -27,17 +27,17 @@ public class ChatListTests : MockApp
     public async Task Job08_ContextMenuPinsAndArchivesAndTheArchiveShowsIt()
     {
         var app = await SignedInAsync();
-        app.Find(".cli[title='Marcin Lewandowski']").ContextMenu();
-        Click(app, ".ccm button", "Przypnij czat");
+        await app.Find(".cli[title='Marcin Lewandowski']").ContextMenuAsync(new());
+        await ClickOn(app, ".ccm button", "Przypnij czat");
         Assert.True(Chat.GetChat("c-marcin")!.Pinned);
         app.WaitForAssertion(() => Assert.Contains("Marcin Lewandowski", Titles(app).Take(3)), Wait);
 
-        app.Find(".cli[title='Piotr Nowak'] .cli-chev").Click();
-        Click(app, ".ccm button", "Zarchiwizuj czat");
+        await Tap(app.Find(".cli[title='Piotr Nowak'] .cli-chev"));
+        await ClickOn(app, ".ccm button", "Zarchiwizuj czat");
         app.WaitForAssertion(() => Assert.DoesNotContain("Piotr Nowak", Titles(app)), Wait);
 
-        app.Find(".cl-head button[aria-label=Menu]").Click();
-        Click(app, ".cl-menu button", "Zarchiwizowane");
+        await Tap(app.Find(".cl-head button[aria-label=Menu]"));
+        await ClickOn(app, ".cl-menu button", "Zarchiwizowane");
         app.WaitForAssertion(() => Assert.Equal(["Piotr Nowak", "Aleksandra Zielińska"], Titles(app)), Wait);
     }
 }

@@ -21,7 +21,7 @@ public class ChatViewTests : MockApp
     public async Task Job09_DraftStaysOnTheChatAndThePeerIsSeenTyping()
     {
         var app = await OpenChatAsync("c-anna");
-        app.Find(".cp-input").Input("Szkic odpowiedzi");
+        await Type(app.Find(".cp-input"), "Szkic odpowiedzi");
         Ui.OpenChat("c-tomek");
         app.WaitForAssertion(() => Assert.Contains("Szkic odpowiedzi", app.Find(".cli[title='Anna Kowalska'] .cli-preview").TextContent), Wait);
 

@@ -9,17 +9,17 @@ public class ContactsTests : MockApp
     public async Task Job21_FindAContactSeeCommonGroupsAndWrite()
     {
         var app = await SignedInAsync();
-        app.Find("nav.nav-rail button[aria-label=Kontakty]").Click();
-        app.WaitForElement(".ct input[aria-label='Szukaj kontaktu']", Wait).Input("magazyn");
+        await Tap(app.Find("nav.nav-rail button[aria-label=Kontakty]"));
+        await Type(app.WaitForElement(".ct input[aria-label='Szukaj kontaktu']", Wait), "magazyn");
         app.WaitForAssertion(() => Assert.StartsWith("Monika Kozłowska", Assert.Single(app.FindAll(".ct-row .nc-name")).TextContent), Wait);
 
-        app.Find(".ct-row").Click();
-        Click(app, ".cc-more", "Informacje o kontakcie");
+        await Tap(app.Find(".ct-row"));
+        await ClickOn(app, ".cc-more", "Informacje o kontakcie");
         app.WaitForAssertion(() => Assert.Contains("Logistyka & magazyn", app.Find(".col-info .ci-groups").TextContent), Wait);
         ContactNav.Close();
 
-        app.Find(".ct-row").Click();
-        Click(app, ".cc-act", "Napisz");
+        await Tap(app.Find(".ct-row"));
+        await ClickOn(app, ".cc-act", "Napisz");
         Assert.Equal("u-monika", Chat.GetChat(Ui.ActiveChatId!)!.PeerId);
         app.WaitForAssertion(() => Assert.Contains("Monika Kozłowska", app.Find(".cv-title").TextContent), Wait);
     }

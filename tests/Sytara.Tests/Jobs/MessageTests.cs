@@ -11,28 +11,28 @@ public class MessageTests : MockApp
     public async Task Job10_SendReplyEditAndDelete()
     {
         var app = await OpenChatAsync("c-tomek");
-        app.Find(".cp-input").Input("Restart o 18:00");
-        app.Find(".cp-send").Click();
+        await Type(app.Find(".cp-input"), "Restart o 18:00");
+        await Tap(app.Find(".cp-send"));
         var sent = Chat.GetMessages("c-tomek").Last(m => m.SenderId == Chat.CurrentUser!.Id);
         Assert.Equal("Restart o 18:00", sent.Text);
         app.WaitForAssertion(() => Assert.Contains("Restart o 18:00", Row(app, sent.Id).TextContent), Wait);
 
         var asked = Chat.GetMessages("c-tomek").First(m => m.Text.StartsWith("Serwer plików"));
-        Row(app, asked.Id).QuerySelector("button[aria-label=Odpowiedz]")!.Click();
-        app.Find(".cp-input").Input("Już sprawdzam");
-        app.Find(".cp-send").Click();
+        await Tap(Row(app, asked.Id).QuerySelector("button[aria-label=Odpowiedz]")!);
+        await Type(app.Find(".cp-input"), "Już sprawdzam");
+        await Tap(app.Find(".cp-send"));
         var reply = Chat.GetMessages("c-tomek").Single(m => m.Text == "Już sprawdzam");
         Assert.Equal(asked.Id, reply.ReplyToId);
 
-        Row(app, sent.Id).QuerySelector("button[aria-label='Więcej akcji']")!.Click();
-        Click(app, "#msg-" + sent.Id + " .mb-menu button", "Edytuj");
+        await Tap(Row(app, sent.Id).QuerySelector("button[aria-label='Więcej akcji']")!);
+        await ClickOn(app, "#msg-" + sent.Id + " .mb-menu button", "Edytuj");
         app.WaitForAssertion(() => Assert.Equal("Restart o 18:00", app.Find(".cp-input").GetAttribute("value")), Wait);
-        app.Find(".cp-input").Input("Restart o 19:00");
-        app.Find(".cp-send").Click();
+        await Type(app.Find(".cp-input"), "Restart o 19:00");
+        await Tap(app.Find(".cp-send"));
         Assert.Equal(("Restart o 19:00", true), (sent.Text, sent.Edited));
 
-        Row(app, reply.Id).QuerySelector("button[aria-label='Więcej akcji']")!.Click();
-        Click(app, "#msg-" + reply.Id + " .mb-menu button", "Usuń dla wszystkich");
+        await Tap(Row(app, reply.Id).QuerySelector("button[aria-label='Więcej akcji']")!);
+        await ClickOn(app, "#msg-" + reply.Id + " .mb-menu button", "Usuń dla wszystkich");
         app.WaitForAssertion(() => Assert.Contains("Ta wiadomość została usunięta", Row(app, reply.Id).TextContent), Wait);
     }
 
@@ -41,11 +41,11 @@ public class MessageTests : MockApp
     {
         JSInterop.SetupModule("./_content/Sytara.UI/sytara-mention.js").Setup<int>("caret", _ => true).SetResult(3);
         var app = await OpenChatAsync("c-it");
-        app.Find(".cp-input").Input("@Pa");
-        Click(app, ".mp .mp-item", "Paweł Jankowski");
+        await Type(app.Find(".cp-input"), "@Pa");
+        await ClickOn(app, ".mp .mp-item", "Paweł Jankowski");
         app.WaitForAssertion(() => Assert.Equal("@Paweł Jankowski ", app.Find(".cp-input").GetAttribute("value")), Wait);
-        app.Find(".cp-input").Input("@Paweł Jankowski sprawdzisz?");
-        app.Find(".cp-send").Click();
+        await Type(app.Find(".cp-input"), "@Paweł Jankowski sprawdzisz?");
+        await Tap(app.Find(".cp-send"));
         Assert.Equal("@Paweł Jankowski sprawdzisz?", Chat.GetMessages("c-it").Last().Text);
     }
 
@@ -54,17 +54,17 @@ public class MessageTests : MockApp
     {
         var app = await OpenChatAsync("c-tomek");
         var msg = Chat.GetMessages("c-tomek").First(m => m.Text.StartsWith("Ok, ustawione"));
-        Row(app, msg.Id).QuerySelector("button[aria-label='Reaguj 👍']")!.Click();
+        await Tap(Row(app, msg.Id).QuerySelector("button[aria-label='Reaguj 👍']")!);
         app.WaitForAssertion(() => Assert.Contains("👍", Row(app, msg.Id).QuerySelector(".mb-reaction.me")!.TextContent), Wait);
 
-        Row(app, msg.Id).QuerySelector("button[aria-label='Więcej akcji']")!.Click();
-        Click(app, "#msg-" + msg.Id + " .mb-menu button", "Oznacz gwiazdką");
+        await Tap(Row(app, msg.Id).QuerySelector("button[aria-label='Więcej akcji']")!);
+        await ClickOn(app, "#msg-" + msg.Id + " .mb-menu button", "Oznacz gwiazdką");
         Assert.True(msg.Starred);
 
-        Row(app, msg.Id).QuerySelector("button[aria-label='Więcej akcji']")!.Click();
-        Click(app, "#msg-" + msg.Id + " .mb-menu button", "Przekaż");
-        Click(app, ".fd .fd-item", "Zespół IT");
-        Click(app, ".fd .fd-foot button", "Przekaż");
+        await Tap(Row(app, msg.Id).QuerySelector("button[aria-label='Więcej akcji']")!);
+        await ClickOn(app, "#msg-" + msg.Id + " .mb-menu button", "Przekaż");
+        await ClickOn(app, ".fd .fd-item", "Zespół IT");
+        await ClickOn(app, ".fd .fd-foot button", "Przekaż");
         var fwd = Chat.GetMessages("c-it").Last();
         Assert.True(fwd.Forwarded);
         Assert.Equal(msg.Text, fwd.Text);
@@ -75,12 +75,12 @@ public class MessageTests : MockApp
     public async Task Job10_SelectSeveralAndStarThem()
     {
         var app = await OpenChatAsync("c-tomek");
-        app.Find(".cv-more button[aria-label='Więcej opcji']").Click();
-        Click(app, ".ccm button", "Wybierz wiadomości");
+        await Tap(app.Find(".cv-more button[aria-label='Więcej opcji']"));
+        await ClickOn(app, ".ccm button", "Wybierz wiadomości");
         var picked = Chat.GetMessages("c-tomek").Where(m => m.SenderId == "u-tomek").Take(2).ToList();
-        foreach (var m in picked) app.WaitForElement("#msg-" + m.Id + ".sel-mode", Wait).Click();
+        foreach (var m in picked) await Tap(app.WaitForElement("#msg-" + m.Id + ".sel-mode", Wait));
         app.WaitForAssertion(() => Assert.Equal("Zaznaczono 2 wiadomości", app.Find(".sb-count").TextContent), Wait);
-        Click(app, ".sb button", "Oznacz gwiazdką");
+        await ClickOn(app, ".sb button", "Oznacz gwiazdką");
         Assert.All(picked, m => Assert.True(m.Starred));
         Assert.Empty(app.FindAll(".sb"));
     }

@@ -1,5 +1,7 @@
+using AngleSharp.Dom;
 using Bunit;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Sytara.UI.Components;
 using Sytara.UI.Services;
@@ -47,11 +49,15 @@ public abstract class MockApp : BunitContext, IAsyncLifetime
     }
 
     /// <summary>Clicks the first element under the selector whose text holds the given text.</summary>
-    protected static void Click<T>(IRenderedComponent<T> cut, string selector, string text) where T : IComponent
+    protected static Task ClickOn<T>(IRenderedComponent<T> cut, string selector, string text) where T : IComponent
     {
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(selector), e => e.TextContent.Contains(text)), Wait);
-        cut.FindAll(selector).First(e => e.TextContent.Contains(text)).Click();
+        return Tap(cut.FindAll(selector).First(e => e.TextContent.Contains(text)));
     }
+
+    // Events are awaited: the demo backend's timers keep the renderer busy, so a handler may run later.
+    protected static Task Tap(IElement e) => e.ClickAsync(new MouseEventArgs());
+    protected static Task Type(IElement e, string text) => e.InputAsync(new ChangeEventArgs { Value = text });
 
     protected static IEnumerable<string> Titles(IRenderedComponent<SytaraRoot> app, string scope = ".col-left") =>
         app.FindAll(scope + " .cli").Select(e => e.GetAttribute("title")!);

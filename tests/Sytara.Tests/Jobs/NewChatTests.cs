@@ -9,9 +9,9 @@ public class NewChatTests : MockApp
     public async Task Job19_NewDirectChatWithSomeoneNew()
     {
         var app = await SignedInAsync();
-        app.Find("button[aria-label='Nowy czat']").Click();
-        app.WaitForElement(".sp input[aria-label='Szukaj osoby']", Wait).Input("Agata");
-        Click(app, ".nc-user", "Agata Mazur");
+        await Tap(app.Find("button[aria-label='Nowy czat']"));
+        await Type(app.WaitForElement(".sp input[aria-label='Szukaj osoby']", Wait), "Agata");
+        await ClickOn(app, ".nc-user", "Agata Mazur");
         var chat = Chat.Chats.Single(c => c.Kind == ChatKind.Direct && c.PeerId == "u-agata");
         Assert.Equal(chat.Id, Ui.ActiveChatId);
         app.WaitForAssertion(() => Assert.Contains("Agata Mazur", app.Find(".cv-title").TextContent), Wait);
@@ -21,13 +21,13 @@ public class NewChatTests : MockApp
     public async Task Job19_NewGroupWithTwoPeople()
     {
         var app = await SignedInAsync();
-        app.Find("button[aria-label='Nowy czat']").Click();
-        Click(app, ".nc-action", "Nowa grupa");
-        Click(app, ".nc-user", "Ewa Woźniak");
-        Click(app, ".nc-user", "Paweł Jankowski");
-        Click(app, ".ng-foot button", "Dalej");
-        app.WaitForElement(".ng-subject-in", Wait).Input("Wdrożenie CRM");
-        app.Find("button[aria-label='Utwórz grupę']").Click();
+        await Tap(app.Find("button[aria-label='Nowy czat']"));
+        await ClickOn(app, ".nc-action", "Nowa grupa");
+        await ClickOn(app, ".nc-user", "Ewa Woźniak");
+        await ClickOn(app, ".nc-user", "Paweł Jankowski");
+        await ClickOn(app, ".ng-foot button", "Dalej");
+        await Type(app.WaitForElement(".ng-subject-in", Wait), "Wdrożenie CRM");
+        await Tap(app.Find("button[aria-label='Utwórz grupę']"));
         var chat = Chat.Chats.Single(c => c.Title == "Wdrożenie CRM");
         Assert.Equal(["u-me", "u-ewa", "u-pawel"], chat.MemberIds);
         Assert.Equal(chat.Id, Ui.ActiveChatId);

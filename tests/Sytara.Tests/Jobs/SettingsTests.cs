@@ -11,17 +11,17 @@ public class SettingsTests : MockApp
     {
         var app = await SignedInAsync();
         var prefs = Services.GetRequiredService<UserPrefs>();
-        app.Find("nav.nav-rail button[aria-label=Ustawienia]").Click();
+        await Tap(app.Find("nav.nav-rail button[aria-label=Ustawienia]"));
 
-        app.WaitForElement("input[aria-label='Tryb ciemny']", Wait).Change(true);
+        await app.WaitForElement("input[aria-label='Tryb ciemny']", Wait).ChangeAsync(new() { Value = true });
         app.WaitForAssertion(() => Assert.Contains(JSInterop.Invocations["sytara.setTheme"], i => i.Arguments[0] is true), Wait);
 
-        app.Find("input[aria-label=Powiadomienia]").Change(false);
+        await app.Find("input[aria-label=Powiadomienia]").ChangeAsync(new() { Value = false });
         Assert.False(prefs.Data.MessageNotify || prefs.Data.GroupNotify || prefs.Data.MentionNotify);
         app.WaitForAssertion(() => Assert.Contains("Wyłączone", app.Find("#row-notify").TextContent), Wait);
 
-        Click(app, ".st-link", "Rozmiar tekstu");
-        Click(app, ".fs-chip", "Duży");
+        await ClickOn(app, ".st-link", "Rozmiar tekstu");
+        await ClickOn(app, ".fs-chip", "Duży");
         Assert.Equal(1.15, prefs.Data.FontScale);
         app.WaitForAssertion(() => Assert.Contains(JSInterop.Invocations["sytara.setFontScale"], i => i.Arguments[0] is 1.15), Wait);
         Assert.Contains(JSInterop.Invocations["localStorage.setItem"], i => i.Arguments[0] is "sytara.prefs" && ((string)i.Arguments[1]!).Contains("\"FontScale\":1.15"));

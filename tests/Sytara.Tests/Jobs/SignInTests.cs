@@ -9,14 +9,14 @@ public class SignInTests : MockApp
     public async Task Job03_DemoNumberAndCodeOpenTheShellAndSignOutReturnsToLogin()
     {
         var app = await StartAsync();
-        app.WaitForElement("#phone", Wait).Input("600 100 200");
-        app.Find("form").Submit();
-        app.WaitForElement(".otp-input", Wait).Input("123456");
+        await Type(app.WaitForElement("#phone", Wait), "600 100 200");
+        await app.Find("form").SubmitAsync(EventArgs.Empty);
+        await Type(app.WaitForElement(".otp-input", Wait), "123456");
         app.WaitForElement("nav.nav-rail", Wait);
         Assert.Equal("Grzegorz Solnovan", Chat.CurrentUser?.DisplayName);
 
-        app.Find("nav.nav-rail button[aria-label=Ustawienia]").Click();
-        app.WaitForElement("#row-logout", Wait).Click();
+        await Tap(app.Find("nav.nav-rail button[aria-label=Ustawienia]"));
+        await Tap(app.WaitForElement("#row-logout", Wait));
         app.WaitForElement("#phone", Wait);
         Assert.False(Chat.IsSignedIn);
     }
