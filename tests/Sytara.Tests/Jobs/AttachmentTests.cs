@@ -8,7 +8,7 @@ namespace Sytara.Tests.Jobs;
 public class AttachmentTests : MockApp
 {
     [Fact]
-    public async Task Job11_SendADocumentAndBrowseImagesInTheLightbox()
+    public async Task Job11_SendADocumentBrowseImagesAndTheGallery()
     {
         var app = await OpenChatAsync("c-prod");
         app.FindComponent<Composer>().FindComponents<Microsoft.AspNetCore.Components.Forms.InputFile>()[0]
@@ -24,6 +24,10 @@ public class AttachmentTests : MockApp
         app.WaitForAssertion(() => Assert.Equal(images[1].Attachment!.Url, app.Find(".lb .lb-img").GetAttribute("src")), Wait);
         await Tap(app.Find(".lb button[aria-label=Zamknij]"));
         app.WaitForAssertion(() => Assert.Empty(app.FindAll(".lb")), Wait);
+
+        await Tap(app.Find(".cv-who"));
+        await ClickOn(app, ".info-panel button", "Multimedia, linki i dokumenty");
+        app.WaitForAssertion(() => Assert.Equal(images.Count, app.FindAll(".mg .mg-cell").Count), Wait);
     }
 
     [Fact]
