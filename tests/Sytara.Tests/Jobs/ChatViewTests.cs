@@ -26,6 +26,6 @@ public class ChatViewTests : MockApp
         app.WaitForAssertion(() => Assert.Contains("Szkic odpowiedzi", app.Find(".cli[title='Anna Kowalska'] .cli-preview").TextContent), Wait);
 
         await Chat.SendTextAsync("c-tomek", "Jesteś?");
-        app.WaitForElement(".cv-sub.typing", TimeSpan.FromSeconds(8));
+        app.WaitForAssertion(() => Assert.Contains("pisze", app.Find(".cv-sub.typing").TextContent), TimeSpan.FromSeconds(8));
     }
 }
