@@ -127,7 +127,7 @@ public sealed partial class ServerStore
         c.MutedUntil = c.Muted ? st.MutedUntil : null;
         c.DraftText = st.Draft;
         c.Init(nameof(Chat.HistoryFrom), st.HistoryFrom);
-        c.Unread = Visible(r, uid).Count(m => m.SenderId != uid && m.Kind != MessageKind.System && m.SentAt > st.ReadAt);
+        c.Unread = Visible(r, uid).Count(m => m.SenderId != uid && m.Kind != MessageKind.System && !m.Deleted && m.SentAt > st.ReadAt && m.SentAt > st.JoinedAt);
         if (Accounts.TryGetValue(uid, out var me))
             c.ListIds = me.Lists.Where(l => l.ChatIds.Contains(r.Chat.Id)).Select(l => l.Id).ToList();
         if (r.Chat.Kind == ChatKind.Direct && r.Chat.MemberIds.FirstOrDefault(id => id != uid) is { } peerId
@@ -159,12 +159,16 @@ public sealed partial class ServerStore
 
     public MessageStatus StatusOf(ChatRecord r, Message m)
     {
-        var others = r.Chat.MemberIds.Where(id => id != m.SenderId).ToList();
+        var others = Recipients(r, m);
         if (others.Count == 0) return MessageStatus.Sent;
         if (others.All(id => ReadShown(id, m.SenderId) && r.State(id).ReadAt >= m.SentAt)) return MessageStatus.Read;
         if (others.All(id => r.State(id).DeliveredAt >= m.SentAt || r.State(id).ReadAt >= m.SentAt)) return MessageStatus.Delivered;
         return MessageStatus.Sent;
     }
+
+    /// <summary>The members a message was meant for: all but its sender, who were in the chat when it was sent.</summary>
+    public static List<string> Recipients(ChatRecord r, Message m) =>
+        r.Chat.MemberIds.Where(id => id != m.SenderId && r.State(id).JoinedAt <= m.SentAt).ToList();
 
     /// <summary>Whether reads by <paramref name="reader"/> are shown to <paramref name="viewer"/> (both keep receipts on unless enforced).</summary>
     public bool ReadShown(string reader, string viewer) =>

@@ -238,7 +238,7 @@ public sealed partial class ChatHub
     public Task<MessageReceipts> GetMessageReceipts(string chatId, string messageId) => Read(() =>
     {
         var (r, m) = Find(chatId, messageId);
-        var others = r.Chat.MemberIds.Where(id => id != m.SenderId).ToList();
+        var others = ServerStore.Recipients(r, m);
         var read = others.Where(id => r.State(id).ReadAt >= m.SentAt && store.ReadShown(id, Uid)).ToList();
         var delivered = others.Except(read).Where(id => r.State(id).DeliveredAt >= m.SentAt || r.State(id).ReadAt >= m.SentAt).ToList();
         return Task.FromResult(new MessageReceipts
