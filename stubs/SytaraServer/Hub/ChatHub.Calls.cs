@@ -36,6 +36,11 @@ public sealed partial class ChatHub
         var call = new CallRecord { Id = ServerStore.NewId("call"), ChatId = chatId, CallerId = Uid, IsVideo = isVideo, State = CallState.Ringing };
         call.ParticipantIds.Add(Uid);
         store.Calls[call.Id] = call;
+        foreach (var id in r.Chat.MemberIds.Where(id => r.State(id).Hidden))
+        {
+            r.State(id).Hidden = false;
+            box.To(id, "ChatUpserted", store.ChatView(r, id));
+        }
         box.To(r.Chat.MemberIds.Where(id => id != Uid), "IncomingCall", store.CallView(call));
         return store.CallView(call);
     });
@@ -83,7 +88,7 @@ public sealed partial class ChatHub
 
     public Task<List<CallInfo>> GetCallHistory(int take) => Read(() =>
     {
-        var mine = store.ChatsOf(Uid).Select(r => r.Chat.Id).ToHashSet();
+        var mine = store.Chats.Values.Where(r => r.Chat.MemberIds.Contains(Uid)).Select(r => r.Chat.Id).ToHashSet();
         return Task.FromResult(store.Calls.Values.Where(c => mine.Contains(c.ChatId)).OrderByDescending(c => c.StartedAt)
             .Take(Math.Clamp(take, 1, 500)).Select(store.CallView).ToList());
     });

@@ -34,7 +34,7 @@ public enum CallState
     Outgoing = Ringing,
 
     /// <summary>Dzwoniący zrezygnował przed odebraniem.</summary>
-    Cancelled
+    Cancelled = Declined + 1
 }
 
 public enum ChatKind

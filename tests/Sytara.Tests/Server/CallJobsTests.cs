@@ -1,0 +1,64 @@
+using System.Text.Json;
+using Microsoft.JSInterop;
+using Sytara.Shared;
+using Sytara.UI.Services;
+
+namespace Sytara.Tests.Server;
+
+/// <summary>A call between two CallServices through the server stand-in's signalling.</summary>
+public sealed class CallJobsTests
+{
+    [Fact]
+    public async Task Call_rings_is_accepted_relays_signals_and_ends()
+    {
+        await using var s = await StandIn.StartAsync();
+        var bobId = s.AddUser("600100300", "Bartek").Id;
+        var anna = await s.SignInAsync(StandIn.AdminPhone);
+        var bob = await s.SignInAsync("600100300");
+        anna.OpenDirect(bobId);
+        await StandIn.Until(() => anna.Chats.Any(c => c.PeerId == bobId && !c.Id.StartsWith("tmp-")));
+        var chatId = anna.Chats.Single(c => c.PeerId == bobId).Id;
+        var (annaJs, bobJs) = (new CallJs(), new CallJs());
+        var annaCalls = new CallService(anna, annaJs, new UserPrefs(annaJs));
+        var bobCalls = new CallService(bob, bobJs, new UserPrefs(bobJs));
+
+        await annaCalls.StartAsync(chatId, false);
+        Assert.Null(annaCalls.Error);
+        await StandIn.Until(() => bobCalls.IsIncoming);
+        await bobCalls.AcceptAsync();
+        await StandIn.Until(() => annaCalls.CurrentCall?.State == CallState.Active);
+
+        await annaCalls.SendSignal(bobId, "offer", "sdp-1");
+        await StandIn.Until(() => bobJs.Module.Calls.Contains($"signal:{anna.CurrentUser.Id}:offer:sdp-1"));
+
+        await annaCalls.HangupAsync();
+        await StandIn.Until(() => bobCalls.CurrentCall is null);
+        Assert.Equal(CallState.Ended, Assert.Single(await bobCalls.GetHistoryAsync()).State);
+    }
+
+    /// <summary>No browser: the call module answers empty results and notes what it was asked.</summary>
+    sealed class CallJs : IJSRuntime
+    {
+        public FakeModule Module { get; } = new();
+
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args) =>
+            identifier == "import" ? ValueTask.FromResult((TValue)(object)Module) : ValueTask.FromResult(default(TValue)!);
+
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<TValue>(identifier, args);
+    }
+
+    sealed class FakeModule : IJSObjectReference
+    {
+        public List<string> Calls { get; } = [];
+
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, object?[]? args)
+        {
+            lock (Calls) Calls.Add(string.Join(':', new[] { identifier }.Concat((args ?? []).Select(a => a?.ToString() ?? ""))));
+            return ValueTask.FromResult(typeof(TValue).IsClass && typeof(TValue) != typeof(string) ? JsonSerializer.Deserialize<TValue>("{}")! : default!);
+        }
+
+        public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<TValue>(identifier, args);
+
+        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    }
+}
