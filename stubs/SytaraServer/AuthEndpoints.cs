@@ -52,6 +52,9 @@ public static class AuthEndpoints
                     return Api.Problem(401, "Nieprawidłowy login lub hasło", "invalid_credentials");
                 }
                 a.FailedLogins = 0;
+                if (a.TotpSecret is null && s.Security.TwoFactorRequiredFor(a.User.Role))
+                    return Api.Problem(403, "Wymagane jest logowanie dwuetapowe. Zaloguj się kodem SMS i skonfiguruj aplikację uwierzytelniającą.",
+                        SecurityRoutes.TotpSetupRequiredCode);
                 if (SecondFactor(s, a, r.TotpCode, sms: false) is { } fail) return fail;
                 return SignIn(s, a, ctx);
             }

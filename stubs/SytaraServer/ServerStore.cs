@@ -77,7 +77,8 @@ public sealed partial class ServerStore
         if (s.RevokedAt is not null) return (null, false);
         var now = DateTimeOffset.UtcNow;
         if ((Security.SessionMaxDays > 0 && now - s.CreatedAt > TimeSpan.FromDays(Security.SessionMaxDays))
-            || (Security.IdleLogoutMinutes > 0 && now - s.LastSeenAt > TimeSpan.FromMinutes(Security.IdleLogoutMinutes)))
+            || (Security.IdleLogoutMinutes > 0 && SessionConnections.GetValueOrDefault(s.Id) == 0
+                && now - s.LastSeenAt > TimeSpan.FromMinutes(Security.IdleLogoutMinutes)))
         {
             s.RevokedAt = now;
             return (null, false);
@@ -110,7 +111,11 @@ public sealed partial class ServerStore
         Audit.Add(new AuditEntry { At = DateTimeOffset.UtcNow, ActorId = actorId, Action = action, Details = details });
 
     // ── views that go on the wire ──
-    public SytaraUser UserView(Account a) => Clone(a.User);
+    public SytaraUser UserView(Account a)
+    {
+        a.User.IsWorkingNow = a.User.WorkSchedule?.IsWorkingAt(DateTimeOffset.UtcNow) ?? true;
+        return Clone(a.User);
+    }
 
     public IEnumerable<SytaraUser> UserViews() => Accounts.Values.Select(UserView);
 

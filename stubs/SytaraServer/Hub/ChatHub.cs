@@ -29,6 +29,7 @@ public sealed partial class ChatHub(ServerStore store, Events events, IConfigura
         await Run(box =>
         {
             store.SessionConnections[Context.User!.Sid()] = store.SessionConnections.GetValueOrDefault(Context.User!.Sid()) - 1;
+            foreach (var s in store.Sessions.Values.Where(s => s.Id == Context.User!.Sid())) s.LastSeenAt = DateTimeOffset.UtcNow;
             var left = store.Online[Uid] = store.Online.GetValueOrDefault(Uid) - 1;
             if (left > 0 || !store.Accounts.ContainsKey(Uid)) return;
             store.Online.Remove(Uid);
