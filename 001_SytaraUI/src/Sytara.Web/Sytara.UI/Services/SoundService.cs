@@ -37,7 +37,7 @@ public sealed class SoundService
     private bool _ringing, _ringback;
 
     /// <summary>Pojedyncza, wspólna instancja – widok rozmowy i modal połączenia działają na tym samym (jeden dzwonek).</summary>
-    public static SoundService For(IJSRuntime js, UserPrefs prefs) => _shared ??= new SoundService(js, prefs);
+    public static SoundService For(IJSRuntime js, UserPrefs prefs) => _shared?._js == js ? _shared : _shared = new SoundService(js, prefs);
     private SoundService(IJSRuntime js, UserPrefs prefs) { _js = js; _prefs = prefs; }
 
     public UserPrefsData Prefs => _prefs.Data;
