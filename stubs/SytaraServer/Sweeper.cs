@@ -9,12 +9,16 @@ public sealed class Sweeper(ServerStore store, Events events) : BackgroundServic
     protected override async Task ExecuteAsync(CancellationToken stop)
     {
         using var timer = new PeriodicTimer(TimeSpan.FromSeconds(2));
-        while (await timer.WaitForNextTickAsync(stop))
+        try
         {
-            var box = new Outbox();
-            lock (store.Gate) Sweep(box, DateTimeOffset.UtcNow);
-            await events.SendAsync(box);
+            while (await timer.WaitForNextTickAsync(stop))
+            {
+                var box = new Outbox();
+                lock (store.Gate) Sweep(box, DateTimeOffset.UtcNow);
+                await events.SendAsync(box);
+            }
         }
+        catch (OperationCanceledException) { }
     }
 
     public const int RingSeconds = 45;

@@ -15,7 +15,8 @@ public sealed partial class ChatHub
     /// <summary>STUN/TURN servers from the configuration (<c>Sytara:IceServers</c>), none by default.</summary>
     public Task<List<JsonElement>> GetCallIceServers() =>
         Task.FromResult(config.GetSection("Sytara:IceServers").GetChildren()
-            .Select(s => JsonSerializer.SerializeToElement(new { urls = s["Urls"] ?? s["urls"], username = s["Username"] ?? s["username"], credential = s["Credential"] ?? s["credential"] }))
+            .Select(s => JsonSerializer.SerializeToElement(new[] { "urls", "username", "credential" }
+                .Where(k => !string.IsNullOrEmpty(s[k])).ToDictionary(k => k, k => s[k])))
             .ToList());
 
     public Task<List<JsonElement>> GetIceServers() => GetCallIceServers();
