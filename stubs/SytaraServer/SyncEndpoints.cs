@@ -63,5 +63,6 @@ public static class SyncEndpoints
             Api.Problem(501, "Podglądy stron zewnętrznych nie są skonfigurowane na tym serwerze")).RequireAuthorization();
     }
 
-    public static string FileUrl(StoredFile f) => $"files/{f.Id}/{Uri.EscapeDataString(f.FileName)}";
+    /// <summary>Rooted, so it resolves to the same address against the base URL (C#) and the upload endpoint (JS).</summary>
+    public static string FileUrl(StoredFile f) => $"/files/{f.Id}/{Uri.EscapeDataString(f.FileName)}";
 }

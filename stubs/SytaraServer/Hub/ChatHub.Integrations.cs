@@ -182,6 +182,6 @@ public sealed partial class ChatHub
     {
         Admin();
         var f = store.Files.Values.Where(f => f.FileName == name).OrderByDescending(f => f.At).FirstOrDefault() ?? throw Fail("Nie znaleziono nagrania");
-        return Task.FromResult(SyncEndpoints.FileUrl(f));
+        return Task.FromResult(SyncEndpoints.FileUrl(f).TrimStart('/'));
     });
 }
