@@ -77,7 +77,8 @@ public sealed partial class ServerStore
         if (s.RevokedAt is not null) return (null, false);
         var now = DateTimeOffset.UtcNow;
         if ((Security.SessionMaxDays > 0 && now - s.CreatedAt > TimeSpan.FromDays(Security.SessionMaxDays))
-            || (Security.IdleLogoutMinutes > 0 && now - s.LastSeenAt > TimeSpan.FromMinutes(Security.IdleLogoutMinutes)))
+            || (Security.IdleLogoutMinutes > 0 && SessionConnections.GetValueOrDefault(s.Id) == 0
+                && now - s.LastSeenAt > TimeSpan.FromMinutes(Security.IdleLogoutMinutes)))
         {
             s.RevokedAt = now;
             return (null, false);
@@ -110,7 +111,11 @@ public sealed partial class ServerStore
         Audit.Add(new AuditEntry { At = DateTimeOffset.UtcNow, ActorId = actorId, Action = action, Details = details });
 
     // ── views that go on the wire ──
-    public SytaraUser UserView(Account a) => Clone(a.User);
+    public SytaraUser UserView(Account a)
+    {
+        a.User.IsWorkingNow = a.User.WorkSchedule?.IsWorkingAt(DateTimeOffset.UtcNow) ?? true;
+        return Clone(a.User);
+    }
 
     public IEnumerable<SytaraUser> UserViews() => Accounts.Values.Select(UserView);
 
@@ -127,7 +132,7 @@ public sealed partial class ServerStore
         c.MutedUntil = c.Muted ? st.MutedUntil : null;
         c.DraftText = st.Draft;
         c.Init(nameof(Chat.HistoryFrom), st.HistoryFrom);
-        c.Unread = Visible(r, uid).Count(m => m.SenderId != uid && m.Kind != MessageKind.System && m.SentAt > st.ReadAt);
+        c.Unread = Visible(r, uid).Count(m => m.SenderId != uid && m.Kind != MessageKind.System && !m.Deleted && m.SentAt > st.ReadAt && m.SentAt > st.JoinedAt);
         if (Accounts.TryGetValue(uid, out var me))
             c.ListIds = me.Lists.Where(l => l.ChatIds.Contains(r.Chat.Id)).Select(l => l.Id).ToList();
         if (r.Chat.Kind == ChatKind.Direct && r.Chat.MemberIds.FirstOrDefault(id => id != uid) is { } peerId
@@ -159,12 +164,16 @@ public sealed partial class ServerStore
 
     public MessageStatus StatusOf(ChatRecord r, Message m)
     {
-        var others = r.Chat.MemberIds.Where(id => id != m.SenderId).ToList();
+        var others = Recipients(r, m);
         if (others.Count == 0) return MessageStatus.Sent;
         if (others.All(id => ReadShown(id, m.SenderId) && r.State(id).ReadAt >= m.SentAt)) return MessageStatus.Read;
         if (others.All(id => r.State(id).DeliveredAt >= m.SentAt || r.State(id).ReadAt >= m.SentAt)) return MessageStatus.Delivered;
         return MessageStatus.Sent;
     }
+
+    /// <summary>The members a message was meant for: all but its sender, who were in the chat when it was sent.</summary>
+    public static List<string> Recipients(ChatRecord r, Message m) =>
+        r.Chat.MemberIds.Where(id => id != m.SenderId && r.State(id).JoinedAt <= m.SentAt).ToList();
 
     /// <summary>Whether reads by <paramref name="reader"/> are shown to <paramref name="viewer"/> (both keep receipts on unless enforced).</summary>
     public bool ReadShown(string reader, string viewer) =>

@@ -15,7 +15,8 @@ public sealed partial class ChatHub
     /// <summary>STUN/TURN servers from the configuration (<c>Sytara:IceServers</c>), none by default.</summary>
     public Task<List<JsonElement>> GetCallIceServers() =>
         Task.FromResult(config.GetSection("Sytara:IceServers").GetChildren()
-            .Select(s => JsonSerializer.SerializeToElement(new { urls = s["Urls"] ?? s["urls"], username = s["Username"] ?? s["username"], credential = s["Credential"] ?? s["credential"] }))
+            .Select(s => JsonSerializer.SerializeToElement(new[] { "urls", "username", "credential" }
+                .Where(k => !string.IsNullOrEmpty(s[k])).ToDictionary(k => k, k => s[k])))
             .ToList());
 
     public Task<List<JsonElement>> GetIceServers() => GetCallIceServers();
@@ -36,6 +37,11 @@ public sealed partial class ChatHub
         var call = new CallRecord { Id = ServerStore.NewId("call"), ChatId = chatId, CallerId = Uid, IsVideo = isVideo, State = CallState.Ringing };
         call.ParticipantIds.Add(Uid);
         store.Calls[call.Id] = call;
+        foreach (var id in r.Chat.MemberIds.Where(id => r.State(id).Hidden))
+        {
+            r.State(id).Hidden = false;
+            box.To(id, "ChatUpserted", store.ChatView(r, id));
+        }
         box.To(r.Chat.MemberIds.Where(id => id != Uid), "IncomingCall", store.CallView(call));
         return store.CallView(call);
     });
@@ -83,7 +89,7 @@ public sealed partial class ChatHub
 
     public Task<List<CallInfo>> GetCallHistory(int take) => Read(() =>
     {
-        var mine = store.ChatsOf(Uid).Select(r => r.Chat.Id).ToHashSet();
+        var mine = store.Chats.Values.Where(r => r.Chat.MemberIds.Contains(Uid)).Select(r => r.Chat.Id).ToHashSet();
         return Task.FromResult(store.Calls.Values.Where(c => mine.Contains(c.ChatId)).OrderByDescending(c => c.StartedAt)
             .Take(Math.Clamp(take, 1, 500)).Select(store.CallView).ToList());
     });
