@@ -24,9 +24,14 @@ public class ChatListTests : MockApp
     }
 
     [Fact]
-    public async Task Job08_ContextMenuPinsAndArchivesAndTheArchiveShowsIt()
+    public async Task Job08_ContextMenuMarksReadPinsAndArchivesAndTheArchiveShowsIt()
     {
         var app = await SignedInAsync();
+        await app.Find(".cli[title='Katarzyna Wiśniewska']").ContextMenuAsync(new());
+        await ClickOn(app, ".ccm button", "Oznacz jako przeczytane");
+        Assert.Equal(0, Chat.GetChat("c-kasia")!.Unread);
+        app.WaitForAssertion(() => Assert.DoesNotContain("unread", app.Find(".cli[title='Katarzyna Wiśniewska']").ClassName), Wait);
+
         await app.Find(".cli[title='Marcin Lewandowski']").ContextMenuAsync(new());
         await ClickOn(app, ".ccm button", "Przypnij czat");
         Assert.True(Chat.GetChat("c-marcin")!.Pinned);
