@@ -18,6 +18,19 @@ public class ChatViewTests : MockApp
     }
 
     [Fact]
+    public async Task Job09_UnreadMarkerStaysPutWhileMessagesArrive()
+    {
+        var app = await OpenChatAsync("c-prod");
+        var firstUnread = app.Find(".cv-unread").NextElementSibling!.Id;
+        foreach (var text in new[] { "Jedna", "Druga" })
+        {
+            await Type(app.Find(".cp-input"), text);
+            await Tap(app.Find(".cp-send"));
+        }
+        app.WaitForAssertion(() => Assert.Equal(firstUnread, app.Find(".cv-unread").NextElementSibling!.Id), Wait);
+    }
+
+    [Fact]
     public async Task Job09_DraftStaysOnTheChatAndThePeerIsSeenTyping()
     {
         var app = await OpenChatAsync("c-anna");

@@ -31,6 +31,7 @@ public partial class ChatView : ComponentBase, IAsyncDisposable
     private string? _loadedId;
     private string? _lastMsgId;
     private int _unreadAtOpen;
+    private string? _unreadFromId;   // the first unread message, so arrivals don't move the marker
     private int _newWhileAway;
 
     private string? _infoMsg;
@@ -85,7 +86,7 @@ public partial class ChatView : ComponentBase, IAsyncDisposable
             _loadedId = ChatId;
             // Baseline the real unread count BEFORE MarkRead zeroes it —
             // the unread divider is drawn from this count.
-            _unreadAtOpen = _chat?.Unread ?? 0;
+            _unreadAtOpen = _chat?.Unread ?? 0; _unreadFromId = null;
             var msgs0 = Chat.GetMessages(ChatId);
             _lastMsgId = msgs0.Count > 0 ? msgs0[^1].Id : null;
             // A short first page already means "nothing older" — skip the auto-fetch.
