@@ -1,3 +1,4 @@
+using Bunit;
 using Sytara.UI.Components;
 using Sytara.UI.Services;
 
@@ -33,5 +34,16 @@ public class UiRulesTests
         Assert.Equal("+48 601 234 567", Format.Phone("601-234-567"));
         Assert.Equal("+48601234567", Format.NormalizePhone("+48 601 234 567"));
         Assert.False(Format.IsValidPlPhone("60123456"));
+    }
+}
+
+public class HistoryPickerTests : BunitContext
+{
+    [Fact]
+    public void EachHistoryRangeIsOfferedOnceUnderItsOwnLabel()
+    {
+        var labels = Render<AdminHistoryPicker>().FindAll("button").Select(b => b.TextContent).ToList();
+        Assert.Equal(7, labels.Count);
+        Assert.Equal(labels.Count, labels.Distinct().Count());
     }
 }

@@ -13,6 +13,7 @@ public class AdminHistoryPicker : ComponentBase
         HistoryAccess.None => "Brak (pusty czat)",
         HistoryAccess.Days7 => "7 dni",
         HistoryAccess.Days30 => "30 dni",
+        HistoryAccess.Sixty => "60 dni",
         HistoryAccess.Days90 => "90 dni",
         HistoryAccess.Days365 => "365 dni",
         _ => "Całość",
@@ -24,7 +25,7 @@ public class AdminHistoryPicker : ComponentBase
         __builder.AddAttribute(1, "class", "hist-opts");
         __builder.AddAttribute(2, "role", "radiogroup");
         __builder.AddAttribute(3, "aria-label", "Dostęp do historii");
-        foreach (var a in Enum.GetValues<HistoryAccess>())
+        foreach (var a in Enum.GetValues<HistoryAccess>().Distinct())
         {
             __builder.OpenElement(4, "button");
             __builder.AddAttribute(5, "type", "button");

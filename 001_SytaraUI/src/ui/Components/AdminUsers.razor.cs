@@ -41,7 +41,7 @@ public class AdminUsers : ComponentBase, IDisposable
     private bool groupManager;
 
     private static readonly List<VSelect.Opt> RoleOpts = new List<VSelect.Opt> { new("", "Wszystkie role") }.Concat(
-        Enum.GetValues<UserRole>().Select(r => new VSelect.Opt(r.ToString(), AdminPanel.RoleName(r)))).ToList();
+        Enum.GetValues<UserRole>().Distinct().Select(r => new VSelect.Opt(r.ToString(), AdminPanel.RoleName(r)))).ToList();
     private static readonly List<VSelect.Opt> AffOpts =
         [new("", "Każda przynależność"), new("none", "Bez firmy")];
     private static readonly List<VSelect.Opt> StatusOpts =
