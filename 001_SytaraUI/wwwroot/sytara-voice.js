@@ -23,6 +23,9 @@ export function waveform(values, n = 48) {
     return peaks.map(p => Math.round(p / top * 100)).join(',');
 }
 
+// A relative url is the server's ({server}/{url}), as ApiChatService reads it; the endpoint is {server}/api/files.
+const absolute = (url, endpoint) => /^https?:/i.test(url) ? url : endpoint.replace(/\/?api\/files\/?$/, '') + '/' + url.replace(/^\/+/, '');
+
 // POST one file as the multipart field "file" with the bearer token. Resolves to the server's UploadedFileResponse,
 // its url made absolute; onPct gets the progress 0-100.
 export function send(endpoint, token, blob, name, onPct) {
@@ -38,7 +41,7 @@ export function send(endpoint, token, blob, name, onPct) {
         };
         xhr.onload = () => {
             const r = xhr.response;
-            if (xhr.status >= 200 && xhr.status < 300 && r?.url) resolve({ ...r, url: new URL(r.url, endpoint).href });
+            if (xhr.status >= 200 && xhr.status < 300 && r?.url) resolve({ ...r, url: absolute(r.url, endpoint) });
             else reject(new Error(r?.detail || r?.title || (typeof r === 'string' && r) || `Serwer odrzucił plik (HTTP ${xhr.status})`));
         };
         xhr.onerror = () => reject(new Error('Brak połączenia z serwerem'));
