@@ -39,6 +39,7 @@
             el.addEventListener('keydown', e => { if (sendsOnEnter(e, el)) e.preventDefault(); });
         },
         focus: el => el?.focus(),
+        click: el => el?.click(),
         scrollIntoView: id => document.getElementById(id)?.scrollIntoView({ behavior: 'smooth', block: 'center' }),
         isNearBottom: el => el.scrollHeight - el.scrollTop - el.clientHeight < 80,
         scrollToBottom: (el, smooth) => el?.scrollTo({ top: el.scrollHeight, behavior: smooth ? 'smooth' : 'auto' }),

@@ -732,7 +732,7 @@ public class Composer : ComponentBase, IDisposable
         CloseAttach();
         if (_docInput?.Element is { } el)
         {
-            try { await JS.InvokeVoidAsync("HTMLElement.prototype.click.call", el); }
+            try { await JS.InvokeVoidAsync("sytara.click", el); }
             catch { /* wybór pliku jest jedynie wygodą UI */ }
         }
     }
@@ -955,7 +955,7 @@ public class Composer : ComponentBase, IDisposable
         CloseAttach();
         if (_audioInput?.Element is { } el)
         {
-            try { await JS.InvokeVoidAsync("HTMLElement.prototype.click.call", el); }
+            try { await JS.InvokeVoidAsync("sytara.click", el); }
             catch { /* wybór pliku jest jedynie wygodą UI */ }
         }
     }
