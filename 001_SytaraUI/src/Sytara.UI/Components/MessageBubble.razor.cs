@@ -733,7 +733,7 @@ public class MessageBubble : ComponentBase, IAsyncDisposable
     bool _rxOpen, _placedRx;
     string? _rxFilter;                // null = wszystkie, inaczej jeden emoji
     ElementReference _rxRef, _rxChipsRef;
-    static IJSObjectReference? _pop;
+    IJSObjectReference? _pop;
     DotNetObjectReference<MessageBubble>? _self;
 
     async Task<IJSObjectReference?> Pop()
