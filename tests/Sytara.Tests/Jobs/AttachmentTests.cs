@@ -13,8 +13,9 @@ public class AttachmentTests : MockApp
         var app = await OpenChatAsync("c-prod");
         app.FindComponent<Composer>().FindComponents<Microsoft.AspNetCore.Components.Forms.InputFile>()[0]
             .UploadFiles(InputFileContent.CreateFromText("Plan zmiany", "plan.txt"));
+        app.WaitForAssertion(() => Assert.Equal("plan.txt", Chat.GetMessages("c-prod").Last().Attachment?.FileName), Wait);
         var doc = Chat.GetMessages("c-prod").Last();
-        Assert.Equal((MessageKind.File, "plan.txt"), (doc.Kind, doc.Attachment!.FileName));
+        Assert.Equal(MessageKind.File, doc.Kind);
         app.WaitForAssertion(() => Assert.Contains("plan.txt", app.Find($"#msg-{doc.Id}").TextContent), Wait);
 
         var images = Chat.GetMessages("c-prod").Where(m => m.Kind == MessageKind.Image).ToList();
@@ -45,6 +46,7 @@ public class AttachmentTests : MockApp
 
         var album = Chat.GetMessages("c-prod").TakeLast(2).ToList();
         Assert.Equal(["blob:a", "blob:b"], album.Select(m => m.Attachment!.Url));
+        Assert.NotNull(album[0].AlbumId);
         Assert.Equal((album[0].AlbumId, "Hala 3"), (album[1].AlbumId, album[1].Text));
         app.WaitForElement($"#msg-{album[1].Id} .ma", Wait);
     }
