@@ -32,23 +32,24 @@ public class AttachmentTests : MockApp
     }
 
     [Fact]
-    public async Task Job11_SendAnAlbumCaptionedWithTheComposerText()
+    public async Task Job11_SendAnAlbumWithAVideoCaptionedWithTheComposerText()
     {
         var app = await OpenChatAsync("c-prod");
         await Type(app.Find(".cp-input"), "Hala 3");
         await Tap(app.Find("button[aria-label='Załącz plik']"));
         await ClickOn(app, ".cp-att", "Zdjęcia i filmy");
         var dialog = app.FindComponent<MediaSendDialog>();
-        MediaPick Photo(string k) => new() { Key = k, Name = k + ".jpg", Type = "image/jpeg", Url = "blob:" + k, Size = 900, Width = 800, Height = 600 };
-        await dialog.InvokeAsync(() => dialog.Instance.OnMediaAdded([Photo("a"), Photo("b")]));   // as sytara-media.js hands them back
+        MediaPick Pick(string k, string type = "image/jpeg") => new() { Key = k, Name = k, Type = type, Url = "blob:" + k, Size = 900, Width = 800, Height = 600 };
+        await dialog.InvokeAsync(() => dialog.Instance.OnMediaAdded([Pick("a"), Pick("b"), Pick("v", "video/mp4"), Pick("c"), Pick("d")]));   // as sytara-media.js hands them back
         app.WaitForAssertion(() => Assert.Equal("Hala 3", app.Find(".msd-cap").GetAttribute("value")), Wait);
         await Tap(app.Find(".msd-send"));
 
-        var album = Chat.GetMessages("c-prod").TakeLast(2).ToList();
-        Assert.Equal(["blob:a", "blob:b"], album.Select(m => m.Attachment!.Url));
-        Assert.NotNull(album[0].AlbumId);
-        Assert.Equal((album[0].AlbumId, "Hala 3"), (album[1].AlbumId, album[1].Text));
-        app.WaitForElement($"#msg-{album[1].Id} .ma", Wait);
+        var album = Chat.GetMessages("c-prod").TakeLast(5).ToList();
+        Assert.Equal(["blob:a", "blob:b", "blob:v", "blob:c", "blob:d"], album.Select(m => m.Attachment!.Url));
+        Assert.Equal(MessageKind.Video, album[2].Kind);
+        Assert.StartsWith("al-", Assert.Single(album.Select(m => m.AlbumId).Distinct()));
+        Assert.Equal("Hala 3", album[4].Text);
+        app.WaitForElement($"#msg-{album[4].Id} .ma", Wait);
     }
 
     [Fact]
