@@ -32,6 +32,21 @@ public class AttachmentTests : MockApp
     }
 
     [Fact]
+    public async Task Job11_AllChatsGalleryShowsAnotherChatsImageThatForwards()
+    {
+        var app = await OpenChatAsync("c-magda");
+        await Tap(app.Find(".cv-who"));
+        await ClickOn(app, ".col-info button", "Multimedia, linki i dokumenty");
+        await ClickOn(app, ".mg button", "ze wszystkich czatów");
+        var img = Chat.GetMessages("c-tomek").First(m => m.Kind == MessageKind.Image);
+        await Tap(app.WaitForElement($".amp .mg-cell[title^='{img.Attachment!.FileName}']", Wait));
+        await Tap(app.WaitForElement(".lb button[aria-label=Przekaż]", Wait));
+        await ClickOn(app, ".fd .fd-item", "Zespół IT");
+        await ClickOn(app, ".fd .fd-foot button", "Przekaż");
+        Assert.Equal(img.Attachment, Chat.GetMessages("c-it").Last().Attachment);
+    }
+
+    [Fact]
     public async Task Job11_SendAnAlbumWithAVideoCaptionedWithTheComposerText()
     {
         var app = await OpenChatAsync("c-prod");

@@ -330,6 +330,8 @@ public class Lightbox : ComponentBase, IDisposable
     private void Forward(Message m)
     {
         Close();
+        if (Ui.ActiveChatId != m.ChatId)
+            Ui.OpenChat(m.ChatId);
         Ui.ForwardMessageId = m.Id;
         Ui.Notify();
     }
