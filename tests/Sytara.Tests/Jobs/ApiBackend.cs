@@ -1,0 +1,78 @@
+using AngleSharp.Dom;
+using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.Extensions.DependencyInjection;
+using Sytara.Tests.Server;
+using Sytara.UI.Components;
+using Sytara.UI.Services;
+
+namespace Sytara.Tests.Jobs;
+
+/// <summary>The app on the api backend, signed in as the stand-in's admin; Bartek writes from a client of his own.</summary>
+[Collection("jobs")]
+public abstract class ApiBackend : BunitContext, IAsyncLifetime
+{
+    protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+    private protected StandIn Server { get; private set; } = null!;
+    protected ApiChatService Bob { get; private set; } = null!;
+    protected string BobId { get; private set; } = "";
+    protected string AnnaId => Bob.Users.Single(u => u.DisplayName == "Anna Admin").Id;
+
+    protected ApiBackend() => JSInterop.Mode = JSRuntimeMode.Loose;
+
+    protected IChatService Chat => Services.GetRequiredService<IChatService>();
+    protected UiState Ui => Services.GetRequiredService<UiState>();
+
+    public async Task InitializeAsync()
+    {
+        Server = await StandIn.StartAsync();
+        BobId = Server.AddUser("600100300", "Bartek Nowak").Id;
+        Services.AddSytaraClient(Server.BaseUrl, "api");
+        Bob = await Server.SignInAsync("600100300");
+    }
+
+    /// <summary>Signs the admin in through the app's chat service, then starts the client as the host does.</summary>
+    protected async Task<IRenderedComponent<SytaraRoot>> SignedInAsync()
+    {
+        Assert.True(await Chat.RequestCodeAsync(StandIn.AdminPhone));
+        Assert.True(await Chat.VerifyCodeAsync(StandIn.AdminPhone, Server.SmsCode(StandIn.AdminPhone)));
+        await ServiceCollectionExtensions.InitSytaraAccountsAsync(Services);
+        var app = Render<SytaraRoot>();
+        app.WaitForElement("nav.nav-rail", Wait);
+        return app;
+    }
+
+    /// <summary>Bartek writes to the admin, who then signs in; the direct chat's id.</summary>
+    protected async Task<(IRenderedComponent<SytaraRoot> App, string ChatId)> FromBobAsync(string text)
+    {
+        Bob.OpenDirect(AnnaId);
+        await StandIn.Until(() => Bob.Chats.Any(c => !c.Id.StartsWith("tmp-")));
+        var chatId = Bob.Chats.Single().Id;
+        await Bob.SendTextAsync(chatId, text);
+        return (await SignedInAsync(), chatId);
+    }
+
+    protected async Task Open(IRenderedComponent<SytaraRoot> app, string chatId)
+    {
+        await app.InvokeAsync(() => Ui.OpenChat(chatId));
+        app.WaitForElement(".col-main .mb-row", Wait);
+    }
+
+    protected static Task Tap(IElement e) => e.ClickAsync(new MouseEventArgs());
+    protected static Task Type(IElement e, string text) => e.InputAsync(new ChangeEventArgs { Value = text });
+    protected static Task Set(IElement e, object value) => e.ChangeAsync(new ChangeEventArgs { Value = value });
+
+    /// <summary>Clicks the first element under the selector whose text holds the given text, found and clicked in one renderer turn.</summary>
+    protected static Task ClickOn<T>(IRenderedComponent<T> cut, string selector, string text) where T : IComponent
+    {
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(selector), e => e.TextContent.Contains(text)), Wait);
+        return cut.InvokeAsync(() => Tap(cut.FindAll(selector).First(e => e.TextContent.Contains(text))));
+    }
+
+    async Task IAsyncLifetime.DisposeAsync()
+    {
+        await DisposeAsync();
+        await Server.DisposeAsync();
+    }
+}
