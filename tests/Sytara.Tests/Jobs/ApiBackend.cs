@@ -60,10 +60,22 @@ public abstract class ApiBackend : BunitContext, IAsyncLifetime
     }
 
     protected static Task Tap(IElement e) => e.ClickAsync(new MouseEventArgs());
-    protected static Task Type(IElement e, string text) => e.InputAsync(new ChangeEventArgs { Value = text });
-    protected static Task Set(IElement e, object value) => e.ChangeAsync(new ChangeEventArgs { Value = value });
 
-    /// <summary>Clicks the first element under the selector whose text holds the given text, found and clicked in one renderer turn.</summary>
+    // Found and fired in one renderer turn: the shell re-renders as the hub's events come in.
+    protected static Task Tap<T>(IRenderedComponent<T> cut, string selector) where T : IComponent =>
+        On(cut, selector, Tap);
+    protected static Task Type<T>(IRenderedComponent<T> cut, string selector, string text) where T : IComponent =>
+        On(cut, selector, e => e.InputAsync(new ChangeEventArgs { Value = text }));
+    protected static Task Set<T>(IRenderedComponent<T> cut, string selector, object value) where T : IComponent =>
+        On(cut, selector, e => e.ChangeAsync(new ChangeEventArgs { Value = value }));
+
+    static Task On<T>(IRenderedComponent<T> cut, string selector, Func<IElement, Task> fire) where T : IComponent
+    {
+        cut.WaitForElement(selector, Wait);
+        return cut.InvokeAsync(() => fire(cut.Find(selector)));
+    }
+
+    /// <summary>Clicks the first element under the selector whose text holds the given text.</summary>
     protected static Task ClickOn<T>(IRenderedComponent<T> cut, string selector, string text) where T : IComponent
     {
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(selector), e => e.TextContent.Contains(text)), Wait);

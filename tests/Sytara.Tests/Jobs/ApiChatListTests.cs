@@ -15,7 +15,7 @@ public class ApiChatListTests : ApiBackend
         await ClickOn(app, ".cv-who", "");
         await ClickOn(app, ".ci-row", "Ustawienia powiadomień");
         app.WaitForElement(".v-modal[aria-label='Wycisz powiadomienia']", Wait);
-        await app.InvokeAsync(() => Set(app.FindAll(".v-modal input[type=radio]")[1], true));   // 1 tydzień
+        await Set(app, ".v-modal .md-opt:nth-of-type(2) input", true);   // 1 tydzień
         await ClickOn(app, ".v-modal button", "Wycisz");
         await app.InvokeAsync(() => Ui.OpenChat(null!));
 
@@ -36,14 +36,14 @@ public class ApiChatListTests : ApiBackend
     {
         var (app, chatId) = await FromBobAsync("Cześć");
         await Open(app, chatId);
-        await Tap(app.Find("button[aria-label='Listy tej rozmowy']"));
+        await Tap(app, "button[aria-label='Listy tej rozmowy']");
         await ClickOn(app, ".clm-act", "Nowa lista");
-        await Type(app.WaitForElement(".clm-new input", Wait), "Projekt Alfa");
+        await Type(app, ".clm-new input", "Projekt Alfa");
         await ClickOn(app, ".clm-new button", "Dodaj");
         app.WaitForAssertion(() => Assert.Contains("Projekt Alfa", app.Find(".cl-chips").TextContent), Wait);
         await ClickOn(app, ".clm-act", "Zarządzaj listami");            // the menu stays open
         await ClickOn(app, ".lmd-txt", "Projekt Alfa");
-        await Type(app.WaitForElement("input[aria-label='Nazwa listy']", Wait), "Projekt Beta");
+        await Type(app, "input[aria-label='Nazwa listy']", "Projekt Beta");
         await ClickOn(app, ".le-foot button", "Zapisz");
         await app.InvokeAsync(() => Ui.OpenChat(null!));
         await ClickOn(app, ".cl-chips button", "Projekt Beta");

@@ -1,0 +1,49 @@
+using Bunit;
+using Sytara.Tests.Server;
+
+namespace Sytara.Tests.Jobs;
+
+public class ApiMessageTests : ApiBackend
+{
+    [Fact]
+    public async Task Job10_QuickReplySavedInSettingsIsTypedWithSlashAndReachesTheOtherUser()
+    {
+        JSInterop.SetupModule("./_content/Sytara.UI/sytara-mention.js").Setup<int>("caret", _ => true).SetResult(4);
+        var (app, chatId) = await FromBobAsync("Kiedy raport?");
+        await Tap(app, "nav.nav-rail button[aria-label=Ustawienia]");
+        await ClickOn(app, ".st-adv", "Ustawienia zaawansowane");
+        await ClickOn(app, ".as-link", "Szybkie odpowiedzi");
+        await Type(app, "#qr-sc", "raport");
+        await Type(app, ".qr-ta", "Raport wyślę do końca dnia.");
+        await ClickOn(app, ".qr-actions button", "Dodaj");
+        app.WaitForAssertion(() => Assert.Contains("/raport", app.Find(".qr-list").TextContent), Wait);
+
+        await Tap(app, "nav.nav-rail button[aria-label=Rozmowy]");
+        await Open(app, chatId);
+        await Type(app, ".cp-input", "/rap");
+        await ClickOn(app, ".cp-qr-item", "/raport");
+        app.WaitForAssertion(() => Assert.Equal("Raport wyślę do końca dnia.", app.Find(".cp-input").GetAttribute("value")), Wait);
+        await Tap(app, ".cp-send");
+        await StandIn.Until(() => Bob.GetMessages(chatId).Any(m => m.Text == "Raport wyślę do końca dnia."));
+    }
+
+    [Fact]
+    public async Task Job14_EventCreatedInTheComposerIsAnsweredOnBothSides()
+    {
+        var (app, chatId) = await FromBobAsync("Spotkamy się?");
+        await Open(app, chatId);
+        await Tap(app, "button[aria-label='Załącz plik']");
+        await ClickOn(app, ".cp-att", "Wydarzenie");
+        await Type(app, ".ecd input[placeholder='Np. Przegląd sprintu']", "Przegląd sprintu");
+        await Type(app, ".ecd input[placeholder^='Sala']", "Sala 2.14");
+        await ClickOn(app, ".ecd-foot button", "Wyślij zaproszenie");
+        await StandIn.Until(() => Bob.GetMessages(chatId).Any(m => m.Event?.Location == "Sala 2.14"));
+        var ev = Bob.GetMessages(chatId).Single(m => m.Event is not null);
+        Assert.Equal("Przegląd sprintu", ev.Event!.Title);
+
+        await Bob.RespondEventAsync(chatId, ev.Id, "yes");
+        app.WaitForAssertion(() => Assert.Equal("1", app.Find($"#msg-{ev.Id} .evm-btn.yes .evm-cnt").TextContent), Wait);
+        await ClickOn(app, $"#msg-{ev.Id} .evm-btn", "Może");
+        await StandIn.Until(() => Bob.GetMessage(chatId, ev.Id)!.Event!.Responses.GetValueOrDefault(AnnaId) == "maybe");
+    }
+}
