@@ -43,10 +43,10 @@ public abstract class ApiBackend : BunitContext, IAsyncLifetime
         return app;
     }
 
-    /// <summary>Bartek writes to the admin, who then signs in; the direct chat's id.</summary>
-    protected async Task<(IRenderedComponent<SytaraRoot> App, string ChatId)> FromBobAsync(string text)
+    /// <summary>Bartek writes to the admin (directly, or in a group he makes), who then signs in; the chat's id.</summary>
+    protected async Task<(IRenderedComponent<SytaraRoot> App, string ChatId)> FromBobAsync(string text, string? group = null)
     {
-        Bob.OpenDirect(AnnaId);
+        if (group is null) Bob.OpenDirect(AnnaId); else Bob.CreateGroup(group, [AnnaId]);
         await StandIn.Until(() => Bob.Chats.Any(c => !c.Id.StartsWith("tmp-")));
         var chatId = Bob.Chats.Single().Id;
         await Bob.SendTextAsync(chatId, text);

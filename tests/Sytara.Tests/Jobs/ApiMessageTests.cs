@@ -1,4 +1,5 @@
 using Bunit;
+using Sytara.Shared.Contracts;
 using Sytara.Tests.Server;
 
 namespace Sytara.Tests.Jobs;
@@ -45,5 +46,38 @@ public class ApiMessageTests : ApiBackend
         app.WaitForAssertion(() => Assert.Equal("1", app.Find($"#msg-{ev.Id} .evm-btn.yes .evm-cnt").TextContent), Wait);
         await ClickOn(app, $"#msg-{ev.Id} .evm-btn", "Może");
         await StandIn.Until(() => Bob.GetMessage(chatId, ev.Id)!.Event!.Responses.GetValueOrDefault(AnnaId) == "maybe");
+    }
+
+    [Fact]
+    public async Task Job15_MessagePinnedForEveryoneShowsInThePinnedBarOnBothSides()
+    {
+        var (app, chatId) = await FromBobAsync("Plan wdrożenia w załączniku", "Zespół");
+        await Open(app, chatId);
+        var msg = Chat.GetMessages(chatId).Single(m => m.Text.StartsWith("Plan"));
+        await Tap(app, $"#msg-{msg.Id} button[aria-label='Więcej akcji']");
+        await ClickOn(app, $"#msg-{msg.Id} .mb-menu button", "Przypnij");
+        await ClickOn(app, ".pd .pd-opt", "Dla wszystkich");
+        await ClickOn(app, ".pd-foot button", "Przypnij");
+
+        app.WaitForAssertion(() => Assert.Contains("Plan wdrożenia", app.Find(".pb .pb-text").TextContent), Wait);
+        await StandIn.Until(() => Bob.GetCachedPins(chatId).Any(p => p.MessageId == msg.Id && p.Scope == PinScope.Everyone));
+    }
+
+    [Fact]
+    public async Task Job16_MessageInfoShowsTheReaderOnceTheOtherUserReads()
+    {
+        var (app, chatId) = await FromBobAsync("Cześć", "Zespół");
+        await Open(app, chatId);
+        await Type(app, ".cp-input", "Proszę o akceptację");
+        await Tap(app, ".cp-send");
+        await StandIn.Until(() => Bob.GetMessages(chatId).Any(m => m.Text == "Proszę o akceptację"));
+        var id = Bob.GetMessages(chatId).Single(m => m.Text == "Proszę o akceptację").Id;
+
+        await Tap(app, $"#msg-{id} button[aria-label='Więcej akcji']");
+        await ClickOn(app, $"#msg-{id} .mb-menu button", "Informacje o wiadomości");
+        app.WaitForAssertion(() => Assert.DoesNotContain("Bartek Nowak", app.Find(".mip .mis").TextContent), Wait);
+        Bob.MarkRead(chatId);
+        app.WaitForAssertion(() => Assert.Contains("Odczytano przez", app.Find(".mip .mis").TextContent), Wait);
+        app.WaitForAssertion(() => Assert.Contains("Bartek Nowak", app.Find(".mip .mis").TextContent), Wait);
     }
 }
