@@ -1,0 +1,46 @@
+using Bunit;
+using Sytara.Tests.Server;
+
+namespace Sytara.Tests.Jobs;
+
+public class ApiPeopleTests : ApiBackend
+{
+    [Fact]
+    public async Task Job18_ReactionAndMentionByAnotherUserShowInActivity()
+    {
+        var (app, chatId) = await FromBobAsync("Cześć", "Zespół");
+        await app.InvokeAsync(() => Chat.SendTextAsync(chatId, "Raport gotowy"));
+        await StandIn.Until(() => Bob.GetMessages(chatId).Any(m => m.Text == "Raport gotowy"));
+        Bob.ToggleReaction(chatId, Bob.GetMessages(chatId).Single(m => m.Text == "Raport gotowy").Id, "👍");
+        await Bob.SendTextWithMentionsAsync(chatId, "@Anna Admin dzięki!", null, [AnnaId]);
+
+        const string Item = "nav.nav-rail button[aria-label=Aktywność]";
+        app.WaitForAssertion(() => Assert.Equal("2", app.Find(Item + " .v-badge").TextContent), Wait);
+        await Tap(app, Item);
+        app.WaitForAssertion(() => Assert.Equal(2, app.FindAll(".act .row.unread").Count), Wait);
+        Assert.Contains("Bartek Nowak wspomina o Tobie", app.FindAll(".act .row")[0].TextContent);
+        Assert.Contains("Bartek Nowak reaguje 👍 na Twoją wiadomość", app.FindAll(".act .row")[1].TextContent);
+
+        await ClickOn(app, ".act .mark-all", "Oznacz wszystkie");
+        app.WaitForAssertion(() => Assert.Empty(app.FindAll(Item + " .v-badge")), Wait);
+        lock (Server.Store.Gate) Assert.All(Server.Store.Accounts[AnnaId].Activity, a => Assert.True(a.IsRead));
+    }
+
+    [Fact]
+    public async Task Job19_ChannelCreatedInTheChannelsPanelReachesEveryoneWithItsPost()
+    {
+        var app = await SignedInAsync();
+        await Tap(app, "nav.nav-rail button[aria-label=Kanały]");
+        await Tap(app, ".chp button[aria-label='Utwórz kanał']");
+        await Type(app, ".chp-create input[placeholder='np. Ogłoszenia']", "Ogłoszenia");
+        await ClickOn(app, ".chp-create-actions button", "Utwórz kanał");
+        app.WaitForAssertion(() => Assert.Contains("Ogłoszenia", app.Find(".chp-list .chp-item.active").TextContent), Wait);
+        await Type(app, ".cp-input", "Jutro przerwa techniczna");
+        await Tap(app, ".cp-send");
+
+        await StandIn.Until(() => Bob.Chats.Any(c => c.Title == "Ogłoszenia"));
+        var channel = Bob.Chats.Single(c => c.Title == "Ogłoszenia");
+        Assert.Equal(Sytara.Shared.ChatKind.Channel, channel.Kind);
+        await StandIn.Until(() => Bob.GetMessages(channel.Id).Any(m => m.Text == "Jutro przerwa techniczna"));
+    }
+}
