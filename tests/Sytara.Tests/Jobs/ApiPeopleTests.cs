@@ -43,4 +43,29 @@ public class ApiPeopleTests : ApiBackend
         Assert.Equal(Sytara.Shared.ChatKind.Channel, channel.Kind);
         await StandIn.Until(() => Bob.GetMessages(channel.Id).Any(m => m.Text == "Jutro przerwa techniczna"));
     }
+
+    [Fact]
+    public async Task Job21_NoteBlockAndReportFromTheContactPanel()
+    {
+        var (app, chatId) = await FromBobAsync("Cześć");
+        await Open(app, chatId);
+        await ClickOn(app, ".cv-who", "");
+        await Tap(app, "button[aria-label='Edytuj notatkę']");
+        await Type(app, "textarea[aria-label='Notatka o kontakcie']", "Dostawca z Gdańska");
+        await ClickOn(app, ".ci-edit-actions button", "Zapisz");
+        app.WaitForAssertion(() => Assert.Equal("Dostawca z Gdańska", app.Find(".ci-note").TextContent.Trim()), Wait);
+
+        await ClickOn(app, ".ci-row.ci-danger", "Zgłoś użytkownika");
+        await Type(app, ".ci-confirm .ci-note-input", "Spam");
+        await ClickOn(app, ".ci-modal-actions button", "Zgłoś");
+        await ClickOn(app, ".ci-row.ci-danger", "Zablokuj: Bartek Nowak");
+        await ClickOn(app, ".ci-modal-actions button", "Zablokuj");
+        app.WaitForAssertion(() => Assert.Contains(app.FindAll(".ci-row.ci-danger"), r => r.TextContent.Contains("Odblokuj: Bartek Nowak")), Wait);
+
+        await Bob.SendTextAsync(chatId, "Halo?");
+        Assert.DoesNotContain(Bob.GetMessages(chatId), m => m.Text == "Halo?");
+        var again = await Server.SignInAsync(StandIn.AdminPhone);
+        Assert.Equal("Dostawca z Gdańska", await again.GetContactNoteAsync(BobId));
+        lock (Server.Store.Gate) Assert.Equal("Spam", Assert.Single(Server.Store.Accounts[AnnaId].Reports).Reason);
+    }
 }
