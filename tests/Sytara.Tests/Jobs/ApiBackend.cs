@@ -59,6 +59,14 @@ public abstract class ApiBackend : BunitContext, IAsyncLifetime
         app.WaitForElement(".col-main .mb-row", Wait);
     }
 
+    /// <summary>Settings → advanced, once it has loaded (a row opened before then is closed again by its first parameters).</summary>
+    protected static async Task AdvancedSettingsAsync(IRenderedComponent<SytaraRoot> app)
+    {
+        await Tap(app, "nav.nav-rail button[aria-label=Ustawienia]");
+        await ClickOn(app, ".st-adv", "Ustawienia zaawansowane");
+        app.WaitForAssertion(() => Assert.Contains("Wersja " + SytaraServer.SetupEndpoints.Version, app.Markup), Wait);
+    }
+
     protected static Task Tap(IElement e) => e.ClickAsync(new MouseEventArgs());
 
     // Found and fired in one renderer turn: the shell re-renders as the hub's events come in.

@@ -11,8 +11,7 @@ public class ApiMessageTests : ApiBackend
     {
         JSInterop.SetupModule("./_content/Sytara.UI/sytara-mention.js").Setup<int>("caret", _ => true).SetResult(4);
         var (app, chatId) = await FromBobAsync("Kiedy raport?");
-        await Tap(app, "nav.nav-rail button[aria-label=Ustawienia]");
-        await ClickOn(app, ".st-adv", "Ustawienia zaawansowane");
+        await AdvancedSettingsAsync(app);
         await ClickOn(app, ".as-link", "Szybkie odpowiedzi");
         await Type(app, "#qr-sc", "raport");
         await Type(app, ".qr-ta", "Raport wyślę do końca dnia.");

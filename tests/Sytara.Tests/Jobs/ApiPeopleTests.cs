@@ -68,4 +68,36 @@ public class ApiPeopleTests : ApiBackend
         Assert.Equal("Dostawca z Gdańska", await again.GetContactNoteAsync(BobId));
         lock (Server.Store.Gate) Assert.Equal("Spam", Assert.Single(Server.Store.Accounts[AnnaId].Reports).Reason);
     }
+
+    [Fact]
+    public async Task Job23_AwayMessageAndWorkScheduleSetInSettingsAreWhatOthersGet()
+    {
+        var (app, chatId) = await FromBobAsync("Cześć");
+        await AdvancedSettingsAsync(app);
+        await ClickOn(app, ".as-link", "Treść, harmonogram i odbiorcy");
+        await Set(app, "input[aria-label='Włącz autoodpowiedź']", true);
+        await Type(app, "textarea[aria-label='Treść odpowiedzi automatycznej']", "Jestem na urlopie do piątku.");
+        await ClickOn(app, ".ar-save button", "Zapisz");
+        app.WaitForElement(".ar-ok", Wait);
+        await Tap(app, "button[aria-label=Wstecz]");
+        await ClickOn(app, ".as-link", "Godziny pracy");
+        await Set(app, "input[aria-label='Korzystaj z grafiku pracy']", true);
+        await ClickOn(app, ".ws-actions button", "Zapisz grafik");
+        app.WaitForElement(".ws-saved", Wait);
+
+        await Bob.SendTextAsync(chatId, "Jest ktoś?");
+        await StandIn.Until(() => Bob.GetMessages(chatId).Any(m => m.IsAutoReply && m.Text == "Jestem na urlopie do piątku."));
+        var status = await Bob.GetUserStatusAsync(AnnaId);
+        Assert.True(status is { HasSchedule: true, AutoReplyActive: true });
+    }
+
+    [Fact]
+    public async Task Job23_ContactPanelShowsTheOtherUsersAwayMessage()
+    {
+        Assert.Null(await Bob.SaveAutoReplyAsync(new() { Enabled = true, Text = "Wracam w poniedziałek." }));
+        var (app, chatId) = await FromBobAsync("Cześć");
+        await Open(app, chatId);
+        await ClickOn(app, ".cv-who", "");
+        app.WaitForAssertion(() => Assert.Contains("Wracam w poniedziałek.", app.Find(".ci-status .usb-ar").TextContent), Wait);
+    }
 }
