@@ -32,11 +32,11 @@ public abstract class ApiBackend : BunitContext, IAsyncLifetime
         Bob = await Server.SignInAsync("600100300");
     }
 
-    /// <summary>Signs the admin in through the app's chat service, then starts the client as the host does.</summary>
-    protected async Task<IRenderedComponent<SytaraRoot>> SignedInAsync()
+    /// <summary>Signs the admin (or another user) in through the app's chat service, then starts the client as the host does.</summary>
+    protected async Task<IRenderedComponent<SytaraRoot>> SignedInAsync(string phone = StandIn.AdminPhone)
     {
-        Assert.True(await Chat.RequestCodeAsync(StandIn.AdminPhone));
-        Assert.True(await Chat.VerifyCodeAsync(StandIn.AdminPhone, Server.SmsCode(StandIn.AdminPhone)));
+        Assert.True(await Chat.RequestCodeAsync(phone));
+        Assert.True(await Chat.VerifyCodeAsync(phone, Server.SmsCode(phone)));
         await ServiceCollectionExtensions.InitSytaraAccountsAsync(Services);
         var app = Render<SytaraRoot>();
         app.WaitForElement("nav.nav-rail", Wait);

@@ -58,4 +58,18 @@ public class ApiGroupTests : ApiBackend
         Assert.Contains("Budżet na 2027", text);
         Assert.Contains("Znikające wiadomości: 7 dni", text);
     }
+
+    [Fact]
+    public async Task Job20_MemberSharesTheInviteLinkWhenTheGroupAllowsIt()
+    {
+        var anna = await Server.SignInAsync(StandIn.AdminPhone);
+        var (group, _) = await anna.CreateGroupExAsync(new() { Title = "Magazyn", MemberIds = [BobId], Permissions = new() { MembersCanInviteLink = true } });
+        await anna.SendTextAsync(group!.Id, "Witajcie");
+        var app = await SignedInAsync("600100300");
+        await Open(app, group.Id);
+        await ClickOn(app, ".cv-who", "");
+        await ClickOn(app, ".info-panel .row", "Uprawnienia grupy");
+        await ClickOn(app, ".gp-row-btn", "Utwórz link zaproszenia");
+        Assert.Contains("?join=", app.WaitForElement(".gp-link-url", Wait).TextContent);
+    }
 }

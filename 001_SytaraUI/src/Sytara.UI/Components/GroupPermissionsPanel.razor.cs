@@ -38,7 +38,7 @@ public class GroupPermissionsPanel : ComponentBase, IDisposable
     /// <summary>Link zaproszenia: wymaga roli z prawem zapraszania; admin zawsze,
     /// a członek – gdy czat na to pozwala (MembersCanInviteLink).</summary>
     bool CanLink       => RolePermissions.CanInvite(Chat.CurrentUser?.Role ?? UserRole.User)
-        && (CanManage || ChatObj is { Kind: ChatKind.Channel } c && c.MembersCanInviteLink);
+        && (CanManage || ChatObj is { Kind: not ChatKind.Direct } c && c.MembersCanInviteLink);
 
     protected override async Task OnInitializedAsync()
     {
