@@ -69,4 +69,60 @@ public sealed class AdminJobsTests
         (await http.PostAsJsonAsync(hook.Url, new { text = "Wdrożenie zakończone" })).EnsureSuccessStatusCode();
         await StandIn.Until(() => admin.GetMessages(group.Id).Any(m => m.Text.Contains("Wdrożenie zakończone")));
     }
+
+    [Fact]
+    public async Task Added_user_is_listed_and_a_revoked_invitation_no_longer_registers()
+    {
+        await using var s = await StandIn.StartAsync();
+        var admin = await s.SignInAsync(StandIn.AdminPhone);
+        var ela = await admin.AdminSaveUserAsync(new AdminUserInput { Phone = "600100700", DisplayName = "Ela Nowak", Department = "Magazyn" });
+        Assert.Contains(admin.Users, u => u.Id == ela.Id);
+        Assert.Contains(await admin.AdminListOrgUsersAsync(), u => u.UserId == ela.Id);
+        Assert.True(await s.Client().RequestCodeAsync("600100700"));
+
+        var invite = await admin.CreateInviteAsync(new CreateInviteRequest(null, 1, UserRole.Employee, "", []));
+        await admin.RevokeInviteAsync(invite.Id);
+        Assert.True(Assert.Single(await admin.ListInvitesAsync()).Revoked);
+        Assert.False(await s.Client().RequestInviteCodeAsync(invite.Token, "600100800"));
+    }
+
+    [Fact]
+    public async Task Api_token_and_webhook_are_listed_and_a_message_queues_a_delivery()
+    {
+        await using var s = await StandIn.StartAsync();
+        var admin = await s.SignInAsync(StandIn.AdminPhone);
+        var token = await admin.CreateApiTokenAsync(new ApiTokenCreate { Name = "ERP", Scopes = ["messages:write"] });
+        await admin.CreateWebhookAsync(new WebhookCreate { Name = "CRM", Url = "https://crm.example/hook", Events = ["message.created"] });
+        var overview = await admin.GetIntegrationsOverviewAsync();
+        Assert.False(string.IsNullOrEmpty(token.Token));
+        Assert.Equal("ERP", Assert.Single(overview.Tokens).Name);
+        var hook = Assert.Single(overview.Webhooks);
+
+        var group = await admin.CreateGroupAsAdminAsync("Sprzedaż", null, [], [admin.CurrentUser.Id], false);
+        await StandIn.Until(() => admin.GetChat(group.Id) is not null);
+        await admin.SendTextAsync(group.Id, "Nowe zamówienie");
+        Assert.Contains(await admin.GetWebhookDeliveriesAsync(hook.Id), d => d.Event == "message.created");
+    }
+
+    [Fact]
+    public async Task Security_calls_and_app_settings_are_saved_and_reach_the_users()
+    {
+        await using var s = await StandIn.StartAsync();
+        var admin = await s.SignInAsync(StandIn.AdminPhone);
+        var security = await admin.AdminGetSecuritySettingsAsync();
+        (security.AllowPasswordLogin, security.IdleLogoutMinutes) = (false, 30);
+        await admin.AdminSaveSecuritySettingsAsync(security);
+        Assert.False(await s.Client().PasswordLoginAsync("anna", StandIn.AdminPassword, null));
+        Assert.Equal(30, (await (await s.SignInAsync(StandIn.AdminPhone)).RefreshSecurityPolicyAsync())!.IdleLogoutMinutes);
+
+        var calls = await admin.AdminGetCallSettingsAsync();
+        (calls.ChannelCallsEnabled, calls.RecordingAllowedBy) = (false, "all");
+        await admin.AdminSetCallSettingsAsync(calls);
+        var saved = await (await s.SignInAsync(StandIn.AdminPhone)).AdminGetCallSettingsAsync();
+        Assert.Equal((false, "all"), (saved.ChannelCallsEnabled, saved.RecordingAllowedBy));
+
+        await admin.SaveAppSettingsAsync(new AppInfo { AppName = "Acme Chat", LoginBanner = "Witamy" });
+        var info = await s.Client().GetAppInfoAsync();
+        Assert.Equal(("Acme Chat", "Witamy"), (info.AppName, info.LoginBanner));
+    }
 }

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Sytara.Shared;
+using Sytara.Shared.Contracts;
 using Sytara.UI.Services;
 using SytaraServer;
 
@@ -29,11 +30,12 @@ sealed class StandIn : IAsyncDisposable
         BaseUrl = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
     }
 
-    public static async Task<StandIn> StartAsync()
+    public static async Task<StandIn> StartAsync(bool setUp = true)
     {
         var app = ServerApp.Build(["--Logging:LogLevel:Default=Warning"], "http://127.0.0.1:0");
         await app.StartAsync();
         var s = new StandIn(app);
+        if (!setUp) return s;
         using var http = new HttpClient { BaseAddress = new Uri(s.BaseUrl + "/") };
         (await http.PostAsJsonAsync("api/setup", new
         {
@@ -52,6 +54,15 @@ sealed class StandIn : IAsyncDisposable
     public string SmsCode(string phone, string purpose = "login")
     {
         lock (Store.Gate) return Store.Codes[ServerStore.CodeKey(purpose, phone)].Code;
+    }
+
+    /// <summary>A session token the stand-in issues for an SMS sign-in.</summary>
+    public async Task<string> TokenAsync(string phone)
+    {
+        using var http = new HttpClient { BaseAddress = new Uri(BaseUrl + "/") };
+        (await http.PostAsJsonAsync("api/auth/request-code", new RequestCodeRequest(phone))).EnsureSuccessStatusCode();
+        var res = await http.PostAsJsonAsync("api/auth/verify", new VerifyCodeRequest(phone, SmsCode(phone)));
+        return (await res.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<AuthResponse>())!.Token;
     }
 
     public ApiChatService Client()
