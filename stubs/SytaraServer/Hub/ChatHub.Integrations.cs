@@ -38,7 +38,7 @@ public sealed partial class ChatHub
         var token = "syt_" + ServerStore.Secret(24);
         store.ApiTokens.Add(new ApiTokenInfo
         {
-            Id = ServerStore.NewId("t"), Name = req.Name.Trim(), BotName = Blank(req.BotName), Prefix = token[..10], Scopes = [.. req.Scopes],
+            Id = ServerStore.NewId("t"), Name = req.Name.Trim(), BotName = Blank(req.BotName) ?? req.Name.Trim(), Prefix = token[..10], Scopes = [.. req.Scopes],
             ChatIds = [.. req.ChatIds], CreatedAt = DateTimeOffset.UtcNow, ExpiresAt = req.ExpiresInDays > 0 ? DateTimeOffset.UtcNow.AddDays(req.ExpiresInDays) : null,
         });
         Audit("api.token.create", req.Name);

@@ -50,7 +50,8 @@ public abstract class ApiApp : BunitContext, IAsyncLifetime
     protected static Task ClickOn<T>(IRenderedComponent<T> cut, string selector, string text) where T : IComponent
     {
         cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(selector), e => e.TextContent.Contains(text)), Wait);
-        return Tap(cut.FindAll(selector).First(e => e.TextContent.Contains(text)));
+        // Found and clicked in one renderer turn: the shell re-renders as the hub's events come in.
+        return cut.InvokeAsync(() => Tap(cut.FindAll(selector).First(e => e.TextContent.Contains(text))));
     }
 
     async Task IAsyncLifetime.DisposeAsync()

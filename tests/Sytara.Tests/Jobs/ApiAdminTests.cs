@@ -1,0 +1,25 @@
+using Bunit;
+using Sytara.Tests.Server;
+
+namespace Sytara.Tests.Jobs;
+
+public class ApiAdminTests : ApiApp
+{
+    [Fact]
+    public async Task Job28_AdminCreatesAGroupWithAnAdminInThePanel()
+    {
+        var app = await SignedInAsync(StandIn.AdminPhone);
+        await ClickOn(app, "nav.nav-rail button[aria-label=Administracja]", "");
+        await ClickOn(app, ".adm-nav-item", "Grupy i kanały");
+        await ClickOn(app, ".adm-main button", "Nowa grupa");
+        await Type(app.WaitForElement(".v-modal input[placeholder='np. Zespół sprzedaży']", Wait), "Logistyka");
+        await ClickOn(app, ".v-modal button", "Członkowie");
+        app.WaitForElement(".v-modal label input[type=checkbox]", Wait);
+        await app.InvokeAsync(() => Set(app.Find(".v-modal label input[type=checkbox]"), true));
+        await ClickOn(app, ".v-modal button", "Nadaj admina");
+        await ClickOn(app, ".v-modal button", "Utwórz");
+
+        app.WaitForAssertion(() => Assert.Contains("Utworzono grupę: Logistyka", app.Find(".adm-toasts").TextContent), Wait);
+        lock (Server.Store.Gate) Assert.Contains(Server.Store.Chats.Values, c => c.Chat.Title == "Logistyka" && c.Chat.AdminIds.Count == 1);
+    }
+}
