@@ -27,7 +27,6 @@ public class ApiAccountsTests : ApiApp
         Assert.Equal(("Beta", "Bartek Nowak"), (second.OrgName, second.DisplayName));
 
         // The reload: a new page starts from what was stored.
-        string Stored(string key) => (string)JSInterop.Invocations["sytara.storage.set"].Last(i => i.Arguments[0] as string == key).Arguments[1]!;
         await using var page = new BunitContext();
         page.JSInterop.Mode = JSRuntimeMode.Loose;
         foreach (var key in new[] { AccountManager.StorageKey, "sytara.token", second.TokenStorageKey })
@@ -48,4 +47,24 @@ public class ApiAccountsTests : ApiApp
         lock (beta.Store.Gate) Assert.All(beta.Store.Sessions.Values, s => Assert.NotNull(s.RevokedAt));
         Assert.Single(page.JSInterop.Invocations["location.reload"]);
     }
+
+    [Fact]
+    public async Task Job04_MicrosoftReturnCompletesAPendingOrganisationAdd()
+    {
+        await using var beta = await StandIn.StartAsync();
+        var accounts = Services.GetRequiredService<AccountManager>();
+        var draft = accounts.Draft(beta.BaseUrl, await AccountManager.FetchIdentityAsync(beta.BaseUrl));
+        await accounts.BeginExternalAddAsync(draft); // as the add dialog's login does before leaving for Microsoft
+
+        var token = await beta.TokenAsync(StandIn.AdminPhone);
+        JSInterop.Setup<string>("sytara.storage.get", AccountManager.StorageKey).SetResult(Stored(AccountManager.StorageKey));
+        JSInterop.Setup<string>("sytara.storage.get", "sytara.accounts.pending").SetResult(draft.Key);
+        JSInterop.Setup<string>("eval", "location.hash || ''").SetResult("#token=" + Uri.EscapeDataString(token));
+        await ServiceCollectionExtensions.InitSytaraAccountsAsync(Services);
+
+        Assert.Contains(JSInterop.Invocations["sytara.storage.set"], i => i.Arguments[0] as string == draft.TokenStorageKey && i.Arguments[1] as string == token);
+        Assert.IsType<MultiOrgChatService>(Chat);
+    }
+
+    string Stored(string key) => (string)JSInterop.Invocations["sytara.storage.set"].Last(i => i.Arguments[0] as string == key).Arguments[1]!;
 }
