@@ -21,7 +21,7 @@ public abstract class ApiApp : BunitContext, IAsyncLifetime
     protected virtual bool SetUp => true;
     protected IChatService Chat => Services.GetRequiredService<IChatService>();
 
-    public async Task InitializeAsync()
+    public virtual async Task InitializeAsync()
     {
         Server = await StandIn.StartAsync(SetUp);
         Services.AddSytaraClient(Server.BaseUrl, "api");

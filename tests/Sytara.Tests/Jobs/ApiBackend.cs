@@ -1,7 +1,6 @@
 using AngleSharp.Dom;
 using Bunit;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Sytara.Tests.Server;
 using Sytara.UI.Components;
@@ -9,36 +8,25 @@ using Sytara.UI.Services;
 
 namespace Sytara.Tests.Jobs;
 
-/// <summary>The app on the api backend, signed in as the stand-in's admin; Bartek writes from a client of his own.</summary>
-[Collection("jobs")]
-public abstract class ApiBackend : BunitContext, IAsyncLifetime
+/// <summary>The api app signed in as the stand-in's admin; Bartek writes from a client of his own.</summary>
+public abstract class ApiBackend : ApiApp
 {
-    protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
-    private protected StandIn Server { get; private set; } = null!;
     protected ApiChatService Bob { get; private set; } = null!;
     protected string BobId { get; private set; } = "";
     protected string AnnaId => Bob.Users.Single(u => u.DisplayName == "Anna Admin").Id;
-
-    protected ApiBackend() => JSInterop.Mode = JSRuntimeMode.Loose;
-
-    protected IChatService Chat => Services.GetRequiredService<IChatService>();
     protected UiState Ui => Services.GetRequiredService<UiState>();
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        Server = await StandIn.StartAsync();
+        await base.InitializeAsync();
         BobId = Server.AddUser("600100300", "Bartek Nowak").Id;
-        Services.AddSytaraClient(Server.BaseUrl, "api");
         Bob = await Server.SignInAsync("600100300");
     }
 
-    /// <summary>Signs the admin (or another user) in through the app's chat service, then starts the client as the host does.</summary>
-    protected async Task<IRenderedComponent<SytaraRoot>> SignedInAsync(string phone = StandIn.AdminPhone)
+    /// <summary>The admin signed in, the shell shown.</summary>
+    protected async Task<IRenderedComponent<SytaraRoot>> SignedInAsync()
     {
-        Assert.True(await Chat.RequestCodeAsync(phone));
-        Assert.True(await Chat.VerifyCodeAsync(phone, Server.SmsCode(phone)));
-        await ServiceCollectionExtensions.InitSytaraAccountsAsync(Services);
-        var app = Render<SytaraRoot>();
+        var app = await SignedInAsync(StandIn.AdminPhone);
         app.WaitForElement("nav.nav-rail", Wait);
         return app;
     }
@@ -67,32 +55,16 @@ public abstract class ApiBackend : BunitContext, IAsyncLifetime
         app.WaitForAssertion(() => Assert.Contains("Wersja " + SytaraServer.SetupEndpoints.Version, app.Markup), Wait);
     }
 
-    protected static Task Tap(IElement e) => e.ClickAsync(new MouseEventArgs());
-
     // Found and fired in one renderer turn: the shell re-renders as the hub's events come in.
-    protected static Task Tap<T>(IRenderedComponent<T> cut, string selector) where T : IComponent =>
-        On(cut, selector, Tap);
+    protected static Task Tap<T>(IRenderedComponent<T> cut, string selector) where T : IComponent => On(cut, selector, Tap);
     protected static Task Type<T>(IRenderedComponent<T> cut, string selector, string text) where T : IComponent =>
-        On(cut, selector, e => e.InputAsync(new ChangeEventArgs { Value = text }));
+        On(cut, selector, e => Type(e, text));
     protected static Task Set<T>(IRenderedComponent<T> cut, string selector, object value) where T : IComponent =>
-        On(cut, selector, e => e.ChangeAsync(new ChangeEventArgs { Value = value }));
+        On(cut, selector, e => Set(e, value));
 
     static Task On<T>(IRenderedComponent<T> cut, string selector, Func<IElement, Task> fire) where T : IComponent
     {
         cut.WaitForElement(selector, Wait);
         return cut.InvokeAsync(() => fire(cut.Find(selector)));
-    }
-
-    /// <summary>Clicks the first element under the selector whose text holds the given text.</summary>
-    protected static Task ClickOn<T>(IRenderedComponent<T> cut, string selector, string text) where T : IComponent
-    {
-        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll(selector), e => e.TextContent.Contains(text)), Wait);
-        return cut.InvokeAsync(() => Tap(cut.FindAll(selector).First(e => e.TextContent.Contains(text))));
-    }
-
-    async Task IAsyncLifetime.DisposeAsync()
-    {
-        await DisposeAsync();
-        await Server.DisposeAsync();
     }
 }
