@@ -1,6 +1,9 @@
 using System.Text;
 using System.Text.RegularExpressions;
 using Bunit;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Sytara.UI.Services;
 using Sytara.Tests.Server;
 
 namespace Sytara.Tests.Jobs;
@@ -36,8 +39,7 @@ public class ApiGroupTests : ApiBackend
         app.WaitForAssertion(() => Assert.Contains("Bartek Nowak", app.Find(".gp-req").TextContent), Wait);
         await Tap(app, ".gp-req button[aria-label=Zatwierdź]");
         await StandIn.Until(() => Bob.Chats.Any(c => c.Id == chatId));
-        await Bob.LoadOlderAsync(chatId);                                       // as his chat view does on opening
-        Assert.Contains(Bob.GetMessages(chatId), m => m.Text == "Budżet na 2027");
+        await StandIn.Until(() => Bob.GetMessages(chatId).Any(m => m.Text == "Budżet na 2027"));
     }
 
     [Fact]
@@ -71,5 +73,19 @@ public class ApiGroupTests : ApiBackend
         await ClickOn(app, ".info-panel .row", "Uprawnienia grupy");
         await ClickOn(app, ".gp-row-btn", "Utwórz link zaproszenia");
         Assert.Contains("?join=", app.WaitForElement(".gp-link-url", Wait).TextContent);
+    }
+
+    [Fact]
+    public async Task Job20_InviteLinkTheAppIsOpenedWithJoinsAfterSignInAndOpensTheGroup()
+    {
+        var anna = await Server.SignInAsync(StandIn.AdminPhone);
+        var (group, _) = await anna.CreateGroupExAsync(new() { Title = "Magazyn" });
+        await anna.SendTextAsync(group!.Id, "Witajcie");
+        var nav = Services.GetRequiredService<NavigationManager>();
+        nav.NavigateTo(PublicLinks.Join(nav, Server.BaseUrl, (await anna.GetGroupInviteLinkAsync(group.Id))!));
+
+        var app = await SignedInAsync("600100300");
+        app.WaitForAssertion(() => Assert.Contains("Witajcie", app.Find(".col-main").TextContent), Wait);
+        Assert.Equal(group.Id, Ui.ActiveChatId);
     }
 }

@@ -2076,7 +2076,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     {
         var idx = _chats.FindIndex(c => c.Id == chat.Id);
         if (idx >= 0) _chats[idx] = chat;
-        else _chats.Add(chat);
+        else { _chats.Add(chat); _ = LoadOlderAsync(chat.Id); }
         Notify();
     }
 
