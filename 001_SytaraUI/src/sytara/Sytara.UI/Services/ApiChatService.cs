@@ -19,7 +19,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     private readonly List<SytaraUser> _users = [];
     private readonly List<Chat> _chats = [];
     private readonly Dictionary<string, List<Message>> _messages = [];
-    private readonly List<ChatFolder> _lists = [];
+    private List<ChatFolder> _lists = [];
     private readonly object _lock = new();
     private readonly Dictionary<string, int> _joinPending = [];
 
@@ -1501,8 +1501,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     // ── Listy czatów ──
     private void ApplyLists(List<ChatFolder> lists)
     {
-        _lists.Clear();
-        _lists.AddRange(lists);
+        _lists = lists;   // a new list: a render still reading the old one is not disturbed by a hub event
         foreach (var c in _chats)
             c.ListIds = lists.Where(l => l.ChatIds.Contains(c.Id)).Select(l => l.Id).ToList();
     }
