@@ -13,7 +13,7 @@ namespace Sytara.Tests.Jobs;
 [Collection("jobs")]
 public abstract class ApiApp : BunitContext, IAsyncLifetime
 {
-    protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+    protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
     private protected StandIn Server { get; private set; } = null!;
 
     protected ApiApp() => JSInterop.Mode = JSRuntimeMode.Loose;

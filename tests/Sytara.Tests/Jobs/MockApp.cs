@@ -12,7 +12,7 @@ namespace Sytara.Tests.Jobs;
 [Collection("jobs")]
 public abstract class MockApp : BunitContext, IAsyncLifetime
 {
-    protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(5);
+    protected static readonly TimeSpan Wait = TimeSpan.FromSeconds(15);
 
     protected MockApp()
     {

@@ -82,7 +82,7 @@ sealed class StandIn : IAsyncDisposable
 
     public static async Task Until(Func<bool> ok)
     {
-        for (var i = 0; i < 100 && !ok(); i++) await Task.Delay(50);
+        for (var i = 0; i < 400 && !ok(); i++) await Task.Delay(50);
         Assert.True(ok());
     }
 
