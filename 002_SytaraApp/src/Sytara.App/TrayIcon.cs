@@ -193,6 +193,17 @@ internal static class TrayIcon
         Shell_NotifyIcon(NIM_MODIFY, ref d);
     }
 
+    /// <summary>Dymek powiadomienia przy ikonie w zasobniku; false, gdy ikony nie ma.</summary>
+    internal static bool ShowBalloon(string title, string body, bool ring)
+    {
+        if (_hwnd == nint.Zero) return false;
+        var d = Data(NIF_INFO);
+        d.szInfoTitle = title;
+        d.szInfo = body;
+        d.dwInfoFlags = NIIF_INFO | (ring ? 0u : 0x10u /*NIIF_NOSOUND*/);
+        return Shell_NotifyIcon(NIM_MODIFY, ref d);
+    }
+
     private static nint LoadAppIcon()
     {
         try
