@@ -6,7 +6,7 @@ namespace Microsoft.UI.Windowing;
 
 public class AppWindowPresenter { }
 
-public enum OverlappedPresenterState { Maximized, Minimized, Restored }
+public enum OverlappedPresenterState { Minimized, Restored }
 
 public sealed class OverlappedPresenter : AppWindowPresenter
 {
@@ -22,12 +22,11 @@ public sealed class AppWindowClosingEventArgs
 public sealed class AppWindow
 {
     public AppWindowPresenter Presenter { get; } = new OverlappedPresenter();
-    public bool IsVisible { get; private set; } = true;
 
 #pragma warning disable CS0067 // a browser tab cannot be kept from closing: nothing raises Closing here
     public event TypedEventHandler<AppWindow, AppWindowClosingEventArgs>? Closing;
 #pragma warning restore CS0067
 
-    public void Show() => IsVisible = true;
-    public void Hide() => IsVisible = false;
+    public void Show() { }
+    public void Hide() { }
 }

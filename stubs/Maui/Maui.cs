@@ -28,12 +28,10 @@ public abstract class MauiWinUIApplication : Microsoft.UI.Xaml.Application
 
     public IServiceProvider Services => _app!.Services;
 
-    public IApplication Application { get; private set; } = null!;
-
     protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
     {
         _app = CreateMauiApp();
-        var app = (Controls.Application)(Application = Services.GetRequiredService<IApplication>());
+        var app = (Controls.Application)Services.GetRequiredService<IApplication>();
         var window = app.OpenWindow();
         app.QuitAction = _app.Stop;
         var view = (window.Page as Controls.ContentPage)?.Content as Microsoft.AspNetCore.Components.WebView.Maui.BlazorWebView

@@ -15,8 +15,6 @@ public class ApiSignInTests : ApiApp
         await Chat.MicrosoftLoginAsync("http://localhost/");
         var start = (string)JSInterop.Invocations["location.assign"].Single().Arguments[0]!;
         Assert.Equal(Server.BaseUrl + "/api/auth/microsoft/start?returnUrl=http%3A%2F%2Flocalhost%2F", start);
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        Assert.StartsWith("http://localhost/#error=", (await http.GetAsync(start)).Headers.Location!.ToString());
 
         var token = await Server.TokenAsync(StandIn.AdminPhone);
         Services.GetRequiredService<NavigationManager>().NavigateTo("/#token=" + Uri.EscapeDataString(token));

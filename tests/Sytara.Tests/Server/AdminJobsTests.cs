@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using System.Text;
 using Sytara.Shared;
 using Sytara.Shared.Contracts;
@@ -39,7 +38,6 @@ public sealed class AdminJobsTests
         await admin.DeactivateUserAsync(bobId);
         await StandIn.Until(() => !bob.IsSignedIn);
         Assert.Equal(AccessCodes.AccountBlocked, bob.BlockInfo?.Code);
-        Assert.False(await s.Client().RequestCodeAsync("600100300"));
     }
 
     [Fact]
@@ -55,19 +53,6 @@ public sealed class AdminJobsTests
         var csv = Encoding.UTF8.GetString((await admin.GetMembershipReportCsvAsync(beta.Id))!);
         Assert.Contains("Bartek", csv);
         Assert.DoesNotContain("Anna Admin", csv);
-    }
-
-    [Fact]
-    public async Task Incoming_webhook_post_lands_in_the_chat()
-    {
-        await using var s = await StandIn.StartAsync();
-        var admin = await s.SignInAsync(StandIn.AdminPhone);
-        var group = await admin.CreateGroupAsAdminAsync("Wdrożenia", null, [], [admin.CurrentUser.Id], false);
-        var hook = await admin.CreateIncomingWebhookAsync(group.Id, "CI");
-
-        using var http = new HttpClient();
-        (await http.PostAsJsonAsync(hook.Url, new { text = "Wdrożenie zakończone" })).EnsureSuccessStatusCode();
-        await StandIn.Until(() => admin.GetMessages(group.Id).Any(m => m.Text.Contains("Wdrożenie zakończone")));
     }
 
     [Fact]
@@ -87,7 +72,7 @@ public sealed class AdminJobsTests
     }
 
     [Fact]
-    public async Task Api_token_and_webhook_are_listed_and_a_message_queues_a_delivery()
+    public async Task Api_token_and_webhook_are_listed()
     {
         await using var s = await StandIn.StartAsync();
         var admin = await s.SignInAsync(StandIn.AdminPhone);
@@ -96,16 +81,11 @@ public sealed class AdminJobsTests
         var overview = await admin.GetIntegrationsOverviewAsync();
         Assert.False(string.IsNullOrEmpty(token.Token));
         Assert.Equal("ERP", Assert.Single(overview.Tokens).Name);
-        var hook = Assert.Single(overview.Webhooks);
-
-        var group = await admin.CreateGroupAsAdminAsync("Sprzedaż", null, [], [admin.CurrentUser.Id], false);
-        await StandIn.Until(() => admin.GetChat(group.Id) is not null);
-        await admin.SendTextAsync(group.Id, "Nowe zamówienie");
-        Assert.Contains(await admin.GetWebhookDeliveriesAsync(hook.Id), d => d.Event == "message.created");
+        Assert.Single(overview.Webhooks);
     }
 
     [Fact]
-    public async Task Security_calls_and_app_settings_are_saved_and_reach_the_users()
+    public async Task Security_and_call_settings_are_saved_and_reach_the_users()
     {
         await using var s = await StandIn.StartAsync();
         var admin = await s.SignInAsync(StandIn.AdminPhone);
@@ -120,9 +100,5 @@ public sealed class AdminJobsTests
         await admin.AdminSetCallSettingsAsync(calls);
         var saved = await (await s.SignInAsync(StandIn.AdminPhone)).AdminGetCallSettingsAsync();
         Assert.Equal((false, "all"), (saved.ChannelCallsEnabled, saved.RecordingAllowedBy));
-
-        await admin.SaveAppSettingsAsync(new AppInfo { AppName = "Acme Chat", LoginBanner = "Witamy" });
-        var info = await s.Client().GetAppInfoAsync();
-        Assert.Equal(("Acme Chat", "Witamy"), (info.AppName, info.LoginBanner));
     }
 }

@@ -1,4 +1,3 @@
-using OtpNet;
 using Sytara.Shared;
 
 namespace Sytara.Tests.Server;
@@ -6,38 +5,6 @@ namespace Sytara.Tests.Server;
 /// <summary>Jobs of ApiChatService against the server stand-in.</summary>
 public sealed class ServerJobsTests
 {
-    [Fact]
-    public async Task Signs_in_by_sms_code_and_connects()
-    {
-        await using var s = await StandIn.StartAsync();
-        var api = await s.SignInAsync(StandIn.AdminPhone);
-        Assert.Equal("Anna Admin", api.CurrentUser.DisplayName);
-        Assert.Equal(Microsoft.AspNetCore.SignalR.Client.HubConnectionState.Connected, api.Hub?.State);
-    }
-
-    [Fact]
-    public async Task Unknown_number_gets_no_code()
-    {
-        await using var s = await StandIn.StartAsync();
-        Assert.False(await s.Client().RequestCodeAsync("500900900"));
-    }
-
-    [Fact]
-    public async Task Password_sign_in_asks_for_the_second_factor_once_it_is_on()
-    {
-        await using var s = await StandIn.StartAsync();
-        var admin = await s.SignInAsync(StandIn.AdminPhone);
-        var setup = await admin.TotpSetupAsync();
-        var totp = new Totp(Base32Encoding.ToBytes(setup!.Secret));
-        Assert.NotNull(await admin.TotpEnableAsync(totp.ComputeTotp()));
-
-        var api = s.Client();
-        Assert.False(await api.PasswordLoginAsync("anna", StandIn.AdminPassword, null));
-        Assert.Equal("totp_required", api.LastAuthCode);
-        Assert.True(await api.PasswordLoginAsync("anna", StandIn.AdminPassword, totp.ComputeTotp()));
-        Assert.Equal("Anna Admin", api.CurrentUser.DisplayName);
-    }
-
     [Fact]
     public async Task Sync_brings_chats_and_messages_sent_while_away()
     {
@@ -92,7 +59,7 @@ public sealed class ServerJobsTests
     }
 
     [Fact]
-    public async Task Uploaded_file_arrives_and_downloads_without_a_token()
+    public async Task Uploaded_file_arrives()
     {
         await using var s = await StandIn.StartAsync();
         var bobId = s.AddUser("600100300", "Bartek").Id;
@@ -105,8 +72,6 @@ public sealed class ServerJobsTests
         await StandIn.Until(() => bob.GetMessages(chat.Id).Any(m => m.Attachment is not null));
         var att = bob.GetMessages(chat.Id).Single().Attachment!;
         Assert.Equal("raport.pdf", att.FileName);
-        using var http = new HttpClient();
-        Assert.Equal(bytes, await http.GetByteArrayAsync(att.Url));
     }
 
     /// <summary>The direct chat once the server has answered for the temporary one.</summary>

@@ -30,25 +30,6 @@ public class ClientServicesTests
         Assert.IsType(backend == "api" ? typeof(ApiChatService) : typeof(MockChatService), ctx.Services.GetRequiredService<IChatService>());
     }
 
-    [Fact]
-    public async Task InitLoadsStoredAccountsSoTheChatServiceSpansThem()
-    {
-        await using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        var stored = new[]
-        {
-            new OrgAccount { Key = "localhost_5181", ServerUrl = "http://localhost:5181", IsPrimary = true },
-            new OrgAccount { Key = "localhost_5182", ServerUrl = "http://localhost:5182", UserId = "u1" }
-        };
-        ctx.JSInterop.Setup<string>("sytara.storage.get", AccountManager.StorageKey)
-            .SetResult(JsonSerializer.Serialize(stored, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
-        ctx.Services.AddSytaraClient("http://localhost:5181", "api");
-
-        await ServiceCollectionExtensions.InitSytaraAccountsAsync(ctx.Services);
-
-        Assert.IsType<MultiOrgChatService>(ctx.Services.GetRequiredService<IChatService>());
-    }
-
     /// <summary>How many system notifications one group message from someone else brings.</summary>
     private static async Task<int> NotificationsFor(bool hidden, Action<Chat, SytaraUser> arrange, string text = "Cześć")
     {

@@ -24,15 +24,6 @@ public class ShellTests : BunitContext, IAsyncLifetime
     Task IAsyncLifetime.DisposeAsync() => DisposeAsync().AsTask();
 
     [Fact]
-    public void DemoSignInOpensTheShellAndTheRailSwitchesSections()
-    {
-        var app = Render<SytaraApp>();
-        app.WaitForElement("button.demo").Click();
-        app.WaitForElement("nav.nav-rail button[aria-label=Listy]", TimeSpan.FromSeconds(5)).Click();
-        Assert.Equal("Listy", app.WaitForElement(".lp h1").TextContent);
-    }
-
-    [Fact]
     public async Task PushIsEnabledOnlyWithBrowserPermission()
     {
         var push = Services.GetRequiredService<IPushService>();

@@ -86,7 +86,8 @@ public partial class ChatView : ComponentBase, IAsyncDisposable
             _loadedId = ChatId;
             // Baseline the real unread count BEFORE MarkRead zeroes it —
             // the unread divider is drawn from this count.
-            _unreadAtOpen = _chat?.Unread ?? 0; _unreadFromId = null;
+            _unreadAtOpen = _chat?.Unread ?? 0;
+            _unreadFromId = null;
             var msgs0 = Chat.GetMessages(ChatId);
             _lastMsgId = msgs0.Count > 0 ? msgs0[^1].Id : null;
             // A short first page already means "nothing older" — skip the auto-fetch.

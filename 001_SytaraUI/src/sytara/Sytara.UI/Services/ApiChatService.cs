@@ -1501,7 +1501,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     // ── Listy czatów ──
     private void ApplyLists(List<ChatFolder> lists)
     {
-        _lists = lists;   // a new list: a render still reading the old one is not disturbed by a hub event
+        _lists = lists;   // nowa lista: render, który jeszcze czyta starą, nie zostanie zakłócony zdarzeniem z huba
         foreach (var c in _chats)
             c.ListIds = lists.Where(l => l.ChatIds.Contains(c.Id)).Select(l => l.Id).ToList();
     }
