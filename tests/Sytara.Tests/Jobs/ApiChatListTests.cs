@@ -52,5 +52,9 @@ public class ApiChatListTests : ApiBackend
         var list = Assert.Single((await Server.SignInAsync(StandIn.AdminPhone)).Lists);
         Assert.Equal("Projekt Beta", list.Name);
         Assert.Equal([chatId], list.ChatIds);
+
+        await app.InvokeAsync(() => app.Find(Row).ContextMenuAsync(new()));
+        await ClickOn(app, ".ccm button", "Zarchiwizuj czat");
+        app.WaitForAssertion(() => Assert.Empty(app.FindAll(".col-left .cli")), Wait);   // the list chip leaves archived chats out
     }
 }

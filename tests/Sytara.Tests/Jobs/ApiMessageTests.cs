@@ -7,6 +7,31 @@ namespace Sytara.Tests.Jobs;
 public class ApiMessageTests : ApiBackend
 {
     [Fact]
+    public async Task Job09_TypingInTheComposerShowsOnTheOtherSide()
+    {
+        var (app, chatId) = await FromBobAsync("Cześć");
+        await Open(app, chatId);
+        await Type(app, ".cp-input", "Już odpisuję");
+        await StandIn.Until(() => Bob.IsTyping(chatId));
+    }
+
+    [Fact]
+    public async Task Job09_OlderMessagesLoadAfterSigningInAgain()
+    {
+        var (app, chatId) = await FromBobAsync("Pierwsza");
+        await Open(app, chatId);   // a short chat: its whole history is loaded
+        await app.InvokeAsync(() => Chat.SignOut());
+        for (var i = 0; i < SytaraServer.SyncEndpoints.SyncPage; i++) await Bob.SendTextAsync(chatId, $"Wiadomość {i}");
+
+        Assert.True(await Chat.RequestCodeAsync(StandIn.AdminPhone));
+        Assert.True(await Chat.VerifyCodeAsync(StandIn.AdminPhone, Server.SmsCode(StandIn.AdminPhone)));
+        Assert.DoesNotContain(Chat.GetMessages(chatId), m => m.Text == "Pierwsza");
+        await Open(app, chatId);
+        await app.InvokeAsync(() => app.FindComponent<Sytara.UI.Components.ChatView>().Instance.OnTopReached());
+        app.WaitForAssertion(() => Assert.Contains(Chat.GetMessages(chatId), m => m.Text == "Pierwsza"), Wait);
+    }
+
+    [Fact]
     public async Task Job10_QuickReplySavedInSettingsIsTypedWithSlashAndReachesTheOtherUser()
     {
         JSInterop.SetupModule("./_content/Sytara.UI/sytara-mention.js").Setup<int>("caret", _ => true).SetResult(4);

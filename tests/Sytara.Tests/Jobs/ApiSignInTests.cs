@@ -43,7 +43,9 @@ public class ApiSignInTests : ApiApp
     public async Task Job07_ProfileCompletionAsksForMissingFieldsAndSaves()
     {
         Server.AddUser("600100300", "Bartek Nowak");
-        var app = await SignedInAsync("600100300");
+        var app = await StartAsync();   // signed in from the running app: the dialog asks before the hub is connected
+        Assert.True(await Chat.RequestCodeAsync("600100300"));
+        Assert.True(await Chat.VerifyCodeAsync("600100300", Server.SmsCode("600100300")));
         await Type(app.WaitForElement(".v-modal.pcd-card input[autocomplete=organization-title]", Wait), "Magazynier");
         await Type(app.Find(".pcd-form input[list=pcd-depts]"), "Logistyka");
         await Type(app.Find(".pcd-form input[type=email]"), "bartek@acme.example");

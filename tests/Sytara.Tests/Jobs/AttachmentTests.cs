@@ -10,6 +10,7 @@ public class AttachmentTests : MockApp
     [Fact]
     public async Task Job11_SendADocumentBrowseImagesAndTheGallery()
     {
+        var docs = JSInterop.SetupModule("./_content/Sytara.UI/sytara-docs.js");
         var app = await OpenChatAsync("c-prod");
         app.FindComponent<Composer>().FindComponents<Microsoft.AspNetCore.Components.Forms.InputFile>()[0]
             .UploadFiles(InputFileContent.CreateFromText("Plan zmiany", "plan.txt"));
@@ -17,10 +18,16 @@ public class AttachmentTests : MockApp
         var doc = Chat.GetMessages("c-prod").Last();
         Assert.Equal(MessageKind.File, doc.Kind);
         app.WaitForAssertion(() => Assert.Contains("plan.txt", app.Find($"#msg-{doc.Id}").TextContent), Wait);
+        await Tap(app.Find($"#msg-{doc.Id} .fm-view"));
+        await Tap(app.WaitForElement(".dv-btn[aria-label=Pobierz]", Wait));
+        Assert.Equal(doc.Attachment!.Url, docs.Invocations["download"].Single().Arguments[0]);
+        await Tap(app.Find(".dv-btn[aria-label=Zamknij]"));
+        await Chat.SendAttachmentAsync("c-prod", new Attachment { FileName = "notatka.webm", ContentType = "audio/webm", Url = "blob:notatka" }, MessageKind.Audio);
 
         var images = Chat.GetMessages("c-prod").Where(m => m.Kind == MessageKind.Image).ToList();
         await Tap(app.FindAll(".cv .mm")[0]);
         app.WaitForAssertion(() => Assert.Equal(images[0].Attachment!.Url, app.Find(".lb .lb-img").GetAttribute("src")), Wait);
+        Assert.DoesNotContain(app.FindAll(".lb .lb-th"), e => e.GetAttribute("title") == "notatka.webm");   // photos and videos only
         await Tap(app.Find(".lb button[aria-label='Następne']"));
         app.WaitForAssertion(() => Assert.Equal(images[1].Attachment!.Url, app.Find(".lb .lb-img").GetAttribute("src")), Wait);
         await Tap(app.Find(".lb button[aria-label=Zamknij]"));

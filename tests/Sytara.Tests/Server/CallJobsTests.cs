@@ -1,5 +1,8 @@
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.JSInterop;
+using SytaraServer;
 using Sytara.Shared;
 using Sytara.UI.Services;
 
@@ -34,6 +37,27 @@ public sealed class CallJobsTests
         await annaCalls.HangupAsync();
         await StandIn.Until(() => bobCalls.CurrentCall is null);
         Assert.Equal(CallState.Ended, Assert.Single(await bobCalls.GetHistoryAsync()).State);
+    }
+
+    [Fact]
+    public async Task Unanswered_call_ends_on_both_sides_when_the_server_marks_it_missed()
+    {
+        await using var s = await StandIn.StartAsync();
+        var bobId = s.AddUser("600100300", "Bartek").Id;
+        var anna = await s.SignInAsync(StandIn.AdminPhone);
+        var bob = await s.SignInAsync("600100300");
+        anna.OpenDirect(bobId);
+        await StandIn.Until(() => anna.Chats.Any(c => c.PeerId == bobId && !c.Id.StartsWith("tmp-")));
+        var annaCalls = new CallService(anna, new CallJs(), new UserPrefs(new CallJs()));
+        var bobCalls = new CallService(bob, new CallJs(), new UserPrefs(new CallJs()));
+        await annaCalls.StartAsync(anna.Chats.Single(c => c.PeerId == bobId).Id, false);
+        await StandIn.Until(() => bobCalls.IsIncoming);
+
+        var box = new Outbox();
+        lock (s.Store.Gate) s.Services.GetServices<IHostedService>().OfType<Sweeper>().Single().Sweep(box, DateTimeOffset.UtcNow.AddSeconds(Sweeper.RingSeconds + 1));
+        await s.Services.GetRequiredService<Events>().SendAsync(box);
+        await StandIn.Until(() => annaCalls.CurrentCall is null && bobCalls.CurrentCall is null);
+        Assert.Equal("Brak odpowiedzi", annaCalls.Error);
     }
 
     /// <summary>No browser: the call module answers empty results and notes what it was asked.</summary>

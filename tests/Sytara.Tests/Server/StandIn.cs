@@ -21,6 +21,7 @@ sealed class StandIn : IAsyncDisposable
     readonly WebApplication _app;
     readonly List<ApiChatService> _clients = [];
     public ServerStore Store { get; }
+    public IServiceProvider Services => _app.Services;
     public string BaseUrl { get; }
 
     StandIn(WebApplication app)

@@ -63,7 +63,7 @@ public partial class ChatView : ComponentBase, IAsyncDisposable
     }
 
     // Chats whose history is fully loaded — a short page means nothing older exists.
-    private static readonly HashSet<string> s_done = new();
+    internal static readonly HashSet<string> s_done = new();
 
     protected override void OnInitialized()
     {

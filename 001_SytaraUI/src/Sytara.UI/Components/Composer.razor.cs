@@ -853,6 +853,7 @@ public class Composer : ComponentBase, IDisposable
     private async Task OnInput(ChangeEventArgs e)
     {
         _text = e.Value?.ToString() ?? "";
+        if (!IsEditing) Chat.SetDraft(ChatId, string.IsNullOrWhiteSpace(_text) ? null : _text);
         try { await JS.InvokeVoidAsync("sytara.autoGrow", _box); } catch { }
         await DetectMention();
         await DetectQuick();

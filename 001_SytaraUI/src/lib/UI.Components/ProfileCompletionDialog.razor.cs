@@ -363,6 +363,7 @@ public class ProfileCompletionDialog : ComponentBase, IDisposable
         _loadedFor = uid;
         _dismissed = false;
         await Refresh();
+        if (_status is null) _loadedFor = null;   // brak statusu (hub jeszcze niepołączony): zapytaj przy następnej zmianie
         Fill();
     }
 

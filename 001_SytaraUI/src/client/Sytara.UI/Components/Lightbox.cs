@@ -258,7 +258,7 @@ public class Lightbox : ComponentBase, IDisposable
     /// </summary>
     private List<Message> Items(Message cur)
     {
-        var list = Chat.GetMessages(cur.ChatId).Where(x => ChatNav.IsMedia(x) && !string.IsNullOrEmpty(x.Attachment!.Url)).ToList();
+        var list = Chat.GetMessages(cur.ChatId).Where(x => x is { Attachment: not null, Deleted: false, Kind: MessageKind.Image or MessageKind.Video or MessageKind.Gif } && !string.IsNullOrEmpty(x.Attachment.Url)).ToList();
         if (list.All(x => x.Id != cur.Id)) list.Add(cur);
         return list;
     }

@@ -393,7 +393,7 @@ public sealed class CallService : ICallService, IAsyncDisposable
     {
         if (_key != key || _raw?.Id != c.Id) return;
         var me = MeId;
-        if (c.State is CallState.Ended or CallState.Declined or CallState.Cancelled)
+        if (c.State is CallState.Ended or CallState.Declined or CallState.Cancelled or CallState.Missed)
         {
             var wasRinging = _raw!.State == CallState.Ringing && !IsIncoming && c.CallerId == me;
             await EndLocal();

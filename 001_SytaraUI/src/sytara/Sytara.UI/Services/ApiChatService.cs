@@ -16,7 +16,7 @@ namespace Sytara.UI.Services;
 /// </summary>
 public sealed class ApiChatService : IChatService, IAsyncDisposable
 {
-    private readonly List<SytaraUser> _users = [];
+    private List<SytaraUser> _users = [];
     private readonly List<Chat> _chats = [];
     private readonly Dictionary<string, List<Message>> _messages = [];
     private List<ChatFolder> _lists = [];
@@ -712,12 +712,16 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
 
     private void ReplaceTemp(Sytara.Shared.Message tmp, Sytara.Shared.Message? real)
     {
-        var list = List(tmp.ChatId);
-        var idx = list.IndexOf(tmp);
-        if (real is null) { if (idx >= 0) list.RemoveAt(idx); }
-        else if (list.FindIndex(m => m.Id == real.Id) >= 0) { if (idx >= 0) list.RemoveAt(idx); }
-        else if (idx >= 0) list[idx] = real;
-        else list.Add(real);
+        lock (_lock)
+        {
+            var list = List(tmp.ChatId).ToList();
+            var idx = list.IndexOf(tmp);
+            if (real is null) { if (idx >= 0) list.RemoveAt(idx); }
+            else if (list.FindIndex(m => m.Id == real.Id) >= 0) { if (idx >= 0) list.RemoveAt(idx); }
+            else if (idx >= 0) list[idx] = real;
+            else list.Add(real);
+            _messages[tmp.ChatId] = list;
+        }
         Notify();
     }
 
@@ -933,8 +937,13 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
         var oldest = list.FirstOrDefault(m => !m.Id.StartsWith("tmp-"))?.Id;
         var page = await Invoke<List<Sytara.Shared.Message>>("GetMessages", chatId, oldest, PageSize);
         if (page is null || page.Count == 0) return 0;
-        var known = list.Select(m => m.Id).ToHashSet();
-        list.InsertRange(0, page.Where(m => !known.Contains(m.Id)));
+        lock (_lock)
+        {
+            list = List(chatId).ToList();   // lista mogła zostać podmieniona przez zdarzenie z huba w czasie zapytania
+            var known = list.Select(m => m.Id).ToHashSet();
+            list.InsertRange(0, page.Where(m => !known.Contains(m.Id)));
+            _messages[chatId] = list;
+        }
         Notify();
         return page.Count;
     }
@@ -1970,6 +1979,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     private void OnSessionStartedChat2()
     {
         _historyDone.Clear();
+        Sytara.UI.Components.ChatView.s_done.Clear();
         ApplyLists(_lists.ToList());
     }
 
@@ -2047,24 +2057,29 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     // ── Push z serwera ──
     private void OnMessageUpserted(Sytara.Shared.Message m)
     {
-        var list = List(m.ChatId);
-        var idx = list.FindIndex(x => x.Id == m.Id);
-        if (idx >= 0) { list[idx] = m; }
-        else
+        lock (_lock)
         {
-            var pendingIdx = list.FindIndex(x => x.Id.StartsWith("tmp-") && x.SenderId == m.SenderId &&
-                                                 x.Status == MessageStatus.Sending && x.Kind == m.Kind && x.Text == m.Text);
-            if (pendingIdx >= 0) list[pendingIdx] = m;
+            // nowa lista: render, który jeszcze czyta starą, nie zostanie zakłócony zdarzeniem z huba
+            var list = List(m.ChatId).ToList();
+            var idx = list.FindIndex(x => x.Id == m.Id);
+            if (idx >= 0) { list[idx] = m; }
             else
             {
-                list.Add(m);
-                list.Sort((a, b) => a.SentAt.CompareTo(b.SentAt));
-                if (m.SenderId != MeId && GetChat(m.ChatId) is { } ch)
+                var pendingIdx = list.FindIndex(x => x.Id.StartsWith("tmp-") && x.SenderId == m.SenderId &&
+                                                     x.Status == MessageStatus.Sending && x.Kind == m.Kind && x.Text == m.Text);
+                if (pendingIdx >= 0) list[pendingIdx] = m;
+                else
                 {
-                    if (_ui.ActiveChatId == m.ChatId) Invoke("MarkRead", m.ChatId);
-                    else if (m.Kind != MessageKind.System) ch.Unread++;
+                    list.Add(m);
+                    list.Sort((a, b) => a.SentAt.CompareTo(b.SentAt));
+                    if (m.SenderId != MeId && GetChat(m.ChatId) is { } ch)
+                    {
+                        if (_ui.ActiveChatId == m.ChatId) Invoke("MarkRead", m.ChatId);
+                        else if (m.Kind != MessageKind.System) ch.Unread++;
+                    }
                 }
             }
+            _messages[m.ChatId] = list;
         }
         ClearActivity(m.ChatId, m.SenderId);
         if (m.SenderId != MeId) AckDeliveredThrottled(m.ChatId);
@@ -2081,8 +2096,13 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
 
     private void OnUserUpserted(SytaraUser user)
     {
-        var idx = _users.FindIndex(u => u.Id == user.Id);
-        if (idx >= 0) _users[idx] = user; else _users.Add(user);
+        lock (_lock)
+        {
+            var users = _users.ToList();
+            var idx = users.FindIndex(u => u.Id == user.Id);
+            if (idx >= 0) users[idx] = user; else users.Add(user);
+            _users = users;
+        }
         if (_me?.Id == user.Id) _me = user;
         foreach (var c in _chats.Where(c => c.Kind == ChatKind.Direct && c.PeerId == user.Id))
             c.Title = user.DisplayName;

@@ -766,7 +766,7 @@ public class ChatList : ComponentBase, IDisposable
             "unread" => r.Where(c => c.Unread > 0 || c.MarkedUnread || c.Id == Ui.ActiveChatId),
             "groups" => r.Where(c => c.Kind == ChatKind.Group),
             "favourites" => r.Where(c => c.Favourite),
-            _ when cur != null => Chat.Chats.Where(c => cur.ChatIds.Contains(c.Id)),
+            _ when cur != null => r.Where(c => cur.ChatIds.Contains(c.Id)),
             _ => r,
         };
         return r.OrderByDescending(c => c.Pinned).ThenByDescending(LastTime).ToList();
