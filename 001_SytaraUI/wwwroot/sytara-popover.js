@@ -23,7 +23,8 @@ export function init() {
 
 // Below the anchor (or above it when asked or when only that fits), kept inside the window.
 export function place(pop, anchor, ref, side) {
-    if (open && open.ref !== ref) close();
+    // A popover Blazor has already taken away is closed: the same message comes back with a new reference.
+    if (open && open.ref !== ref && open.pop.isConnected) close();
     open = { pop, anchor, ref };
     const a = anchor.getBoundingClientRect();
     Object.assign(pop.style, { position: 'fixed', zIndex: '1000', left: '0px', top: '0px' });

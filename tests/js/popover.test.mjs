@@ -16,3 +16,17 @@ test('a popover opens below its anchor, flips above at the bottom of the window 
     place(pop, box({ top: 300, bottom: 330, right: 100 }), ref, 'below');
     assert.deepEqual(at(pop), [8, 336]);
 });
+
+test('a message\'s menu opens again after it was used; one still shown is closed by the next', () => {
+    const closed = [];
+    const bubble = name => ({ invokeMethodAsync: async () => { closed.push(name); } }); // Blazor passes a new reference each time
+    const menu = () => Object.assign(box({ width: 100, height: 100 }), { isConnected: true });
+    const tools = box({ top: 100, bottom: 130, right: 500 });
+    const used = menu();
+    place(used, tools, bubble('a'), 'below');
+    used.isConnected = false; // "Oznacz gwiazdką": the menu is gone
+    place(menu(), tools, bubble('a'), 'below');
+    assert.deepEqual(closed, []);
+    place(menu(), tools, bubble('b'), 'below');
+    assert.deepEqual(closed, ['a']);
+});
