@@ -8,8 +8,13 @@ const peers = new Map();   // mesh: user id → { pc, queue, making }
 const remote = new Map();  // user id → MediaStream shown in #vc-v-{id}
 let room = null, lk = null, rec = null, preview = null;
 
-const gum = c => navigator.mediaDevices.getUserMedia(c);
-const pick = id => (id ? { ideal: id } : undefined);
+// The device picked in settings, exactly (Chromium ignores an ideal device id); the default one when it is gone.
+const gum = c => navigator.mediaDevices.getUserMedia(c).catch(e => {
+    if (e?.name !== 'OverconstrainedError') throw e;
+    const [kind, t] = Object.entries(c)[0];
+    return navigator.mediaDevices.getUserMedia({ [kind]: { ...t, deviceId: undefined } });
+});
+const pick = id => (id ? { exact: id } : undefined);
 const audioC = o => ({ deviceId: pick(o.micId), noiseSuppression: !!o.noiseSuppression, echoCancellation: true, autoGainControl: true });
 const videoC = o => ({ deviceId: pick(o.cameraId), width: { ideal: o.width || 1280 }, height: { ideal: o.height || 720 }, frameRate: { ideal: o.frameRate || o.fps || 30 } });
 const camError = e => 'Kamera niedostępna' + (e?.name === 'NotAllowedError' ? ' – brak zgody na jej użycie.' : e?.name === 'NotFoundError' ? ' – nie znaleziono kamery.' : ': ' + (e?.message ?? e));
