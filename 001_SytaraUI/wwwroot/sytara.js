@@ -9,10 +9,10 @@
     const sendsOnEnter = (e, el) => e.key === 'Enter' && !e.shiftKey && !e.isComposing
         && el.dataset.enterSend === '1' && el.dataset.mention !== '1';
 
-    const patterns = {
-        dots: 'radial-gradient(rgba(128,128,128,.22) 1px, transparent 1.5px) 0 0 / 18px 18px',
-        grid: 'linear-gradient(rgba(128,128,128,.14) 1px, transparent 1px) 0 0 / 24px 24px, linear-gradient(90deg, rgba(128,128,128,.14) 1px, transparent 1px) 0 0 / 24px 24px',
-        stars: 'radial-gradient(rgba(128,128,128,.3) 1.5px, transparent 2px) 0 0 / 46px 46px, radial-gradient(rgba(128,128,128,.2) 1px, transparent 1.5px) 23px 23px / 46px 46px',
+    // The chat wallpapers of the settings (AdvancedSettingsPanel); default and none are without one.
+    const walls = {
+        mint: 'rgba(72,187,140,.16)', sky: 'rgba(66,153,225,.16)', peach: 'rgba(246,153,102,.18)', lavender: 'rgba(159,122,234,.16)',
+        rose: 'rgba(237,100,140,.16)', sand: 'rgba(214,178,112,.2)', sage: 'rgba(134,160,120,.2)', slate: 'rgba(90,104,120,.22)',
     };
 
     window.sytara = {
@@ -52,7 +52,10 @@
         setWallpaper(name) {
             const html = document.documentElement;
             html.dataset.wallpaper = name;
-            html.style.setProperty('--bg-pattern', patterns[name] ?? 'none');
+            html.style.setProperty('--bg-pattern', walls[name] ?? 'none');
+            // Shown behind the messages of the open chat.
+            if (!document.getElementById('sytara-wall')) document.head.append(Object.assign(document.createElement('style'),
+                { id: 'sytara-wall', textContent: '.cv-messages { background: var(--bg-pattern); }' }));
         },
         setFontScale: scale => (document.getElementById('app') ?? document.documentElement).style.setProperty('--msg-scale', String(scale)),
         downloadText(fileName, text, mime) {

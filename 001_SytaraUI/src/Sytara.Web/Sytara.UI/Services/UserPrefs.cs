@@ -40,7 +40,7 @@ public sealed class UserPrefsData
     public bool InAppSoundsWhenFocused { get; set; }
     /// <summary>Skala wielkości wiadomości (0,85…1,2) – CSS var --msg-scale na #app.</summary>
     public double FontScale { get; set; } = 1.0;
-    /// <summary>Tło rozmowy: default | clean | dots | grid | stars (CSS var --bg-pattern).</summary>
+    /// <summary>Tło rozmowy: default | none | mint | sky | peach | lavender | rose | sand | sage | slate (CSS var --bg-pattern).</summary>
     public string Wallpaper { get; set; } = "default";
 
     public bool IsDndActive => DndUntil is { } u && u > DateTimeOffset.UtcNow;
