@@ -27,7 +27,7 @@ public sealed partial class ServerStore
     public CallInfo CallView(CallRecord c) => new()
     {
         Id = c.Id, ChatId = c.ChatId, CallerId = c.CallerId, IsVideo = c.IsVideo, State = c.State, StartedAt = c.StartedAt,
-        EndedAt = c.EndedAt, ParticipantIds = [.. c.ParticipantIds],
+        EndedAt = c.EndedAt, ParticipantIds = [.. c.Live ? c.ParticipantIds : c.ParticipantIds.Union(c.Left)],
     };
 
     public List<Company> CompanyViews() => Companies.Select(c => new Company
@@ -49,6 +49,8 @@ public sealed class CallRecord
     public DateTimeOffset? EndedAt { get; set; }
     public List<string> ParticipantIds { get; } = [];
     public HashSet<string> Declined { get; } = [];
+    /// <summary>Who left while it went on: an ended call still lists them as having taken part.</summary>
+    public HashSet<string> Left { get; } = [];
     public string? RecordingBy { get; set; }
     public DateTimeOffset? RecordingSince { get; set; }
     public bool Live => State is CallState.Ringing or CallState.Active;

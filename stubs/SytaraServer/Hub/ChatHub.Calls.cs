@@ -63,7 +63,7 @@ public sealed partial class ChatHub
     public Task EndCall(string callId) => Call(callId, (call, _) =>
     {
         if (!call.Live) return;
-        call.ParticipantIds.Remove(Uid);
+        if (call.ParticipantIds.Remove(Uid)) call.Left.Add(Uid);
         call.RecordingBy = call.RecordingBy == Uid ? null : call.RecordingBy;
         if (call.State == CallState.Ringing && Uid == call.CallerId) Finish(call, CallState.Cancelled);
         else if (call.State == CallState.Active && call.ParticipantIds.Count < 2) Finish(call, CallState.Ended);

@@ -9,7 +9,7 @@ namespace Sytara.Tests.Server;
 public sealed class CallJobsTests
 {
     [Fact]
-    public async Task Call_rings_is_accepted_relays_signals_and_ends()
+    public async Task Call_rings_is_accepted_relays_signals_and_ends_with_both_in_it()
     {
         await using var s = await StandIn.StartAsync();
         var bobId = s.AddUser("600100300", "Bartek").Id;
@@ -34,6 +34,8 @@ public sealed class CallJobsTests
         await annaCalls.HangupAsync();
         await StandIn.Until(() => bobCalls.CurrentCall is null);
         Assert.Equal(CallState.Ended, Assert.Single(await bobCalls.GetHistoryAsync()).State);
+        // Who hung up first took part too: not a missed call in their history.
+        Assert.Contains(anna.CurrentUser.Id, Assert.Single(await annaCalls.GetHistoryAsync()).ParticipantIds);
     }
 
     /// <summary>No browser: the call module answers empty results and notes what it was asked.</summary>
