@@ -306,7 +306,13 @@ public sealed partial class ChatHub
         if (peer.AutoReplied.TryGetValue(r.Chat.Id, out var last)
             && (cooldown > TimeSpan.Zero ? now - last < cooldown : r.Messages.LastOrDefault(m => m.SenderId == peerId)?.IsAutoReply == true)) return;
         peer.AutoReplied[r.Chat.Id] = now;
-        store.Deliver(box, r, store.NewMessage(r, peerId, MessageKind.Text, peer.AutoReply.Text, autoReply: true));
+        // The placeholders the settings offer, filled in as their preview fills them.
+        var s = peer.AutoReply;
+        var back = s.Schedule == AutoReplySchedule.Period && s.Until is { } u ? u.ToLocalTime().ToString("d.MM.yyyy, HH:mm")
+                 : s.Schedule == AutoReplySchedule.OutsideWork ? "jutro o 8:00" : "wkrótce";
+        var text = s.Text.Replace("{imie}", Me.User.DisplayName.Split(' ')[0], StringComparison.OrdinalIgnoreCase)
+                         .Replace("{data_powrotu}", back, StringComparison.OrdinalIgnoreCase);
+        store.Deliver(box, r, store.NewMessage(r, peerId, MessageKind.Text, text, autoReply: true));
     }
 
     static bool AutoReplyActive(Account a, string? toUserId)

@@ -92,6 +92,22 @@ public class ApiPeopleTests : ApiBackend
     }
 
     [Fact]
+    public async Task Job23_AwayMessageFillsInTheWritersNameAndTheReturnDate()
+    {
+        var until = DateTimeOffset.Now.AddDays(3);
+        Assert.Null(await Bob.SaveAutoReplyAsync(new()
+        {
+            Enabled = true, Schedule = Sytara.Shared.AutoReplySchedule.Period, Until = until, Text = "Cześć {imie}, wracam {data_powrotu}.",
+        }));
+        var anna = await Server.SignInAsync(StandIn.AdminPhone);
+        anna.OpenDirect(BobId);
+        await StandIn.Until(() => anna.Chats.Any(c => !c.Id.StartsWith("tmp-")));
+        var chatId = anna.Chats.Single().Id;
+        await anna.SendTextAsync(chatId, "Jest ktoś?");
+        await StandIn.Until(() => anna.GetMessages(chatId).Any(m => m.IsAutoReply && m.Text == $"Cześć Anna, wracam {until:d.MM.yyyy, HH:mm}."));
+    }
+
+    [Fact]
     public async Task Job23_ContactPanelShowsTheOtherUsersAwayMessage()
     {
         Assert.Null(await Bob.SaveAutoReplyAsync(new() { Enabled = true, Text = "Wracam w poniedziałek." }));
