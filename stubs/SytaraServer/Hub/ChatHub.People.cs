@@ -186,7 +186,6 @@ public sealed partial class ChatHub
     public Task ReportUser(string userId, string reason, string? chatId) => Read(() =>
     {
         User(userId);
-        if (string.IsNullOrWhiteSpace(reason)) throw Fail("Podaj powód zgłoszenia");
         Me.Reports.Add(new Report(Uid, userId, reason.Trim(), chatId, DateTimeOffset.UtcNow));
         store.AddAudit(Uid, "user.report", $"{Name(userId)}: {reason.Trim()}");
         return Task.CompletedTask;

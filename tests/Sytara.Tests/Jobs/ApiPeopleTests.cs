@@ -70,6 +70,9 @@ public class ApiPeopleTests : ApiBackend
     }
 
     [Fact]
+    public async Task Job21_ReportWithoutAReasonIsSent() => Assert.True(await Bob.ReportUserAsync(AnnaId, ""));   // "Powód (opcjonalnie)"
+
+    [Fact]
     public async Task Job23_AwayMessageAndWorkScheduleSetInSettingsAreWhatOthersGet()
     {
         var (app, chatId) = await FromBobAsync("Cześć");
