@@ -83,7 +83,6 @@ public sealed partial class ChatHub
         var missing = new List<string>();
         if (string.IsNullOrWhiteSpace(u.JobTitle)) missing.Add("jobTitle");
         if (string.IsNullOrWhiteSpace(u.Department)) missing.Add("department");
-        if (string.IsNullOrWhiteSpace(u.Email)) missing.Add("email");
         return new MyOrgStatus
         {
             Status = a.Org.Status, Reach = a.Org.Reach, CompanyIds = [.. a.Org.CompanyIds], EmailMissing = string.IsNullOrWhiteSpace(u.Email),

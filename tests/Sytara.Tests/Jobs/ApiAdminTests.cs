@@ -22,4 +22,15 @@ public class ApiAdminTests : ApiApp
         app.WaitForAssertion(() => Assert.Contains("Utworzono grupę: Logistyka", app.Find(".adm-toasts").TextContent), Wait);
         lock (Server.Store.Gate) Assert.Contains(Server.Store.Chats.Values, c => c.Chat.Title == "Logistyka" && c.Chat.AdminIds.Count == 1);
     }
+
+    [Fact]
+    public async Task Job27_PendingListNamesTheMissingFieldsAnEmailAside()
+    {
+        var id = Server.AddUser("600100700", "Ela Nowak").Id;
+        lock (Server.Store.Gate) Server.Store.Accounts[id].Org.Status = Sytara.Shared.Contracts.AccountStatus.Pending;
+        var app = await SignedInAsync(StandIn.AdminPhone);
+        await ClickOn(app, "nav.nav-rail button[aria-label=Administracja]", "");
+        await ClickOn(app, ".adm-nav-item", "Do akceptacji");
+        app.WaitForAssertion(() => Assert.Equal("Brakuje: stanowisko, dział", app.Find(".adm-table small.err").TextContent), Wait);
+    }
 }
