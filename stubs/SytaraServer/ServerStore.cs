@@ -217,13 +217,14 @@ public sealed partial class ServerStore
     /// <summary>Stores a message and sends it to the members; a direct chat hidden by a member comes back for them.</summary>
     public void Deliver(Outbox box, ChatRecord r, Message m)
     {
-        r.Messages.Add(m);
+        // The chat comes back without the message counted: the client counts it as the message arrives.
         foreach (var u in r.Chat.MemberIds)
             if (r.State(u) is { Hidden: true } st)
             {
                 st.Hidden = false;
                 box.To(u, "ChatUpserted", ChatView(r, u));
             }
+        r.Messages.Add(m);
         PushMessage(box, r, m);
         if (m.Kind != MessageKind.System) QueueWebhooks("message.created", r.Chat.Id);
     }

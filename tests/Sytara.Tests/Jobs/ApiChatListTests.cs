@@ -32,6 +32,18 @@ public class ApiChatListTests : ApiBackend
     }
 
     [Fact]
+    public async Task Job08_NewDirectChatCountsItsFirstMessageOnce()
+    {
+        var anna = await Server.SignInAsync(StandIn.AdminPhone);
+        anna.OpenDirect(BobId);
+        await StandIn.Until(() => anna.Chats.Any(c => !c.Id.StartsWith("tmp-")));
+        var chatId = anna.Chats.Single().Id;
+        await anna.SendTextAsync(chatId, "Cześć");
+        await StandIn.Until(() => Bob.GetMessages(chatId).Any());
+        Assert.Equal(1, Bob.GetChat(chatId)!.Unread);
+    }
+
+    [Fact]
     public async Task Job08_ListMadeFromTheChatRenamedAndUsedAsAFilter()
     {
         var (app, chatId) = await FromBobAsync("Cześć");
