@@ -78,11 +78,9 @@ public static class SetupEndpoints
             return Results.Ok();
         }).RequireAuthorization();
 
-        // Web Push needs VAPID keys and a push service outside: not configured here.
+        // Web Push needs VAPID keys and a push service outside: not configured here, so no client gets as far as subscribing.
         const string push = "Powiadomienia push nie są skonfigurowane na tym serwerze";
         app.MapGet("api/push/vapid", () => Api.Problem(501, push)).RequireAuthorization();
-        app.MapPost("api/push/subscribe", (PushSubscribeRequest _) => Api.Problem(501, push)).RequireAuthorization();
-        app.MapPost("api/push/unsubscribe", (PushUnsubscribeRequest _) => Api.Problem(501, push)).RequireAuthorization();
 
         app.MapGet("api/auth/providers", (ServerStore s) =>
         {
