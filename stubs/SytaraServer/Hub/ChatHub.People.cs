@@ -83,7 +83,6 @@ public sealed partial class ChatHub
         var missing = new List<string>();
         if (string.IsNullOrWhiteSpace(u.JobTitle)) missing.Add("jobTitle");
         if (string.IsNullOrWhiteSpace(u.Department)) missing.Add("department");
-        if (string.IsNullOrWhiteSpace(u.Email)) missing.Add("email");
         return new MyOrgStatus
         {
             Status = a.Org.Status, Reach = a.Org.Reach, CompanyIds = [.. a.Org.CompanyIds], EmailMissing = string.IsNullOrWhiteSpace(u.Email),
@@ -186,7 +185,6 @@ public sealed partial class ChatHub
     public Task ReportUser(string userId, string reason, string? chatId) => Read(() =>
     {
         User(userId);
-        if (string.IsNullOrWhiteSpace(reason)) throw Fail("Podaj powód zgłoszenia");
         Me.Reports.Add(new Report(Uid, userId, reason.Trim(), chatId, DateTimeOffset.UtcNow));
         store.AddAudit(Uid, "user.report", $"{Name(userId)}: {reason.Trim()}");
         return Task.CompletedTask;
