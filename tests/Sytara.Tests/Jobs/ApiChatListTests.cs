@@ -32,15 +32,17 @@ public class ApiChatListTests : ApiBackend
     }
 
     [Fact]
-    public async Task Job08_NewDirectChatCountsItsFirstMessageOnce()
+    public async Task Job08_NewDirectChatCountsEachMessageOnce()
     {
-        var anna = await Server.SignInAsync(StandIn.AdminPhone);
-        anna.OpenDirect(BobId);
-        await StandIn.Until(() => anna.Chats.Any(c => !c.Id.StartsWith("tmp-")));
-        var chatId = anna.Chats.Single().Id;
-        await anna.SendTextAsync(chatId, "Cześć");
-        await StandIn.Until(() => Bob.GetMessages(chatId).Any());
-        Assert.Equal(1, Bob.GetChat(chatId)!.Unread);
+        await SignedInAsync();   // the admin's app is open when Bartek first writes
+        Bob.OpenDirect(AnnaId);
+        await StandIn.Until(() => Bob.Chats.Any(c => !c.Id.StartsWith("tmp-")));
+        var chatId = Bob.Chats.Single().Id;
+        await Bob.SendTextAsync(chatId, "Hej");
+        await StandIn.Until(() => Chat.GetMessages(chatId).Count == 1);
+        await Bob.SendTextAsync(chatId, "Masz chwilę?");
+        await StandIn.Until(() => Chat.GetMessages(chatId).Count == 2);
+        Assert.Equal(2, Chat.GetChat(chatId)!.Unread);
     }
 
     [Fact]

@@ -2083,6 +2083,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
         }
         ClearActivity(m.ChatId, m.SenderId);
         if (m.SenderId != MeId) AckDeliveredThrottled(m.ChatId);
+        if (_historyAfterLive.Remove(m.ChatId)) _ = LoadOlderAsync(m.ChatId);
         Notify();
     }
 
@@ -2090,9 +2091,13 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     {
         var idx = _chats.FindIndex(c => c.Id == chat.Id);
         if (idx >= 0) _chats[idx] = chat;
-        else { _chats.Add(chat); _ = LoadOlderAsync(chat.Id); }
+        else { _chats.Add(chat); _historyAfterLive.Add(chat.Id); }
         Notify();
     }
+
+    // Czat widziany pierwszy raz na żywo: jego historia dociągana po pierwszej wiadomości na żywo (starsza od niej),
+    // by ta wiadomość nie przyszła wcześniej ze stroną historii i nie ominęła licznika nieprzeczytanych.
+    private readonly HashSet<string> _historyAfterLive = [];
 
     private void OnUserUpserted(SytaraUser user)
     {
