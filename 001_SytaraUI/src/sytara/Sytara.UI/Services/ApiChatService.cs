@@ -406,6 +406,18 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     private List<Sytara.Shared.Message> List(string chatId)
         => _messages.TryGetValue(chatId, out var l) ? l : _messages[chatId] = [];
 
+    // Zmiana listy wiadomości pod blokadą, na nowej liście: render, który jeszcze czyta starą, nie zostanie zakłócony
+    // zdarzeniem z huba, a lista podmieniona w czasie zapytania jest brana na nowo.
+    private void ChangeList(string chatId, Action<List<Sytara.Shared.Message>> change)
+    {
+        lock (_lock)
+        {
+            var list = List(chatId).ToList();
+            change(list);
+            _messages[chatId] = list;
+        }
+    }
+
     // ── Inicjalizacja: restore tokenu, REST sync, połączenie SignalR ──
     public async Task InitializeAsync()
     {
@@ -712,16 +724,14 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
 
     private void ReplaceTemp(Sytara.Shared.Message tmp, Sytara.Shared.Message? real)
     {
-        lock (_lock)
+        ChangeList(tmp.ChatId, list =>
         {
-            var list = List(tmp.ChatId).ToList();
             var idx = list.IndexOf(tmp);
             if (real is null) { if (idx >= 0) list.RemoveAt(idx); }
             else if (list.FindIndex(m => m.Id == real.Id) >= 0) { if (idx >= 0) list.RemoveAt(idx); }
             else if (idx >= 0) list[idx] = real;
             else list.Add(real);
-            _messages[tmp.ChatId] = list;
-        }
+        });
         Notify();
     }
 
@@ -933,17 +943,14 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
 
     public async Task<int> LoadOlderAsync(string chatId)
     {
-        var list = List(chatId);
-        var oldest = list.FirstOrDefault(m => !m.Id.StartsWith("tmp-"))?.Id;
+        var oldest = List(chatId).FirstOrDefault(m => !m.Id.StartsWith("tmp-"))?.Id;
         var page = await Invoke<List<Sytara.Shared.Message>>("GetMessages", chatId, oldest, PageSize);
         if (page is null || page.Count == 0) return 0;
-        lock (_lock)
+        ChangeList(chatId, list =>
         {
-            list = List(chatId).ToList();   // lista mogła zostać podmieniona przez zdarzenie z huba w czasie zapytania
             var known = list.Select(m => m.Id).ToHashSet();
             list.InsertRange(0, page.Where(m => !known.Contains(m.Id)));
-            _messages[chatId] = list;
-        }
+        });
         Notify();
         return page.Count;
     }
@@ -2057,10 +2064,8 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     // ── Push z serwera ──
     private void OnMessageUpserted(Sytara.Shared.Message m)
     {
-        lock (_lock)
+        ChangeList(m.ChatId, list =>
         {
-            // nowa lista: render, który jeszcze czyta starą, nie zostanie zakłócony zdarzeniem z huba
-            var list = List(m.ChatId).ToList();
             var idx = list.FindIndex(x => x.Id == m.Id);
             if (idx >= 0) { list[idx] = m; }
             else
@@ -2079,8 +2084,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
                     }
                 }
             }
-            _messages[m.ChatId] = list;
-        }
+        });
         ClearActivity(m.ChatId, m.SenderId);
         if (m.SenderId != MeId) AckDeliveredThrottled(m.ChatId);
         if (_historyAfterLive.Remove(m.ChatId)) _ = LoadOlderAsync(m.ChatId);
