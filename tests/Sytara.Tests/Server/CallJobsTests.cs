@@ -15,12 +15,7 @@ public sealed class CallJobsTests
     public async Task Call_rings_is_accepted_relays_signals_and_ends_with_both_in_it()
     {
         await using var s = await StandIn.StartAsync();
-        var bobId = s.AddUser("600100300", "Bartek").Id;
-        var anna = await s.SignInAsync(StandIn.AdminPhone);
-        var bob = await s.SignInAsync("600100300");
-        anna.OpenDirect(bobId);
-        await StandIn.Until(() => anna.Chats.Any(c => c.PeerId == bobId && !c.Id.StartsWith("tmp-")));
-        var chatId = anna.Chats.Single(c => c.PeerId == bobId).Id;
+        var (anna, bob, bobId, chatId) = await DirectChatAsync(s);
         var (annaJs, bobJs) = (new CallJs(), new CallJs());
         var annaCalls = new CallService(anna, annaJs, new UserPrefs(annaJs));
         var bobCalls = new CallService(bob, bobJs, new UserPrefs(bobJs));
@@ -45,14 +40,10 @@ public sealed class CallJobsTests
     public async Task Unanswered_call_ends_on_both_sides_when_the_server_marks_it_missed()
     {
         await using var s = await StandIn.StartAsync();
-        var bobId = s.AddUser("600100300", "Bartek").Id;
-        var anna = await s.SignInAsync(StandIn.AdminPhone);
-        var bob = await s.SignInAsync("600100300");
-        anna.OpenDirect(bobId);
-        await StandIn.Until(() => anna.Chats.Any(c => c.PeerId == bobId && !c.Id.StartsWith("tmp-")));
+        var (anna, bob, _, chatId) = await DirectChatAsync(s);
         var annaCalls = new CallService(anna, new CallJs(), new UserPrefs(new CallJs()));
         var bobCalls = new CallService(bob, new CallJs(), new UserPrefs(new CallJs()));
-        await annaCalls.StartAsync(anna.Chats.Single(c => c.PeerId == bobId).Id, false);
+        await annaCalls.StartAsync(chatId, false);
         await StandIn.Until(() => bobCalls.IsIncoming);
 
         var box = new Outbox();
@@ -60,6 +51,17 @@ public sealed class CallJobsTests
         await s.Services.GetRequiredService<Events>().SendAsync(box);
         await StandIn.Until(() => annaCalls.CurrentCall is null && bobCalls.CurrentCall is null);
         Assert.Equal("Brak odpowiedzi", annaCalls.Error);
+    }
+
+    /// <summary>The admin and Bartek signed in, with the direct chat the admin opened once the server has answered for it.</summary>
+    static async Task<(ApiChatService Anna, ApiChatService Bob, string BobId, string ChatId)> DirectChatAsync(StandIn s)
+    {
+        var bobId = s.AddUser("600100300", "Bartek").Id;
+        var anna = await s.SignInAsync(StandIn.AdminPhone);
+        var bob = await s.SignInAsync("600100300");
+        anna.OpenDirect(bobId);
+        await StandIn.Until(() => anna.Chats.Any(c => c.PeerId == bobId && !c.Id.StartsWith("tmp-")));
+        return (anna, bob, bobId, anna.Chats.Single(c => c.PeerId == bobId).Id);
     }
 
     /// <summary>No browser: the call module answers empty results and notes what it was asked.</summary>
