@@ -53,9 +53,9 @@
             const html = document.documentElement;
             html.dataset.wallpaper = name;
             html.style.setProperty('--bg-pattern', walls[name] ?? 'none');
-            // Shown behind the messages of the open chat.
+            // Shown behind the messages of the open chat, whose text takes the size picked (setFontScale).
             if (!document.getElementById('sytara-wall')) document.head.append(Object.assign(document.createElement('style'),
-                { id: 'sytara-wall', textContent: '.cv-messages { background: var(--bg-pattern); }' }));
+                { id: 'sytara-wall', textContent: '.cv-messages { background: var(--bg-pattern); font-size: calc(var(--msg-scale, 1) * 1em); }' }));
         },
         setFontScale: scale => (document.getElementById('app') ?? document.documentElement).style.setProperty('--msg-scale', String(scale)),
         downloadText(fileName, text, mime) {

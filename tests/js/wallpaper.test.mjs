@@ -5,7 +5,7 @@ import vm from 'node:vm';
 
 const ui = new URL('../../001_SytaraUI/wwwroot/', import.meta.url);
 
-test('the wallpaper picked in settings is painted behind the chat\'s messages', () => {
+test('the wallpaper and the message size picked in settings apply to the chat\'s messages', () => {
     const window = {}, styles = [];
     const html = { dataset: {}, style: { setProperty(k, v) { this[k] = v; } } };
     const document = {
@@ -22,4 +22,7 @@ test('the wallpaper picked in settings is painted behind the chat\'s messages', 
     window.sytara.setWallpaper('none');
     assert.equal(html.style['--bg-pattern'], 'none');
     assert.match(styles[0].textContent, /\.cv-messages \{ background: var\(--bg-pattern\)/);
+    window.sytara.setFontScale(1.2);
+    assert.equal(html.style['--msg-scale'], '1.2');
+    assert.match(styles[0].textContent, /\.cv-messages \{[^}]*font-size: calc\(var\(--msg-scale, 1\) \* 1em\)/);
 });

@@ -498,7 +498,7 @@ public sealed partial class ChatHub
             MaxUses = Math.Max(0, request.MaxUses), DefaultRole = request.DefaultRole, DefaultDepartment = request.DefaultDepartment ?? "",
             GroupIds = (request.GroupIds ?? []).Where(store.Chats.ContainsKey).ToList(),
         };
-        store.Invites.Add(new InviteRecord { Invite = invite, AutoApprove = request.AutoApprove, CompanyId = request.CompanyId });
+        store.Invites.Add(new InviteRecord { Invite = invite, AutoApprove = request.AutoApprove, CompanyId = request.CompanyId ?? Me.User.CompanyId });
         Audit("invite.create", invite.DefaultDepartment);
         return Task.FromResult(ServerStore.Clone(invite));
     });

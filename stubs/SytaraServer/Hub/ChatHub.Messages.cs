@@ -284,6 +284,7 @@ public sealed partial class ChatHub
         if (replyToId is not null && r.Find(replyToId) is null) replyToId = null;
         var m = store.NewMessage(r, Uid, kind, text, replyToId, attachment, mentions, noPreview, albumId, poll, ev, contact, forwarded);
         store.Deliver(box, r, m);
+        if (kind == MessageKind.Text) r.State(Uid).Draft = null;
         if (mentions is { Count: > 0 })
             foreach (var id in mentions.Contains("*") ? r.Chat.MemberIds : mentions)
                 AddActivity(box, id, r, ActivityType.Mention, m);

@@ -32,6 +32,19 @@ public class ApiMessageTests : ApiBackend
     }
 
     [Fact]
+    public async Task Job10_SentMessageIsNotTheDraftOnTheSendersOtherDevice()
+    {
+        var (app, chatId) = await FromBobAsync("Kiedy raport?");
+        await Open(app, chatId);
+        await Type(app, ".cp-input", "Jutro rano");
+        await Tap(app, ".cp-send");
+        await StandIn.Until(() => Bob.GetMessages(chatId).Any(m => m.Text == "Jutro rano"));
+        var phone = await Server.SignInAsync(StandIn.AdminPhone);
+        await StandIn.Until(() => phone.Chats.Any(c => c.Id == chatId));
+        Assert.Null(phone.Chats.Single(c => c.Id == chatId).DraftText);
+    }
+
+    [Fact]
     public async Task Job10_QuickReplySavedInSettingsIsTypedWithSlashAndReachesTheOtherUser()
     {
         JSInterop.SetupModule("./_content/Sytara.UI/sytara-mention.js").Setup<int>("caret", _ => true).SetResult(4);

@@ -1,5 +1,7 @@
 using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 using Sytara.Tests.Server;
+using Sytara.UI.Services;
 
 namespace Sytara.Tests.Jobs;
 
@@ -71,6 +73,21 @@ public class ApiPeopleTests : ApiBackend
 
     [Fact]
     public async Task Job21_ReportWithoutAReasonIsSent() => Assert.True(await Bob.ReportUserAsync(AnnaId, ""));   // "Powód (opcjonalnie)"
+
+    [Fact]
+    public async Task Job22_CallTheCallerCancelsIsMissedForTheOneCalled()
+    {
+        var (app, chatId) = await FromBobAsync("Zadzwonię");
+        var js = new CallJobsTests.CallJs();
+        var bobCalls = new CallService(Bob, js, new UserPrefs(js));
+        await bobCalls.StartAsync(chatId, false);
+        await StandIn.Until(() => Services.GetRequiredService<ICallService>().IsIncoming);
+        await bobCalls.HangupAsync();
+
+        await Tap(app, "nav.nav-rail button[aria-label=Połączenia]");
+        await ClickOn(app, ".calls .filters button", "Nieodebrane");
+        app.WaitForAssertion(() => Assert.Contains("Bartek", app.Find(".calls .row .name.missed").TextContent), Wait);
+    }
 
     [Fact]
     public async Task Job23_AwayMessageAndWorkScheduleSetInSettingsAreWhatOthersGet()

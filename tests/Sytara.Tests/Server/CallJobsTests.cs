@@ -65,7 +65,7 @@ public sealed class CallJobsTests
     }
 
     /// <summary>No browser: the call module answers empty results and notes what it was asked.</summary>
-    sealed class CallJs : IJSRuntime
+    internal sealed class CallJs : IJSRuntime
     {
         public FakeModule Module { get; } = new();
 
@@ -75,7 +75,7 @@ public sealed class CallJobsTests
         public ValueTask<TValue> InvokeAsync<TValue>(string identifier, CancellationToken cancellationToken, object?[]? args) => InvokeAsync<TValue>(identifier, args);
     }
 
-    sealed class FakeModule : IJSObjectReference
+    internal sealed class FakeModule : IJSObjectReference
     {
         public List<string> Calls { get; } = [];
 

@@ -215,7 +215,8 @@ public class CallsPanel : ComponentBase, IDisposable
         if (c.CallerId == mine) return CallKind.Outgoing;
         bool missed = c.State == CallState.Missed
                    || ((c.State == CallState.Ended
-                     || c.State == CallState.Declined)
+                     || c.State == CallState.Declined
+                     || c.State == CallState.Cancelled)
                     && mine is not null && !c.ParticipantIds.Contains(mine));
         return missed ? CallKind.Missed : CallKind.Incoming;
     }
