@@ -208,10 +208,12 @@ public partial class ChatView : ComponentBase, IAsyncDisposable
 
         var id = ChatId;
         var added = 0;
-        try { added = await Chat.LoadOlderAsync(id); }
+        try
+        {
+            added = await Chat.LoadOlderAsync(id);
+            if (added < PageSize) s_done.Add(id);   // a short page: the start was reached
+        }
         catch (Exception ex) { Console.WriteLine("[SYTARA] older: " + ex.Message); }
-
-        if (added < PageSize) s_done.Add(id);   // a short page: the start was reached
         _loadingOlder = false;
 
         if (id != ChatId) return added; // the chat changed while loading

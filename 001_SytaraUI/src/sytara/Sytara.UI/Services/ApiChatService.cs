@@ -944,8 +944,9 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     public async Task<int> LoadOlderAsync(string chatId)
     {
         var oldest = List(chatId).FirstOrDefault(m => !m.Id.StartsWith("tmp-"))?.Id;
-        var page = await Invoke<List<Sytara.Shared.Message>>("GetMessages", chatId, oldest, PageSize);
-        if (page is null || page.Count == 0) return 0;
+        var page = await Invoke<List<Sytara.Shared.Message>>("GetMessages", chatId, oldest, PageSize)
+            ?? throw new InvalidOperationException("Nie udało się wczytać starszych wiadomości");
+        if (page.Count == 0) return 0;
         ChangeList(chatId, list =>
         {
             var known = list.Select(m => m.Id).ToHashSet();
