@@ -294,8 +294,9 @@ namespace Sytara.UI.Components
         protected override async Task OnParametersSetAsync()
         {
             var uid = Contact.UserId;
-            if (uid is null || uid == _loadedFor) return;
+            if (uid == _loadedFor) return;
             _loadedFor = uid; _status = null;
+            if (uid is null) return;
             try
             {
                 // wynik akceptowany tylko gdy karta wciąż dotyczy tej osoby
