@@ -24,6 +24,22 @@ public class ApiAdminTests : ApiApp
     }
 
     [Fact]
+    public async Task Job20_RotationCannotMoveMembersFromAGroupIntoItself()
+    {
+        var bob = Server.AddUser("600100300", "Bartek Nowak").Id;
+        var app = await SignedInAsync(StandIn.AdminPhone);
+        var (beta, _) = await Chat.CreateGroupExAsync(new() { Title = "Beta", MemberIds = [bob] });
+        await ClickOn(app, "nav.nav-rail button[aria-label=Administracja]", "");
+        await ClickOn(app, ".adm-nav-item", "Grupy i kanały");
+        await ClickOn(app, ".adm-head-acts button", "Rotacja");
+        const string dialog = "[aria-label='Rotacja pracowników'] ";
+        await Set(app.WaitForElements(dialog + "select", Wait)[1], beta!.Id);   // the target first,
+        await Set(app.FindAll(dialog + "select")[0], beta.Id);                  // then the same group as the source
+        await Set(app.WaitForElement(dialog + ".pick-row input", Wait), true);
+        Assert.True(app.Find(dialog + ".v-btn-primary").HasAttribute("disabled"));
+    }
+
+    [Fact]
     public async Task Job27_PendingListNamesTheMissingFieldsAnEmailAside()
     {
         var id = Server.AddUser("600100700", "Ela Nowak").Id;

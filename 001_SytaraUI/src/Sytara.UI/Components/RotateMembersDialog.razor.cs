@@ -59,6 +59,7 @@ public class RotateMembersDialog : ComponentBase
         builder.AddAttribute(20, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e =>
         {
             fromId = e.Value?.ToString() ?? string.Empty;
+            if (toId == fromId) toId = "";
             picked.Clear();
         }));
         builder.OpenElement(21, "option");
