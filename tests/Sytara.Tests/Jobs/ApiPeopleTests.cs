@@ -104,6 +104,10 @@ public class ApiPeopleTests : ApiBackend
         await Set(app, "input[aria-label='Korzystaj z grafiku pracy']", true);
         await ClickOn(app, ".ws-actions button", "Zapisz grafik");
         app.WaitForElement(".ws-saved", Wait);
+        // An edit cancelled after saving brings the saved schedule back.
+        await Set(app, "input[aria-label='Korzystaj z grafiku pracy']", false);
+        await ClickOn(app, ".ws-actions button", "Anuluj");
+        app.WaitForElement(".ws-days", Wait);
 
         await Bob.SendTextAsync(chatId, "Jest ktoś?");
         await StandIn.Until(() => Bob.GetMessages(chatId).Any(m => m.IsAutoReply && m.Text == "Jestem na urlopie do piątku."));

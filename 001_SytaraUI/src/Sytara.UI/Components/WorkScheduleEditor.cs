@@ -296,7 +296,16 @@ public class WorkScheduleEditor : ComponentBase, IDisposable
             await Chat.SetWorkScheduleAsync(_s);
             // Lokalna kopia usera od razu pokazuje nowy status bez czekania na powtórkę od serwera.
             var me = Chat.CurrentUser;
-            if (me is not null) { me.WorkSchedule = _s; me.IsWorkingNow = _s.IsWorkingAt(System.DateTimeOffset.UtcNow); }
+            if (me is not null)
+            {
+                me.WorkSchedule = new Sytara.Shared.WorkSchedule
+                {
+                    Enabled = _s.Enabled,
+                    TimeZone = _s.TimeZone,
+                    Days = _s.Days.Select(d => new Sytara.Shared.WorkDay { Day = d.Day, Active = d.Active, Start = d.Start, End = d.End }).ToList()
+                };
+                me.IsWorkingNow = _s.IsWorkingAt(System.DateTimeOffset.UtcNow);
+            }
             _dirty = false;
             _saved = true;
             Ui.Notify();
