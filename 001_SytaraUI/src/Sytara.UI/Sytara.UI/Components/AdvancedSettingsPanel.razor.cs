@@ -23,6 +23,7 @@ namespace Sytara.UI.Components
             _accKey = key;
             try { await Chat.LoadBlockedAsync(); } catch { }
             try { _auto = await Chat.GetAutoReplyAsync(); } catch { _auto = null; }
+            try { _rr = await Chat.GetReadReceiptsSettingAsync(); } catch { _rr = null; }
             StateHasChanged();
         }
         [Parameter] public EventCallback OnBack { get; set; }
