@@ -432,7 +432,12 @@ public class MediaGallery : ComponentBase
             if (page.Count == 0 && before == null && !AllChats)
                 page = LocalFallback(tab);
         }
-        catch { page = Array.Empty<Message>(); }
+        catch
+        {
+            if (list.Count == 0) _data.Remove(tab);
+            _loading = false;
+            return;
+        }
 
         // Bez duplikatów wiadomości już załadowanych.
         var known = list.Select(m => m.Id).ToHashSet();
