@@ -24,6 +24,7 @@ public partial class UserEditorDialog
     private AdminUserDetails? details;
     private ContactReach reach = ContactReach.Company;
     private OrgUserInfo? org;
+    private bool orgFailed;
     [CascadingParameter] public AdminPanel? Panel { get; set; }
     private IChatService Chat => Panel?.Service! ?? Root;
     [Parameter] public SytaraUser? User { get; set; }
@@ -67,6 +68,7 @@ public partial class UserEditorDialog
         companyIds = companyId == "" ? new() : [companyId];
         reach = ContactReach.Company;
         org = null;
+        orgFailed = false;
         if (Chat is ApiChatService listApi) try
         {
             await listApi.ListCompaniesAsync();
@@ -107,8 +109,10 @@ public partial class UserEditorDialog
                         reach = org.Reach;
                     }
                 }
-                catch
+                catch (Exception ex)
                 {
+                    orgFailed = true;
+                    serverError = ex.Message;
                 }
             }
         }
@@ -250,8 +254,9 @@ public partial class UserEditorDialog
         try
         {
             var saved = await api.AdminSaveUserAsync(m);
-            await api.AdminSetOrgUserAsync(new OrgUserInput(saved.Id, [.. companyIds], companyIds.FirstOrDefault(),
-                reach));
+            if (!orgFailed)
+                await api.AdminSetOrgUserAsync(new OrgUserInput(saved.Id, [.. companyIds], companyIds.FirstOrDefault(),
+                    reach));
             await OnSaved.InvokeAsync(User == null ? "Utworzono konto: " + saved.DisplayName : "Zapisano zmiany");
             await OnClose.InvokeAsync();
         }
