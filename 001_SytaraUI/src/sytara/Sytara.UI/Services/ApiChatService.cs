@@ -540,6 +540,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
                     BlockInfo = info;
                     HandleUnauthorized();
                 }
+                else if (r.IsSuccessStatusCode) await SyncAsync();
             }
             catch { }
             Notify();
