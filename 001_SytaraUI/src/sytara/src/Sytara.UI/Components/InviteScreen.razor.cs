@@ -44,11 +44,12 @@ public class InviteScreen : ComponentBase, IAsyncDisposable
     async Task ResolveTarget()
     {
         _accKey = null;
-        if (string.IsNullOrWhiteSpace(Server)) return; // no organisation hint → the primary account
+        if (string.IsNullOrWhiteSpace(Server)) { await DisposeForeign(); _draft = null; return; } // no organisation hint → the primary account
         var url = OrgAccount.NormalizeUrl(Server);
         var acct = Accounts.FindByServer(url);
         if (acct != null && Chat.ServiceForAccount(acct.IsPrimary ? null : acct.Key) != null)
         {
+            await DisposeForeign(); _draft = null;
             _accKey = acct.IsPrimary ? null : acct.Key; // known account realm, token active here
             return;
         }
