@@ -781,14 +781,14 @@ public class AdminUsers : ComponentBase, IDisposable
                 }
                 else
                 {
-                    bool first = true;
+                    bool first = true, moved = false;
                     foreach (var s in sources)
                     {
-                        if (first) await Panel.Run(() => Panel.Api.MoveMembersAsync(s.Chat.Id, target.Chat.Id, new[] { u.Id }, addAccess, true));
+                        if (first) { if (!(moved = await Panel.Run(() => Panel.Api.MoveMembersAsync(s.Chat.Id, target.Chat.Id, new[] { u.Id }, addAccess, true)))) break; }
                         else await Panel.Run(() => Panel.Api.AdminRemoveMemberAsync(s.Chat.Id, u.Id));
                         first = false;
                     }
-                    Panel.Toast($"{u.DisplayName}: przeniesiono do „{target.Chat.Title}” (usunięto z {sources.Count} grup)");
+                    if (moved) Panel.Toast($"{u.DisplayName}: przeniesiono do „{target.Chat.Title}” (usunięto z {sources.Count} grup)");
                 }
             }
             else
