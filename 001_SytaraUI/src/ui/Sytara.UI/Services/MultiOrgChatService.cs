@@ -229,7 +229,8 @@ public sealed class MultiOrgChatService : IChatService
         else if (_wasSignedIn.Remove(key) || _secApi[key].SessionRejected)
         {
             if (Sec(_ui.ActiveChatId)?.Key == key) _ui.OpenChat(null);
-            _ = _accounts.SetStatusAsync(key, OrgAccountStatus.Blocked);
+            if (_secApi[key].SessionRejected)
+                _ = _accounts.SetStatusAsync(key, OrgAccountStatus.Blocked);
         }
         var active = _ui.ActiveChatId;
         if (active is not null && Sec(active) is var (ak, asvc) && ak == key &&
@@ -571,6 +572,7 @@ public sealed class MultiOrgChatService : IChatService
     {
         var t = GroupTarget(request.MemberIds);
         if (t.Key == null) return await _primary.CreateGroupExAsync(request);
+        request.MemberIds.RemoveAll(i => Sec(i)?.Key != t.Key);
         var r = await t.Svc.CreateGroupExAsync(Unmap(t.Key, request));
         var (c, err) = r;
         V(t.Key).Invalidate();
