@@ -42,6 +42,10 @@ public class SharedRulesTests
         Assert.Equal("u1", AdminChatImportParser.MatchUser("Jan Kowalski", users));
         Assert.Equal("u2", AdminChatImportParser.MatchUser("+48 600 100 200", users));
         Assert.Null(AdminChatImportParser.MatchUser("Anna", users));
+
+        // The export with the time in brackets is text too, not JSON.
+        var bracketed = AdminChatImportParser.Parse("chat.txt", "[21.11.2026, 14:05:33] Jan Kowalski: Cześć\r\n[21.11.2026, 14:06:01] Jan Kowalski: Hej");
+        Assert.Equal(["Cześć", "Hej"], bracketed.Select(m => m.Text));
     }
 
     [Fact]

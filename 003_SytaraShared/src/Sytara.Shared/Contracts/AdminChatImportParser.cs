@@ -7,13 +7,14 @@ namespace Sytara.Shared.Contracts;
 /// <summary>Odczyt historii czatu do importu: eksport WhatsApp (.txt) albo JSON z listą wiadomości.</summary>
 public static partial class AdminChatImportParser
 {
-    // „21.11.2026, 14:05 - Jan Kowalski: tekst”
-    [GeneratedRegex(@"^\[?(\d{1,2})[./](\d{1,2})[./](\d{2,4}),? (\d{1,2}):(\d{2})(?::\d{2})?\]? [-–] ([^:]+): (.*)$")]
+    // „21.11.2026, 14:05 - Jan Kowalski: tekst” albo „[21.11.2026, 14:05:33] Jan Kowalski: tekst”
+    [GeneratedRegex(@"^\[?(\d{1,2})[./](\d{1,2})[./](\d{2,4}),? (\d{1,2}):(\d{2})(?::\d{2})?\]? (?:[-–] )?([^:]+): (.*)$")]
     private static partial Regex WhatsAppLine();
 
     /// <summary>Wiadomości z pliku; JSON może rzucić <see cref="JsonException"/>.</summary>
     public static List<ImportedMessage> Parse(string fileName, string json) =>
-        fileName.EndsWith(".json", StringComparison.OrdinalIgnoreCase) || json.TrimStart().StartsWith('[')
+        fileName.EndsWith(".json", StringComparison.OrdinalIgnoreCase)
+            || (json.TrimStart().StartsWith('[') && !WhatsAppLine().IsMatch(json.TrimStart().ReplaceLineEndings("\n").Split('\n')[0]))
             ? JsonSerializer.Deserialize<List<ImportedMessage>>(json, new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? []
             : ParseWhatsApp(json);
 
