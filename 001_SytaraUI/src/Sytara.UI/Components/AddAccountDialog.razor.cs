@@ -197,7 +197,7 @@ public class AddAccountDialog : ComponentBase, IAsyncDisposable
         {
             b.OpenComponent<LoginScreen>(33);
             b.AddComponentParameter(34, "AddMode", true);
-            b.AddComponentParameter(35, "Service", (IChatService)_svc);
+            b.AddComponentParameter(35, "Service", _svc);
             b.AddComponentParameter(36, "AddAccount", draft);
             b.AddComponentParameter(37, "OnSignedIn", EventCallback.Factory.Create(this, Done));
             b.CloseComponent();

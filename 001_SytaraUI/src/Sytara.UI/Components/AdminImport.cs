@@ -139,7 +139,7 @@ public class AdminImport : ComponentBase
             __builder.AddAttribute(36, "class", "imp-drop");
             __builder.OpenComponent<InputFile>(37);
             __builder.AddComponentParameter(38, "accept", ".txt,.json,text/plain,application/json");
-            __builder.AddComponentParameter(39, "OnChange", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<InputFileChangeEventArgs>(this, OnFile)));
+            __builder.AddComponentParameter(39, "OnChange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<InputFileChangeEventArgs>(this, OnFile));
             __builder.CloseComponent();
             __builder.AddMarkupContent(40, "\n            ");
             __builder.OpenComponent<Icon>(41);

@@ -35,12 +35,12 @@ public class AdminPager : ComponentBase
 			__builder.OpenElement(2, "span"); __builder.AddContent(3, cur * PageSize + 1); __builder.AddMarkupContent(4, "–"); __builder.AddContent(5, Math.Min(Total, (cur + 1) * PageSize)); __builder.AddContent(6, " z "); __builder.AddContent(7, Total); __builder.CloseElement();
 			__builder.AddMarkupContent(8, "\n        ");
 			{ __builder.OpenElement(9, "div");
-				__builder.OpenElement(10, "button"); __builder.AddAttribute(11, "class", "v-icon-btn"); __builder.AddAttribute(12, "aria-label", "Poprzednia strona"); __builder.AddAttribute(13, "disabled", cur == 0); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(14, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, () => PageChanged.InvokeAsync(cur - 1)));
-					__builder.OpenElement(15, "span"); __builder.AddAttribute(16, "class", "flip"); __builder.OpenComponent<Icon>(17); __builder.AddComponentParameter(18, "Name", "chevron-right"); __builder.AddComponentParameter(19, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16)); __builder.CloseComponent(); __builder.CloseElement();
+				__builder.OpenElement(10, "button"); __builder.AddAttribute(11, "class", "v-icon-btn"); __builder.AddAttribute(12, "aria-label", "Poprzednia strona"); __builder.AddAttribute(13, "disabled", cur == 0); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(14, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PageChanged.InvokeAsync(cur - 1)));
+					__builder.OpenElement(15, "span"); __builder.AddAttribute(16, "class", "flip"); __builder.OpenComponent<Icon>(17); __builder.AddComponentParameter(18, "Name", "chevron-right"); __builder.AddComponentParameter(19, "Size", 16); __builder.CloseComponent(); __builder.CloseElement();
 				__builder.CloseElement();
 				__builder.AddMarkupContent(20, "\n            "); __builder.OpenElement(21, "strong"); __builder.AddContent(22, cur + 1); __builder.AddContent(23, " / "); __builder.AddContent(24, pages); __builder.CloseElement();
-				__builder.AddMarkupContent(25, "\n            "); __builder.OpenElement(26, "button"); __builder.AddAttribute(27, "class", "v-icon-btn"); __builder.AddAttribute(28, "aria-label", "Następna strona"); __builder.AddAttribute(29, "disabled", cur >= pages - 1); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(30, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, () => PageChanged.InvokeAsync(cur + 1)));
-					__builder.OpenComponent<Icon>(31); __builder.AddComponentParameter(32, "Name", "chevron-right"); __builder.AddComponentParameter(33, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16)); __builder.CloseComponent();
+				__builder.AddMarkupContent(25, "\n            "); __builder.OpenElement(26, "button"); __builder.AddAttribute(27, "class", "v-icon-btn"); __builder.AddAttribute(28, "aria-label", "Następna strona"); __builder.AddAttribute(29, "disabled", cur >= pages - 1); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(30, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => PageChanged.InvokeAsync(cur + 1)));
+					__builder.OpenComponent<Icon>(31); __builder.AddComponentParameter(32, "Name", "chevron-right"); __builder.AddComponentParameter(33, "Size", 16); __builder.CloseComponent();
 				__builder.CloseElement(); __builder.CloseElement(); }
 		__builder.CloseElement();
 	}
@@ -76,8 +76,8 @@ public class AdminPending : ComponentBase, IDisposable
 			__builder.CloseElement();
 			__builder.AddMarkupContent(8, "\n    ");
 			__builder.OpenElement(9, "div"); __builder.AddAttribute(10, "class", "adm-head-acts");
-				__builder.OpenElement(11, "button"); __builder.AddAttribute(12, "class", "v-btn v-btn-ghost"); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(13, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, Load));
-					__builder.OpenComponent<Icon>(14); __builder.AddComponentParameter(15, "Name", "check"); __builder.AddComponentParameter(16, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(18)); __builder.CloseComponent();
+				__builder.OpenElement(11, "button"); __builder.AddAttribute(12, "class", "v-btn v-btn-ghost"); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(13, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Load));
+					__builder.OpenComponent<Icon>(14); __builder.AddComponentParameter(15, "Name", "check"); __builder.AddComponentParameter(16, "Size", 18); __builder.CloseComponent();
 					__builder.AddMarkupContent(17, " Odśwież");
 				__builder.CloseElement();
 			__builder.CloseElement();
@@ -91,7 +91,7 @@ public class AdminPending : ComponentBase, IDisposable
 		else if (items.Count == 0)
 		{
 			__builder.OpenElement(22, "div"); __builder.AddAttribute(23, "class", "adm-empty");
-				__builder.OpenComponent<Icon>(24); __builder.AddComponentParameter(25, "Name", "check"); __builder.AddComponentParameter(26, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(28)); __builder.CloseComponent();
+				__builder.OpenComponent<Icon>(24); __builder.AddComponentParameter(25, "Name", "check"); __builder.AddComponentParameter(26, "Size", 28); __builder.CloseComponent();
 				__builder.AddMarkupContent(27, "<h3>Brak kont do akceptacji</h3>");
 				__builder.AddMarkupContent(28, "<p>Nowe rejestracje z zaproszeń pojawią się tutaj.</p>");
 			__builder.CloseElement();
@@ -106,7 +106,7 @@ public class AdminPending : ComponentBase, IDisposable
 					__builder.OpenElement(33, "tr"); __builder.SetKey(p.User.Id);
 						__builder.OpenElement(34, "td"); __builder.AddAttribute(35, "data-l", "Pracownik");
 							__builder.OpenElement(36, "div"); __builder.AddAttribute(37, "class", "u-cell");
-								__builder.OpenComponent<Avatar>(38); __builder.AddComponentParameter(39, "User", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<SytaraUser>(p.User)); __builder.AddComponentParameter(40, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(36)); __builder.CloseComponent();
+								__builder.OpenComponent<Avatar>(38); __builder.AddComponentParameter(39, "User", p.User); __builder.AddComponentParameter(40, "Size", 36); __builder.CloseComponent();
 								__builder.OpenElement(41, "div");
 									__builder.OpenElement(42, "strong"); __builder.AddContent(43, p.User.DisplayName); __builder.CloseElement();
 									if (p.Org.CompletedByUser) { __builder.AddMarkupContent(44, "<small>Uzupełnione przez pracownika</small>"); }
@@ -132,18 +132,18 @@ public class AdminPending : ComponentBase, IDisposable
 						__builder.OpenElement(74, "td"); __builder.AddAttribute(75, "data-l", "Zarejestrowano"); __builder.AddContent(76, p.Org.RegisteredAt?.ToLocalTime().ToString("dd.MM.yyyy HH:mm")); __builder.CloseElement();
 						__builder.AddMarkupContent(77, "\n                        ");
 						__builder.OpenElement(78, "td"); __builder.AddAttribute(79, "class", "acts");
-							__builder.OpenElement(80, "button"); __builder.AddAttribute(81, "class", "v-btn v-btn-primary sm"); __builder.AddAttribute(82, "disabled", busy); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(83, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, () => Approve(p)));
-								__builder.OpenComponent<Icon>(84); __builder.AddComponentParameter(85, "Name", "check"); __builder.AddComponentParameter(86, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16)); __builder.CloseComponent();
+							__builder.OpenElement(80, "button"); __builder.AddAttribute(81, "class", "v-btn v-btn-primary sm"); __builder.AddAttribute(82, "disabled", busy); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(83, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Approve(p)));
+								__builder.OpenComponent<Icon>(84); __builder.AddComponentParameter(85, "Name", "check"); __builder.AddComponentParameter(86, "Size", 16); __builder.CloseComponent();
 								__builder.AddContent(87, " Akceptuj");
 							__builder.CloseElement();
 							__builder.AddMarkupContent(88, "\n                            ");
-							__builder.OpenElement(89, "button"); __builder.AddAttribute(90, "class", "v-btn v-btn-ghost sm"); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(91, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, () => { editing = p.User; }));
-								__builder.OpenComponent<Icon>(92); __builder.AddComponentParameter(93, "Name", "edit"); __builder.AddComponentParameter(94, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16)); __builder.CloseComponent();
+							__builder.OpenElement(89, "button"); __builder.AddAttribute(90, "class", "v-btn v-btn-ghost sm"); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(91, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => { editing = p.User; }));
+								__builder.OpenComponent<Icon>(92); __builder.AddComponentParameter(93, "Name", "edit"); __builder.AddComponentParameter(94, "Size", 16); __builder.CloseComponent();
 								__builder.AddContent(95, " Edytuj");
 							__builder.CloseElement();
 							__builder.AddMarkupContent(96, "\n                            ");
-							__builder.OpenElement(97, "button"); __builder.AddAttribute(98, "class", "v-btn v-btn-ghost sm"); __builder.AddAttribute(99, "disabled", busy); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(100, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, () => Suspend(p)));
-								__builder.OpenComponent<Icon>(101); __builder.AddComponentParameter(102, "Name", "lock"); __builder.AddComponentParameter(103, "Size", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(16)); __builder.CloseComponent();
+							__builder.OpenElement(97, "button"); __builder.AddAttribute(98, "class", "v-btn v-btn-ghost sm"); __builder.AddAttribute(99, "disabled", busy); __builder.AddAttribute<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(100, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Suspend(p)));
+								__builder.OpenComponent<Icon>(101); __builder.AddComponentParameter(102, "Name", "lock"); __builder.AddComponentParameter(103, "Size", 16); __builder.CloseComponent();
 								__builder.AddMarkupContent(104, " Zawieś");
 							__builder.CloseElement();
 						__builder.CloseElement();
@@ -156,9 +156,9 @@ public class AdminPending : ComponentBase, IDisposable
 		if (editing is not null)
 		{
 			__builder.OpenComponent<UserEditorDialog>(105);
-			__builder.AddComponentParameter(106, "User", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<SytaraUser>(editing));
-			__builder.AddComponentParameter(107, "OnClose", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback>(EventCallback.Factory.Create((object)this, async () => { editing = null; await Load(); })));
-			__builder.AddComponentParameter(108, "OnSaved", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<string>>(EventCallback.Factory.Create<string>((object)this, (string t) => { Panel.Toast(t, false); })));
+			__builder.AddComponentParameter(106, "User", editing);
+			__builder.AddComponentParameter(107, "OnClose", EventCallback.Factory.Create(this, async () => { editing = null; await Load(); }));
+			__builder.AddComponentParameter(108, "OnSaved", EventCallback.Factory.Create<string>(this, (string t) => { Panel.Toast(t, false); }));
 			__builder.CloseComponent();
 		}
 	}

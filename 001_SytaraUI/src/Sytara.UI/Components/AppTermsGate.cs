@@ -183,7 +183,7 @@ public class AppTermsGate : ComponentBase, IDisposable
         __builder.AddAttribute(71, "b-ela2m2kakj");
         __builder.OpenElement(72, "button");
         __builder.AddAttribute(73, "class", "v-btn v-btn-ghost");
-        __builder.AddAttribute(74, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new Action(() => { { Decline(); } })));
+        __builder.AddAttribute(74, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Decline));
         __builder.AddAttribute(75, "b-ela2m2kakj");
         __builder.AddContent(76, "Wyloguj");
         __builder.CloseElement();
@@ -191,7 +191,7 @@ public class AppTermsGate : ComponentBase, IDisposable
         __builder.OpenElement(78, "button");
         __builder.AddAttribute(79, "class", "v-btn v-btn-primary");
         __builder.AddAttribute(80, "disabled", (!_agree || _busy));
-        __builder.AddAttribute(81, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new Func<Task>(() => { { return Accept(); } })));
+        __builder.AddAttribute(81, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Accept));
         __builder.AddAttribute(82, "b-ela2m2kakj");
         __builder.AddMarkupContent(83, "Akceptuję");
         __builder.CloseElement();

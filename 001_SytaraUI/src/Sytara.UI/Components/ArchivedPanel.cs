@@ -29,7 +29,7 @@ public class ArchivedPanel : ComponentBase, IDisposable
         __builder.AddAttribute(7, "class", "v-icon-btn");
         __builder.AddAttribute(8, "title", "Wstecz");
         __builder.AddAttribute(9, "aria-label", "Wstecz");
-        __builder.AddAttribute(10, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, new Action(() => { { Ui.ShowLeft(LeftPanel.Chats); } })));
+        __builder.AddAttribute(10, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Ui.ShowLeft(LeftPanel.Chats)));
         __builder.AddAttribute(11, "b-rvs6jcylr0");
         __builder.OpenComponent<Icon>(12);
         __builder.AddComponentParameter(13, "Name", "back");

@@ -94,7 +94,7 @@ public class Composer : ComponentBase, IDisposable
             if (_mOpen)
             {
                 b.OpenComponent<MentionPicker>(150);
-                b.AddComponentParameter(151, "Items", (IReadOnlyList<MentionPicker.Option>)MentionItems);
+                b.AddComponentParameter(151, "Items", MentionItems);
                 b.AddComponentParameter(152, "Index", _mIndex);
                 b.AddComponentParameter(153, "OnPick", EventCallback.Factory.Create<MentionPicker.Option>(this, PickMention));
                 b.AddComponentParameter(154, "OnHover", EventCallback.Factory.Create<int>(this, i => { _mIndex = i; }));

@@ -55,7 +55,7 @@ public class Lightbox : ComponentBase, IDisposable
         {
             __builder.OpenComponent<Avatar>(18);
             __builder.AddComponentParameter(19, "User", user);
-            __builder.AddComponentParameter(20, "Size", (int)(36));
+            __builder.AddComponentParameter(20, "Size", 36);
             __builder.CloseComponent();
         }
         __builder.OpenElement(22, "div");
@@ -218,7 +218,7 @@ public class Lightbox : ComponentBase, IDisposable
                 {
                     __builder.OpenComponent<Icon>(143);
                     __builder.AddComponentParameter(144, "Name", "video");
-                    __builder.AddComponentParameter(145, "Size", (int)(16));
+                    __builder.AddComponentParameter(145, "Size", 16);
                     __builder.CloseComponent();
                 }
                 __builder.CloseElement();

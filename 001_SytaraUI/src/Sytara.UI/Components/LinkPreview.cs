@@ -113,7 +113,7 @@ public class LinkPreviewCard : ComponentBase, IDisposable
                 __builder.AddAttribute(21, "class", "lp-play");
                 __builder.OpenComponent<Icon>(22);
                 __builder.AddComponentParameter(23, "Name", "play");
-                __builder.AddComponentParameter(24, "Size", (int)(20));
+                __builder.AddComponentParameter(24, "Size", 20);
                 __builder.CloseComponent();
                 __builder.CloseElement();
             }
@@ -140,7 +140,7 @@ public class LinkPreviewCard : ComponentBase, IDisposable
         {
             __builder.OpenComponent<Icon>(36);
             __builder.AddComponentParameter(37, "Name", "link");
-            __builder.AddComponentParameter(38, "Size", (int)(14));
+            __builder.AddComponentParameter(38, "Size", 14);
             __builder.CloseComponent();
         }
         __builder.OpenElement(39, "span");

@@ -35,7 +35,7 @@ namespace Sytara.UI.Components
                 builder.AddAttribute(10, "b-90ijze57oo");
                 builder.OpenComponent<Icon>(11);
                 builder.AddComponentParameter(12, "Name", "poll");
-                builder.AddComponentParameter(13, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(14));
+                builder.AddComponentParameter(13, "Size", 14);
                 builder.CloseComponent();
                 builder.AddMarkupContent(14, "\n            ");
                 builder.AddContent(15, p.Closed ? "Głosowanie zakończone" : p.MultipleAnswers ? "Wybierz jedną lub więcej odpowiedzi" : "Wybierz jedną odpowiedź");
@@ -66,7 +66,7 @@ namespace Sytara.UI.Components
                     {
                         builder.OpenComponent<Icon>(32);
                         builder.AddComponentParameter(33, "Name", "check");
-                        builder.AddComponentParameter(34, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(12));
+                        builder.AddComponentParameter(34, "Size", 12);
                         builder.CloseComponent();
                     }
                     builder.CloseElement();
@@ -92,9 +92,9 @@ namespace Sytara.UI.Components
                         if (u is not null)
                         {
                             builder.OpenComponent<Avatar>(50);
-                            builder.AddComponentParameter(51, "User", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Sytara.Shared.SytaraUser>(u));
-                            builder.AddComponentParameter(52, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(18));
-                            builder.AddComponentParameter(53, "ShowPresence", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(false));
+                            builder.AddComponentParameter(51, "User", u);
+                            builder.AddComponentParameter(52, "Size", 18);
+                            builder.AddComponentParameter(53, "ShowPresence", false);
                             builder.AddComponentParameter(54, "Class", "pm-av");
                             builder.CloseComponent();
                         }
@@ -153,7 +153,7 @@ namespace Sytara.UI.Components
                 builder.OpenElement(91, "button");
                 builder.AddAttribute(92, "class", "pm-link strong");
                 builder.AddAttribute(93, "disabled", total == 0);
-                builder.AddAttribute(94, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ((global::System.Action)(() => this._show = true))));
+                builder.AddAttribute(94, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => this._show = true));
                 builder.AddAttribute(95, "b-90ijze57oo");
                 builder.AddMarkupContent(96, "Zobacz głosy");
                 builder.CloseElement();
@@ -164,7 +164,7 @@ namespace Sytara.UI.Components
                 {
                     builder.OpenElement(97, "div");
                     builder.AddAttribute(98, "class", "v-modal-backdrop");
-                    builder.AddAttribute(99, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ((global::System.Action)(() => this._show = false))));
+                    builder.AddAttribute(99, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => this._show = false));
                     builder.AddAttribute(100, "b-90ijze57oo");
                     builder.OpenElement(101, "div");
                     builder.AddAttribute(102, "class", "v-modal pm-modal");
@@ -190,7 +190,7 @@ namespace Sytara.UI.Components
                     builder.AddAttribute(120, "class", "v-icon-btn");
                     builder.AddAttribute(121, "title", "Zamknij");
                     builder.AddAttribute(122, "aria-label", "Zamknij");
-                    builder.AddAttribute(123, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ((global::System.Action)(() => this._show = false))));
+                    builder.AddAttribute(123, "onclick", global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => this._show = false));
                     builder.AddAttribute(124, "b-90ijze57oo");
                     builder.OpenComponent<Icon>(125);
                     builder.AddComponentParameter(126, "Name", "close");
@@ -232,9 +232,9 @@ namespace Sytara.UI.Components
                             if (u is not null)
                             {
                                 builder.OpenComponent<Avatar>(148);
-                                builder.AddComponentParameter(149, "User", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<Sytara.Shared.SytaraUser>(u));
-                                builder.AddComponentParameter(150, "Size", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Int32>(32));
-                                builder.AddComponentParameter(151, "ShowPresence", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<System.Boolean>(false));
+                                builder.AddComponentParameter(149, "User", u);
+                                builder.AddComponentParameter(150, "Size", 32);
+                                builder.AddComponentParameter(151, "ShowPresence", false);
                                 builder.CloseComponent();
                             }
                             builder.OpenElement(152, "span");

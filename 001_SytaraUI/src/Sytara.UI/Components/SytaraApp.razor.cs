@@ -61,14 +61,14 @@ public class SytaraApp : ComponentBase, IDisposable
         if (Chat is MultiOrgChatService multi)
         {
             builder.OpenComponent<ProfileCompletionDialog>(6);
-            builder.AddComponentParameter(7, "Service", (IChatService)multi.Primary);
+            builder.AddComponentParameter(7, "Service", multi.Primary);
             builder.AddComponentParameter(8, "Compact", true);
             builder.AddComponentParameter(9, "OrgName", Accounts.Primary.OrgName);
             builder.CloseComponent();
             foreach (var kv in multi.SecondaryServices)
             {
                 builder.OpenComponent<ProfileCompletionDialog>(10);
-                builder.AddComponentParameter(11, "Service", (IChatService)kv.Value);
+                builder.AddComponentParameter(11, "Service", kv.Value);
                 builder.AddComponentParameter(12, "Compact", true);
                 builder.AddComponentParameter(13, "OrgName", Accounts.Accounts.FirstOrDefault(a => a.Key == kv.Key)?.OrgName);
                 builder.SetKey(kv.Key);
@@ -192,7 +192,7 @@ public class SytaraApp : ComponentBase, IDisposable
                     builder.OpenComponent<ContactInfoPanel>(53);
                     builder.AddComponentParameter(54, "UserId", ContactNav.UserId);
                     builder.AddComponentParameter(55, "FromChatId", ContactNav.FromChatId);
-                    builder.AddComponentParameter(56, "OnClose", EventCallback.Factory.Create(this, (Action)ContactNav.Close));
+                    builder.AddComponentParameter(56, "OnClose", EventCallback.Factory.Create(this, ContactNav.Close));
                     builder.SetKey(ContactNav.UserId);
                     builder.CloseComponent();
                 }

@@ -57,8 +57,8 @@ public class VSelect : ComponentBase
         if (!string.IsNullOrEmpty(Icon))
         {
             builder.OpenComponent<Sytara.UI.Components.Icon>(15);
-            builder.AddComponentParameter(16, "Name", (object?)Icon);
-            builder.AddComponentParameter(17, "Size", (object?)16);
+            builder.AddComponentParameter(16, "Name", Icon);
+            builder.AddComponentParameter(17, "Size", 16);
             builder.CloseComponent();
         }
         if (!string.IsNullOrEmpty(Prefix))
@@ -98,8 +98,8 @@ public class VSelect : ComponentBase
         builder.AddAttribute(35, "class", "vs-chev");
         builder.AddAttribute(36, "b-a26ek0ckqq");
         builder.OpenComponent<Sytara.UI.Components.Icon>(37);
-        builder.AddComponentParameter(38, "Name", (object?)"chevron-down");
-        builder.AddComponentParameter(39, "Size", (object?)14);
+        builder.AddComponentParameter(38, "Name", "chevron-down");
+        builder.AddComponentParameter(39, "Size", 14);
         builder.CloseComponent();
         builder.CloseElement();
         builder.CloseElement();
@@ -139,8 +139,8 @@ public class VSelect : ComponentBase
                 if (sel)
                 {
                     builder.OpenComponent<Sytara.UI.Components.Icon>(59);
-                    builder.AddComponentParameter(60, "Name", (object?)"check");
-                    builder.AddComponentParameter(61, "Size", (object?)16);
+                    builder.AddComponentParameter(60, "Name", "check");
+                    builder.AddComponentParameter(61, "Size", 16);
                     builder.CloseComponent();
                 }
                 builder.CloseElement();
