@@ -40,7 +40,7 @@ namespace Sytara.UI.Components
         private Guid _navSeen;
 
         private Sytara.Shared.AutoReplySettings? _auto;
-        private string F(string id) => _flash == id ? "as-flash" : "";      // Klasa podświetlenia wiersza znalezionego w wyszukiwarce.
+        private string FlashClass(string id) => _flash == id ? "as-flash" : "";      // Klasa podświetlenia wiersza znalezionego w wyszukiwarce.
 
         private bool Working => Chat.CurrentUser is { } u
             ? u.WorkSchedule?.IsWorkingAt(DateTimeOffset.UtcNow) ?? u.IsWorkingNow
@@ -136,12 +136,12 @@ namespace Sytara.UI.Components
             try
             {
                 var info = await Chat.GetAppInfoAsync();
-                _info = new AppInfo
+                _info = new AboutInfo
                 {
-                    Version = Nz(info.ServerVersion),
-                    PrivacyUrl = Nz(info.PrivacyUrl),
-                    TermsUrl = Nz(info.TermsUrl),
-                    SupportEmail = Nz(info.ContactEmail)
+                    Version = NullIfEmpty(info.ServerVersion),
+                    PrivacyUrl = NullIfEmpty(info.PrivacyUrl),
+                    TermsUrl = NullIfEmpty(info.TermsUrl),
+                    SupportEmail = NullIfEmpty(info.ContactEmail)
                 };
             }
             catch { _info = null; }
@@ -463,7 +463,7 @@ namespace Sytara.UI.Components
             b.OpenRegion(seq);
             b.OpenElement(0, "div");
             b.AddAttribute(1, "id", "row-blocked");
-            b.AddAttribute(2, "class", "as-row as-col " + F("row-blocked"));
+            b.AddAttribute(2, "class", "as-row as-col " + FlashClass("row-blocked"));
             b.AddAttribute(3, Scope);
             b.OpenElement(4, "span");
             b.AddAttribute(5, "class", "as-head");
@@ -539,7 +539,7 @@ namespace Sytara.UI.Components
             b.OpenRegion(seq);
             b.OpenElement(0, "div");
             if (id != null) b.AddAttribute(1, "id", id);
-            b.AddAttribute(2, "class", id == null ? "v-section-label" : "v-section-label " + F(id));
+            b.AddAttribute(2, "class", id == null ? "v-section-label" : "v-section-label " + FlashClass(id));
             b.AddAttribute(3, Scope);
             b.AddContent(4, text);
             b.CloseElement();
@@ -623,7 +623,7 @@ namespace Sytara.UI.Components
             b.OpenRegion(seq);
             b.OpenElement(0, "label");
             b.AddAttribute(1, "id", id);
-            b.AddAttribute(2, "class", "as-row " + F(id));
+            b.AddAttribute(2, "class", "as-row " + FlashClass(id));
             b.AddAttribute(3, Scope);
             Tile(b, 4, icon);
             Txt(b, 5, title, note);
@@ -663,13 +663,13 @@ namespace Sytara.UI.Components
             b.CloseElement();
         };
 
-        internal static string? Nz(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
-        private AppInfo? _info;
+        internal static string? NullIfEmpty(string? s) => string.IsNullOrWhiteSpace(s) ? null : s.Trim();
+        private AboutInfo? _info;
         private const string AppVersion = "1.0";
 
         public sealed record NavRequest(string? Sub, string? Row, Guid Id);
 
-        private sealed class AppInfo
+        private sealed class AboutInfo
         {
             public string? Version { get; set; }
             public string? PrivacyUrl { get; set; }

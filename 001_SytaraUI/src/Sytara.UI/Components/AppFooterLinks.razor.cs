@@ -274,12 +274,12 @@ public class AppFooterLinks : ComponentBase
         get
         {
             Assembly entry = Assembly.GetEntryAssembly() ?? typeof(AppFooterLinks).Assembly;
-            string body = entry.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
+            string informationalVersion = entry.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion
                 ?? "1.0.0";
-            string build = body.Split('+')[0];
+            string version = informationalVersion.Split('+')[0];
             string? date = entry.GetCustomAttributes<AssemblyMetadataAttribute>()
                 .FirstOrDefault(a => a.Key == "BuildDate")?.Value;
-            return date == null ? build : $"{build} · build {date}";
+            return date == null ? version : $"{version} · build {date}";
         }
     }
 

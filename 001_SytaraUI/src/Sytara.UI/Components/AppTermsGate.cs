@@ -109,9 +109,9 @@ public class AppTermsGate : ComponentBase, IDisposable
             __builder.CloseElement();
             __builder.CloseElement();
         }
-        foreach (var (boldHead, t) in AppFooterLinks.Blocks(_info.TermsText))
+        foreach (var (isHeading, t) in AppFooterLinks.Blocks(_info.TermsText))
         {
-            if (boldHead)
+            if (isHeading)
             {
                 __builder.OpenElement(34, "h3");
                 __builder.AddAttribute(35, "b-ela2m2kakj");
@@ -142,9 +142,9 @@ public class AppTermsGate : ComponentBase, IDisposable
         else if (!string.IsNullOrWhiteSpace(_info.PrivacyText))
         {
             __builder.AddMarkupContent(48, "<h3 b-ela2m2kakj>Polityka prywatności (RODO)</h3>");
-            foreach (var (boldHead, t) in AppFooterLinks.Blocks(_info.PrivacyText))
+            foreach (var (isHeading, t) in AppFooterLinks.Blocks(_info.PrivacyText))
             {
-                if (boldHead)
+                if (isHeading)
                 {
                     __builder.OpenElement(49, "h3");
                     __builder.AddAttribute(50, "b-ela2m2kakj");

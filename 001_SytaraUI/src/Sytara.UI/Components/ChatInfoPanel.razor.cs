@@ -43,8 +43,8 @@ public partial class ChatInfoPanel : IDisposable
     private string _title = "", _desc = "";
     private bool _muteDialog;
     private bool _confirmLeave;
-    private string? _dd;
-    private bool _gp;
+    private string? _disappearingTab;
+    private bool _permissionsOpen;
 
     private bool IsSysAdmin => Chat.CurrentUser?.Role == UserRole.Admin;
 

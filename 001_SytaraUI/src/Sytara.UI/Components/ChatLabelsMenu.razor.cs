@@ -18,7 +18,7 @@ public partial class ChatLabelsMenu : ComponentBase
     private ElementReference _input;
 
     /// <summary>Listy, do których należy czat — kolory kropki na przycisku i w wierszu.</summary>
-    private List<ChatFolder> Member => Svc.Lists.Where(l => l.ChatIds.Contains(ChatId)).ToList();
+    private List<ChatFolder> ListsOfChat => Svc.Lists.Where(l => l.ChatIds.Contains(ChatId)).ToList();
 
     private static string Count(int n) => n switch
     {
@@ -31,7 +31,7 @@ public partial class ChatLabelsMenu : ComponentBase
 
     private Task Set(string listId, bool on)
     {
-        var ids = Member.Select(l => l.Id).ToHashSet();
+        var ids = ListsOfChat.Select(l => l.Id).ToHashSet();
         if (on) ids.Add(listId); else ids.Remove(listId);
         return Svc.SetChatListsAsync(ChatId, [.. ids]);
     }

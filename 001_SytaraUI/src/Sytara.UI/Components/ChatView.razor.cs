@@ -263,8 +263,8 @@ public partial class ChatView : ComponentBase, IAsyncDisposable
             var cur = Chat.GetMessages(ChatId);
             if (cur.Count > 0 && cur[0].SentAt.LocalDateTime.Date < day) break;
             if (!HasMore) break;
-            var before = await LoadOlder();
-            if (before == 0 && !HasMore) break;
+            var added = await LoadOlder();
+            if (added == 0 && !HasMore) break;
             await Task.Delay(20);
         }
         // Land on the first message of that day (it's near the top now).
@@ -359,8 +359,8 @@ public partial class ChatView : ComponentBase, IAsyncDisposable
                 return;
             }
             if (!HasMore) return; // reached the beginning — not found
-            var before = await LoadOlder();
-            if (before == 0 && !HasMore) return;
+            var added = await LoadOlder();
+            if (added == 0 && !HasMore) return;
             await Task.Delay(20);
         }
     }

@@ -26,7 +26,7 @@ public class ContactInfoPanel : ComponentBase, IDisposable
 
     private const string Scope = "b-xxuuoynsty";
 
-    private string? _dd;
+    private string? _disappearingTab;
     private async Task Close() => await OnClose.InvokeAsync();
 
     private SytaraUser? _user;
@@ -437,7 +437,7 @@ public class ContactInfoPanel : ComponentBase, IDisposable
                 {
                     builder.OpenElement(251, "button");
                     builder.AddAttribute(252, "class", "ci-row ci-link two");
-                    builder.AddAttribute(253, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _dd = "settings"));
+                    builder.AddAttribute(253, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => _disappearingTab = "settings"));
                     builder.AddAttribute(254, Scope);
                     builder.AddMarkupContent(255, "<svg viewBox=\"0 0 24 24\" width=\"18\" height=\"18\" aria-hidden=\"true\" b-xxuuoynsty><circle cx=\"12\" cy=\"12\" r=\"9\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"2\" stroke-dasharray=\"3 2.4\" b-xxuuoynsty></circle><path d=\"M12 7v5l3 2\" fill=\"none\" stroke=\"currentColor\" stroke-width=\"2\" stroke-linecap=\"round\" b-xxuuoynsty></path></svg>");
                     builder.OpenElement(256, "span");
@@ -616,12 +616,12 @@ public class ContactInfoPanel : ComponentBase, IDisposable
                 builder.AddComponentParameter(378, "OnClose", EventCallback.Factory.Create(this, () => _gallery = false));
                 builder.CloseComponent();
             }
-            if (_dd is not null && _direct is not null)
+            if (_disappearingTab is not null && _direct is not null)
             {
                 builder.OpenComponent<DisappearingDialog>(379);
                 builder.AddComponentParameter(380, "ChatId", _direct.Id);
-                builder.AddComponentParameter(381, "InitialTab", _dd);
-                builder.AddComponentParameter(382, "OnClose", EventCallback.Factory.Create(this, () => _dd = null));
+                builder.AddComponentParameter(381, "InitialTab", _disappearingTab);
+                builder.AddComponentParameter(382, "OnClose", EventCallback.Factory.Create(this, () => _disappearingTab = null));
                 builder.CloseComponent();
             }
             if (_muteDialog)

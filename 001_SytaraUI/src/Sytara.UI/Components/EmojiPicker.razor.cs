@@ -13,19 +13,19 @@ public class EmojiPicker : ComponentBase
     // Kategoryzowane emoji.
     private static readonly Cat[] Cats =
     {
-        new("Buźki", "😀", S("😀 😃 😄 😁 😆 😅 😂 🤣 😊 😇 🙂 😉 😌 😍 🥰 😘 😋 😛 😜 🤪 🤓 😎 🥳 " +
+        new("Buźki", "😀", Split("😀 😃 😄 😁 😆 😅 😂 🤣 😊 😇 🙂 😉 😌 😍 🥰 😘 😋 😛 😜 🤪 🤓 😎 🥳 " +
                               "😏 😒 😞 😔 😟 😕 🙁 😣 😫 😩 🥺 😢 😭 😤 😠 😡 🤯 😳 🥵 🥶 😱 😨 😰 " +
                               "🤗 🤔 🤭 🤫 😶 😐 😑 😬 🙄 😯 😮 😲 🥱 😴 🤤 😷 🤒")),
-        new("Gesty", "👍", S("👍 👎 👌 ✌️ 🤞 🤟 🤘 👋 🤚 ✋ 🖐️ 👏 🙌 👐 🤲 🤝 🙏 💪 👊 ✊ 👉 👈 👆 👇 ☝️ ✍️")),
-        new("Serca", "❤️", S("❤️ 🧡 💛 💚 💙 💜 🖤 🤍 🤎 💔 💕 💞 💓 💗 💖 💘 💝 ✨ 🔥 ⭐")),
-        new("Praca", "💼", S("💼 📁 📂 📅 📆 📊 📈 📉 📋 📌 📎 🖇️ ✏️ 📝 💻 🖥️ ⌨️ 🖱️ 📱 ☎️ 📞 📧 ✉️ 📦 🗂️ 🔒 🔑 💡 ⏰ ⏳")),
-        new("Symbole", "✅", S("✅ ☑️ ✔️ ❌ ❗ ❓ ⚠️ 🚫 💯 🔔 🔕 ➕ ➖ ⏩ 🔄 🆗 🆕 🎯 🏆 🎉 🎊 🚀 ☕ 🍕")),
+        new("Gesty", "👍", Split("👍 👎 👌 ✌️ 🤞 🤟 🤘 👋 🤚 ✋ 🖐️ 👏 🙌 👐 🤲 🤝 🙏 💪 👊 ✊ 👉 👈 👆 👇 ☝️ ✍️")),
+        new("Serca", "❤️", Split("❤️ 🧡 💛 💚 💙 💜 🖤 🤍 🤎 💔 💕 💞 💓 💗 💖 💘 💝 ✨ 🔥 ⭐")),
+        new("Praca", "💼", Split("💼 📁 📂 📅 📆 📊 📈 📉 📋 📌 📎 🖇️ ✏️ 📝 💻 🖥️ ⌨️ 🖱️ 📱 ☎️ 📞 📧 ✉️ 📦 🗂️ 🔒 🔑 💡 ⏰ ⏳")),
+        new("Symbole", "✅", Split("✅ ☑️ ✔️ ❌ ❗ ❓ ⚠️ 🚫 💯 🔔 🔕 ➕ ➖ ⏩ 🔄 🆗 🆕 🎯 🏆 🎉 🎊 🚀 ☕ 🍕")),
     };
 
     private sealed record Cat(string Name, string Icon, string[] Items);
 
     private Cat _cat = Cats[0];
-    private static string[] S(string s) => s.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+    private static string[] Split(string s) => s.Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

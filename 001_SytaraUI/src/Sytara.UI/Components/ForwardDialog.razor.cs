@@ -51,10 +51,10 @@ public partial class ForwardDialog : ComponentBase
     private List<string> ItemsToForward(string chatId, string messageId)
     {
         var msg = Chat.GetMessage(chatId, messageId);
-        var album = msg?.AlbumId;
-        if (album == null) return new List<string> { messageId };
+        var albumId = msg?.AlbumId;
+        if (albumId == null) return new List<string> { messageId };
         return Chat.GetMessages(chatId)
-            .Where(x => x.AlbumId == album && x.SenderId == msg!.SenderId
+            .Where(x => x.AlbumId == albumId && x.SenderId == msg!.SenderId
                         && !x.Deleted && x.Kind != MessageKind.System)
             .OrderBy(x => x.SentAt).Select(x => x.Id).DefaultIfEmpty(messageId).ToList();
     }

@@ -29,7 +29,7 @@ public class GroupPermissionsPanel : ComponentBase, IDisposable
 
     const string Scope = "b-tlkfhlz7bp";
 
-    GroupPermissions _p = new();
+    GroupPermissions _perms = new();
     List<JoinRequestInfo> _requests = [];
 
     Chat? ChatObj      => ChatId is null ? null : Chat.GetChat(ChatId);
@@ -43,7 +43,7 @@ public class GroupPermissionsPanel : ComponentBase, IDisposable
     protected override async Task OnInitializedAsync()
     {
         Chat.Changed += Refresh;
-        _p = ChatObj is { } c ? GroupPermissions.From(c) : Clone(Value ?? new());
+        _perms = ChatObj is { } c ? GroupPermissions.From(c) : Clone(Value ?? new());
         if (ChatId is not null && CanManage)
         {
             var rs = await Chat.GetJoinRequestsAsync(ChatId);
@@ -53,7 +53,7 @@ public class GroupPermissionsPanel : ComponentBase, IDisposable
 
     void Refresh() => _ = InvokeAsync(async () =>
     {
-        if (ChatObj is { } c) _p = GroupPermissions.From(c);
+        if (ChatObj is { } c) _perms = GroupPermissions.From(c);
         if (ChatId is not null && CanManage && Chat.PendingJoinRequests(ChatId) != _requests.Count)
         {
             var rs = await Chat.GetJoinRequestsAsync(ChatId);
@@ -122,20 +122,20 @@ public class GroupPermissionsPanel : ComponentBase, IDisposable
         b.AddMarkupContent(30, "<div class=\"gp-sub\" b-tlkfhlz7bp>Członkowie mogą:</div>");
         b.AddContent(31, Toggle("Edytuj ustawienia grupy",
             "Nazwa, ikona, opis, czas znikających wiadomości oraz przypinanie wiadomości.",
-            _p.MembersCanEditSettings, v => _p.MembersCanEditSettings = v));
+            _perms.MembersCanEditSettings, v => _perms.MembersCanEditSettings = v));
         b.AddContent(33, Toggle("Wysyłanie nowych wiadomości",
             "Wyłączone – wiadomości wysyłają tylko administratorzy (ogłoszenia).",
-            _p.MembersCanSend, v => _p.MembersCanSend = v));
+            _perms.MembersCanSend, v => _perms.MembersCanSend = v));
         b.AddContent(35, Toggle("Dodawanie innych członków", null,
-            _p.MembersCanAddOthers, v => _p.MembersCanAddOthers = v));
+            _perms.MembersCanAddOthers, v => _perms.MembersCanAddOthers = v));
         b.AddContent(37, Toggle("Zaproś za pomocą linku",
             "Członkowie mogą udostępniać link zaproszenia do grupy.",
-            _p.MembersCanInviteLink, v => _p.MembersCanInviteLink = v));
+            _perms.MembersCanInviteLink, v => _perms.MembersCanInviteLink = v));
 
         b.AddMarkupContent(39, "<div class=\"gp-label\" b-tlkfhlz7bp>Uprawnienia administratorów</div>");
         b.AddContent(40, Toggle("Zatwierdzanie nowych członków",
             "Gdy włączone, administratorzy muszą zatwierdzić osoby dołączające przez link.",
-            _p.ApproveNewMembers, v => _p.ApproveNewMembers = v));
+            _perms.ApproveNewMembers, v => _perms.ApproveNewMembers = v));
 
         if (ChatId is not null && CanLink)
         {
@@ -196,7 +196,7 @@ public class GroupPermissionsPanel : ComponentBase, IDisposable
             }
         }
 
-        if (ChatId is not null && CanManage && (_p.ApproveNewMembers || _requests.Count > 0))
+        if (ChatId is not null && CanManage && (_perms.ApproveNewMembers || _requests.Count > 0))
         {
             b.OpenElement(87, "div");
             b.AddAttribute(88, "class", "gp-label");
@@ -316,11 +316,11 @@ public class GroupPermissionsPanel : ComponentBase, IDisposable
     async Task Change(Action<bool> set, bool v)
     {
         set(v);
-        if (ChatId is null) { await ValueChanged.InvokeAsync(Clone(_p)); return; }
+        if (ChatId is null) { await ValueChanged.InvokeAsync(Clone(_perms)); return; }
         _busy = true;
-        _msg = await Chat.SetGroupPermissionsAsync(ChatId, _p);
+        _msg = await Chat.SetGroupPermissionsAsync(ChatId, _perms);
         _busy = false;
-        if (_msg is not null && ChatObj is { } c) _p = GroupPermissions.From(c);
+        if (_msg is not null && ChatObj is { } c) _perms = GroupPermissions.From(c);
     }
 
     // -----------------------------------------------------------------

@@ -25,7 +25,7 @@ public class LinkPreviewCard : ComponentBase, IDisposable
     [Parameter] public EventCallback<bool> OnLoaded { get; set; }
 
     private string? _loadedUrl;
-    private LinkPreview? _p;
+    private LinkPreview? _preview;
     private bool _loading;
     private bool _imgFailed;
     private bool _iconFailed;
@@ -44,7 +44,7 @@ public class LinkPreviewCard : ComponentBase, IDisposable
     {
         if (!Prefs.Data.LinkPreviews || string.IsNullOrEmpty(Url))
         {
-            _p = null;
+            _preview = null;
             _loadedUrl = null;
             return;
         }
@@ -58,12 +58,12 @@ public class LinkPreviewCard : ComponentBase, IDisposable
         {
             // podgląd nie jest gotowy od razu - szkielet karty do czasu odpowiedzi
             _loading = true;
-            _p = null;
+            _preview = null;
             StateHasChanged();
         }
         var p = await t;
         if (url != _loadedUrl) return;             // Url zmienił się w międzyczasie
-        _p = p;
+        _preview = p;
         _loading = false;
 
         await OnLoaded.InvokeAsync(p != null);
@@ -83,7 +83,7 @@ public class LinkPreviewCard : ComponentBase, IDisposable
             return;
         }
 
-        var p = _p;
+        var p = _preview;
         if (p == null || (p.Title == null && p.SiteName == null)) return;
 
         __builder.OpenElement(4, "a");

@@ -546,10 +546,10 @@ public class LoginScreen : ComponentBase, IDisposable
         _orgError = null;
         _busy = true;
         var url = AccountManager.ParseAddress(_orgAddr).Item1;
-        var id = await AccountManager.FetchIdentityAsync(url);
+        var identity = await AccountManager.FetchIdentityAsync(url);
         _busy = false;
-        if (id is null) { _orgError = "Nie znaleziono serwera SYTARA pod tym adresem."; return; }
-        await Accounts.SetPrimaryServerAsync(url, id);
+        if (identity is null) { _orgError = "Nie znaleziono serwera SYTARA pod tym adresem."; return; }
+        await Accounts.SetPrimaryServerAsync(url, identity);
         await Accounts.ReloadAppAsync();       // nowy adres → przeładowanie aplikacji
     }
     private async Task AfterSignIn()

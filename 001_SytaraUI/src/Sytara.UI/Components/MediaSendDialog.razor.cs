@@ -115,9 +115,9 @@ public partial class MediaSendDialog : ComponentBase, IAsyncDisposable
             {
                 _index = 0;
                 _hd = Prefs.Data.MediaQuality != MediaQuality.Compressed;
-                if (string.IsNullOrWhiteSpace(_caption) && TakeComposerText is { } take2)
+                if (string.IsNullOrWhiteSpace(_caption) && TakeComposerText is { } takeText)
                 {
-                    var prefix = take2(ChatId);
+                    var prefix = takeText(ChatId);
                     if (prefix is { Length: > 0 }) _caption = prefix;
                 }
             }

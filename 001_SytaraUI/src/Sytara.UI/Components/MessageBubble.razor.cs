@@ -971,7 +971,7 @@ public class MessageBubble : ComponentBase, IAsyncDisposable
         {
             try
             {
-                var r = (await Chat.JoinGroupByLinkAsync(href)).Item1;
+                var r = (await Chat.JoinGroupByLinkAsync(href)).Result;
                 if (r is { ChatId: not null and not "", Status: "joined" or "member" })
                 {
                     Ui.OpenChat(r.ChatId);

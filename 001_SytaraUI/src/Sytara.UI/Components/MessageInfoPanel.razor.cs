@@ -15,7 +15,7 @@ public class MessageInfoPanel : ComponentBase, IDisposable
     [Inject] private IChatService Chat { get; set; } = default!;
 
     private Message? _msg;
-    private MessageReceipts? _r;
+    private MessageReceipts? _receipts;
     private string? _error;
     private bool _direct, _loading;
     private MessageStatus? _lastStatus;
@@ -81,17 +81,17 @@ public class MessageInfoPanel : ComponentBase, IDisposable
             builder.AddContent(34, _error);
             builder.CloseElement();
         }
-        else if (_r is null)
+        else if (_receipts is null)
         {
             builder.AddMarkupContent(35, "<div class=\"csp-empty\">Wczytywanie…</div>");
         }
         else if (_direct)
         {
-            var read = _r.ReadBy.FirstOrDefault();
+            var read = _receipts.ReadBy.FirstOrDefault();
             var readText = read is not null
                 ? When(read.At)
-                : _r.ReceiptsHidden ? "Potwierdzenia odczytu są wyłączone" : "—";
-            var deliveredAt = _r.DeliveredTo.FirstOrDefault()?.At ?? _r.ReadBy.FirstOrDefault()?.At;
+                : _receipts.ReceiptsHidden ? "Potwierdzenia odczytu są wyłączone" : "—";
+            var deliveredAt = _receipts.DeliveredTo.FirstOrDefault()?.At ?? _receipts.ReadBy.FirstOrDefault()?.At;
             var deliveredText = deliveredAt is { } at ? When(at) : "—";
 
             builder.OpenElement(36, "div");
@@ -135,7 +135,7 @@ public class MessageInfoPanel : ComponentBase, IDisposable
         }
         else
         {
-            if (_r.ReceiptsHidden)
+            if (_receipts.ReceiptsHidden)
             {
                 builder.AddMarkupContent(60, "<div class=\"mip-note\">Wyłączyłeś potwierdzenia odczytu, więc nie widzisz, kto przeczytał wiadomość.</div>");
             }
@@ -145,7 +145,7 @@ public class MessageInfoPanel : ComponentBase, IDisposable
                 builder.AddComponentParameter(62, "Title", "Odczytano przez");
                 builder.AddComponentParameter(63, "Icon", "check-double");
                 builder.AddComponentParameter(64, "Read", true);
-                builder.AddComponentParameter(65, "Items", _r.ReadBy);
+                builder.AddComponentParameter(65, "Items", _receipts.ReadBy);
                 builder.AddComponentParameter(66, "Svc", Chat);
                 builder.CloseComponent();
             }
@@ -153,13 +153,13 @@ public class MessageInfoPanel : ComponentBase, IDisposable
             builder.OpenComponent<MessageInfoSection>(67);
             builder.AddComponentParameter(68, "Title", "Dostarczono do");
             builder.AddComponentParameter(69, "Icon", "check-double");
-            builder.AddComponentParameter(70, "Items", _r.DeliveredTo);
+            builder.AddComponentParameter(70, "Items", _receipts.DeliveredTo);
             builder.AddComponentParameter(71, "Svc", Chat);
             builder.CloseComponent();
 
-            if (_r.Pending.Count > 0)
+            if (_receipts.Pending.Count > 0)
             {
-                var pending = _r.Pending.Select(p => new ReceiptEntry(p, default)).ToList();
+                var pending = _receipts.Pending.Select(p => new ReceiptEntry(p, default)).ToList();
                 builder.OpenComponent<MessageInfoSection>(72);
                 builder.AddComponentParameter(73, "Title", "Oczekuje");
                 builder.AddComponentParameter(74, "Icon", "check");
@@ -188,8 +188,8 @@ public class MessageInfoPanel : ComponentBase, IDisposable
         _loading = true;
         try
         {
-            _r = await Chat.GetMessageReceiptsAsync(ChatId, MessageId);
-            _error = _r is null ? "Informacje o wiadomości są niedostępne." : null;
+            _receipts = await Chat.GetMessageReceiptsAsync(ChatId, MessageId);
+            _error = _receipts is null ? "Informacje o wiadomości są niedostępne." : null;
         }
         catch
         {

@@ -20,7 +20,7 @@ public class PinnedBar : ComponentBase, IDisposable
     private int _index;           // aktualnie wyświetlona przypięta (0 = najnowsza)
     private bool _menu;           // mały kapsuła-menu pod przyciskiem rozwinięcia
     private bool _all;            // okno „wszystkie przypięte wiadomości”
-    private string? _for;         // ostatni pobrany czat (żeby nie ładować w kółko)
+    private string? _loadedChatId;         // ostatni pobrany czat (żeby nie ładować w kółko)
 
     private IReadOnlyList<PinInfo> Pins => Chat.GetCachedPins(ChatId)
         .Where(p => p.ExpiresAt == null || p.ExpiresAt > DateTimeOffset.UtcNow)
@@ -35,8 +35,8 @@ public class PinnedBar : ComponentBase, IDisposable
 
     protected override async Task OnParametersSetAsync()
     {
-        if (_for == ChatId) return;
-        _for = ChatId;
+        if (_loadedChatId == ChatId) return;
+        _loadedChatId = ChatId;
         _index = 0; _menu = false; _all = false;
         try { await Chat.GetPinsAsync(ChatId); } catch { }
     }

@@ -392,11 +392,11 @@ public class ProfileCompletionDialog : ComponentBase, IDisposable
     private async Task Save()
     {
         _error = null; _saved = null; _busy = true;
-        var (s, ok) = await Svc.CompleteProfileAsync(new ProfileCompletion(
+        var (s, error) = await Svc.CompleteProfileAsync(new ProfileCompletion(
             _name.Trim(), _job.Trim(), _dept.Trim(),
             _email.Trim().Length == 0 ? null : _email.Trim()));
         _busy = false;
-        if (s is null) { _error = ok ?? "Nie udało się zapisać danych"; return; }
+        if (s is null) { _error = error ?? "Nie udało się zapisać danych"; return; }
         _status = s;
         _saved = s.Status == AccountStatus.Pending
             ? "Zapisano – administrator zobaczy zaktualizowane dane."

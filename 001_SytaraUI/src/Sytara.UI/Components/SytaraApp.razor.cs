@@ -269,7 +269,7 @@ public class SytaraApp : ComponentBase, IDisposable
             }
         }
         await ApplyFontScaleAsync();
-        if (_appliedDark is not bool dse || dse != Ui.DarkMode)
+        if (_appliedDark is not bool applied || applied != Ui.DarkMode)
         {
             _appliedDark = Ui.DarkMode;
             try { await JS.InvokeVoidAsync("sytara.setTheme", Ui.DarkMode); } catch { }
@@ -287,7 +287,7 @@ public class SytaraApp : ComponentBase, IDisposable
         ViewPersistence.PendingJoinLink = null;
         try
         {
-            var result = (await Chat.JoinGroupByLinkAsync(link)).Item1;
+            var result = (await Chat.JoinGroupByLinkAsync(link)).Result;
             if (result is not null
                 && result.Status == "joined"
                 && !string.IsNullOrEmpty(result.ChatId))

@@ -158,11 +158,11 @@ public class UserStatusBlock : ComponentBase
     {
         DateTimeOffset local = t.ToLocalTime();
         DateTime day = local.Date;
-        DateTime now = DateTime.Today;
-        if (day == now) return $"dziś o {local:H:mm}";
-        if (day == now.AddDays(1)) return $"jutro o {local:H:mm}";
-        if (day == now.AddDays(-1)) return $"wczoraj o {local:H:mm}";
-        if (Math.Abs((day - now).TotalDays) < 7)
+        DateTime today = DateTime.Today;
+        if (day == today) return $"dziś o {local:H:mm}";
+        if (day == today.AddDays(1)) return $"jutro o {local:H:mm}";
+        if (day == today.AddDays(-1)) return $"wczoraj o {local:H:mm}";
+        if (Math.Abs((day - today).TotalDays) < 7)
             return local.ToString("dddd 'o' H:mm", new System.Globalization.CultureInfo("pl-PL"));
         return local.ToString("dd.MM.yyyy 'o' H:mm");
     }

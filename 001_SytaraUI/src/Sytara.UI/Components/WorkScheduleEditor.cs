@@ -24,9 +24,9 @@ public class WorkScheduleEditor : ComponentBase, IDisposable
     private Sytara.UI.Services.IChatService Chat => AccountService ?? RootChat;
 
     private System.Collections.Generic.IEnumerable<Sytara.Shared.WorkDay> Ordered =>
-        _s.Days.OrderBy(d => ((int)d.Day + 6) % 7);
+        _schedule.Days.OrderBy(d => ((int)d.Day + 6) % 7);
 
-    private Sytara.Shared.WorkSchedule _s = Sytara.Shared.WorkSchedule.Default();
+    private Sytara.Shared.WorkSchedule _schedule = Sytara.Shared.WorkSchedule.Default();
     private bool _dirty, _saving, _saved;
     private string? _error;
 
@@ -70,10 +70,10 @@ public class WorkScheduleEditor : ComponentBase, IDisposable
         builder.OpenElement(27, "input");
         builder.AddAttribute(28, "type", "checkbox");
         builder.AddAttribute(29, "class", "ws-switch");
-        builder.AddAttribute(30, "checked", _s.Enabled);
+        builder.AddAttribute(30, "checked", _schedule.Enabled);
         builder.AddAttribute(31, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e =>
         {
-            _s.Enabled = e.Value is true;
+            _schedule.Enabled = e.Value is true;
             _dirty = true;
         }));
         builder.AddAttribute(32, "aria-label", "Korzystaj z grafiku pracy");
@@ -81,7 +81,7 @@ public class WorkScheduleEditor : ComponentBase, IDisposable
         builder.CloseElement();
         builder.CloseElement();
 
-        if (_s.Enabled)
+        if (_schedule.Enabled)
         {
             builder.OpenElement(34, "div");
             builder.AddAttribute(35, "class", "ws-days");
@@ -248,7 +248,7 @@ public class WorkScheduleEditor : ComponentBase, IDisposable
     private void Load()
     {
         var wh = Chat.CurrentUser?.WorkSchedule;
-        _s = wh is null
+        _schedule = wh is null
             ? Sytara.Shared.WorkSchedule.Default()
             : new Sytara.Shared.WorkSchedule
             {
@@ -258,7 +258,7 @@ public class WorkScheduleEditor : ComponentBase, IDisposable
             };
         // Wszystkie siedem dni zawsze ma być na liście.
         foreach (var d in System.Enum.GetValues<System.DayOfWeek>())
-            if (_s.Days.All(x => x.Day != d)) _s.Days.Add(new Sytara.Shared.WorkDay { Day = d, Active = false });
+            if (_schedule.Days.All(x => x.Day != d)) _schedule.Days.Add(new Sytara.Shared.WorkDay { Day = d, Active = false });
         _dirty = false;
         _error = null;
     }
@@ -272,8 +272,8 @@ public class WorkScheduleEditor : ComponentBase, IDisposable
 
     private void CopyMonday()
     {
-        var pn = _s.Days.First(d => d.Day == System.DayOfWeek.Monday);
-        foreach (var d in _s.Days.Where(d => d.Day is >= System.DayOfWeek.Tuesday and <= System.DayOfWeek.Friday))
+        var pn = _schedule.Days.First(d => d.Day == System.DayOfWeek.Monday);
+        foreach (var d in _schedule.Days.Where(d => d.Day is >= System.DayOfWeek.Tuesday and <= System.DayOfWeek.Friday))
         {
             d.Active = pn.Active; d.Start = pn.Start; d.End = pn.End;
         }
@@ -282,8 +282,8 @@ public class WorkScheduleEditor : ComponentBase, IDisposable
 
     private void ResetDefault()
     {
-        var enabled = _s.Enabled;
-        _s = Sytara.Shared.WorkSchedule.Default(); _s.Enabled = enabled;
+        var enabled = _schedule.Enabled;
+        _schedule = Sytara.Shared.WorkSchedule.Default(); _schedule.Enabled = enabled;
         _dirty = true;
     }
 
@@ -293,18 +293,18 @@ public class WorkScheduleEditor : ComponentBase, IDisposable
         _error = null;
         try
         {
-            await Chat.SetWorkScheduleAsync(_s);
+            await Chat.SetWorkScheduleAsync(_schedule);
             // Lokalna kopia usera od razu pokazuje nowy status bez czekania na powtórkę od serwera.
             var me = Chat.CurrentUser;
             if (me is not null)
             {
                 me.WorkSchedule = new Sytara.Shared.WorkSchedule
                 {
-                    Enabled = _s.Enabled,
-                    TimeZone = _s.TimeZone,
-                    Days = _s.Days.Select(d => new Sytara.Shared.WorkDay { Day = d.Day, Active = d.Active, Start = d.Start, End = d.End }).ToList()
+                    Enabled = _schedule.Enabled,
+                    TimeZone = _schedule.TimeZone,
+                    Days = _schedule.Days.Select(d => new Sytara.Shared.WorkDay { Day = d.Day, Active = d.Active, Start = d.Start, End = d.End }).ToList()
                 };
-                me.IsWorkingNow = _s.IsWorkingAt(System.DateTimeOffset.UtcNow);
+                me.IsWorkingNow = _schedule.IsWorkingAt(System.DateTimeOffset.UtcNow);
             }
             _dirty = false;
             _saved = true;

@@ -350,7 +350,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     public Task<int> AdminRevokeAllSessionsAsync(string userId) => AdminCall<int>("RevokeAllUserSessions", userId);
     public Task AdminRevokeSessionAsync(string userId, string sessionId) => AdminCall("RevokeUserSession", userId, sessionId);
     public async Task<UserStatusInfo?> GetUserStatusAsync(string userId)
-        => (await DisInvoke<UserStatusInfo>("GetUserStatus", userId)).Value;
+        => (await InvokeOrError<UserStatusInfo>("GetUserStatus", userId)).Value;
 
     /// <summary>Względne URL-e z API zamienia na absolutne.</summary>
     private string? AbsoluteUrl(string? u)
@@ -505,7 +505,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
         hub.On<string, string>("Typing", OnTyping);
         hub.On<string, string, string>("TypingKind", OnTypingKind);
         hub.On<string>("ReceiptsChanged", c => _receiptsChanged?.Invoke(c));
-        RegisterChat2Handlers(hub);
+        RegisterListsAndClearHandlers(hub);
         RegisterCompaniesHandlers(hub);
         RegisterPinsHandlers(hub);
         RegisterContactsHandlers(hub);
@@ -568,7 +568,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
         _hub = hub;
         await hub.StartAsync();
         HubConnected?.Invoke(hub);
-        OnSessionStartedChat2();
+        OnSessionStartedListsAndHistory();
         OnSessionStartedCompanies();
         OnSessionStartedPins();
         OnSessionStartedContacts();
@@ -1023,13 +1023,13 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     static string CleanError(Exception ex)
     { var m = ex.Message; var i = m.IndexOf("HubException: ", StringComparison.Ordinal); return i < 0 ? m : m[(i + 14)..]; }
 
-    private async Task<string?> DisInvoke(string method, params object?[] args)
+    private async Task<string?> InvokeOrError(string method, params object?[] args)
     {
         if (_hub is null) return "Brak połączenia z serwerem";
         try { await _hub.InvokeCoreAsync(method, args); return null; }
         catch (Exception ex) { return CleanError(ex); }
     }
-    private async Task<(T? Value, string? Error)> DisInvoke<T>(string method, params object?[] args)
+    private async Task<(T? Value, string? Error)> InvokeOrError<T>(string method, params object?[] args)
     {
         if (_hub is null) return (default, "Brak połączenia z serwerem");
         try { return (await _hub.InvokeCoreAsync<T>(method, args), null); }
@@ -1037,27 +1037,27 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     }
 
     // ── Ochrona rozmów ──
-    public Task<string?> SetDisappearingAsync(string chatId, int seconds) => DisInvoke("SetDisappearing", chatId, seconds);
-    public Task<string?> SetDisappearExemptAsync(string chatId, IEnumerable<string> userIds) => DisInvoke("SetDisappearExempt", chatId, userIds.ToList());
+    public Task<string?> SetDisappearingAsync(string chatId, int seconds) => InvokeOrError("SetDisappearing", chatId, seconds);
+    public Task<string?> SetDisappearExemptAsync(string chatId, IEnumerable<string> userIds) => InvokeOrError("SetDisappearExempt", chatId, userIds.ToList());
     public async Task<DisappearedPage?> GetDisappearedAsync(string chatId, DateTimeOffset? from, DateTimeOffset? to, string? beforeId, int take = 50)
-        => (await DisInvoke<DisappearedPage>("GetDisappearedMessages", chatId, from, to, beforeId, take)).Value;
+        => (await InvokeOrError<DisappearedPage>("GetDisappearedMessages", chatId, from, to, beforeId, take)).Value;
     public async Task<int> RestoreDisappearedAsync(string chatId, IEnumerable<string>? ids)
-    { var r = await DisInvoke<int>("RestoreDisappeared", chatId, ids is null ? null : ids.ToList()); return r.Error is null ? r.Value : -1; }
+    { var r = await InvokeOrError<int>("RestoreDisappeared", chatId, ids is null ? null : ids.ToList()); return r.Error is null ? r.Value : -1; }
 
     // ── Uprawnienia grup i link wejściowy ──
-    public Task<string?> SetGroupPermissionsAsync(string chatId, GroupPermissions permissions) => DisInvoke("SetGroupPermissions", chatId, permissions);
-    public async Task<string?> GetGroupInviteLinkAsync(string chatId) => (await DisInvoke<string>("GetGroupInviteLink", chatId)).Value;
-    public async Task<string?> RevokeGroupInviteLinkAsync(string chatId, bool renew) => (await DisInvoke<string>("RevokeGroupInviteLink", chatId, renew)).Value;
+    public Task<string?> SetGroupPermissionsAsync(string chatId, GroupPermissions permissions) => InvokeOrError("SetGroupPermissions", chatId, permissions);
+    public async Task<string?> GetGroupInviteLinkAsync(string chatId) => (await InvokeOrError<string>("GetGroupInviteLink", chatId)).Value;
+    public async Task<string?> RevokeGroupInviteLinkAsync(string chatId, bool renew) => (await InvokeOrError<string>("RevokeGroupInviteLink", chatId, renew)).Value;
     public async Task<(JoinLinkResult? Result, string? Error)> JoinGroupByLinkAsync(string linkOrToken)
-        => await DisInvoke<JoinLinkResult>("JoinGroupByLink", linkOrToken);
+        => await InvokeOrError<JoinLinkResult>("JoinGroupByLink", linkOrToken);
     public async Task<IReadOnlyList<JoinRequestInfo>> GetJoinRequestsAsync(string chatId)
-    { var (v, _) = await DisInvoke<List<JoinRequestInfo>>("GetJoinRequests", chatId); _joinPending[chatId] = v?.Count ?? 0; return v ?? []; }
-    public Task ResolveJoinRequestAsync(string chatId, string requestId, bool approve) => DisInvoke("ResolveJoinRequest", chatId, requestId, approve);
+    { var (v, _) = await InvokeOrError<List<JoinRequestInfo>>("GetJoinRequests", chatId); _joinPending[chatId] = v?.Count ?? 0; return v ?? []; }
+    public Task ResolveJoinRequestAsync(string chatId, string requestId, bool approve) => InvokeOrError("ResolveJoinRequest", chatId, requestId, approve);
 
     // ── Nowa grupa z historią ──
     public async Task<(Chat? Chat, string? Error)> CreateGroupExAsync(NewGroupRequest request)
     {
-        var (chat, err) = await DisInvoke<Chat>("CreateGroupEx", request);
+        var (chat, err) = await InvokeOrError<Chat>("CreateGroupEx", request);
         if (chat is not null) OnChatUpserted(chat);
         return (chat, err);
     }
@@ -1092,10 +1092,10 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     }
     public async Task RespondEventAsync(string chatId, string messageId, string? answer)
     {
-        var m = GetMessage(chatId, messageId)?.Event;
-        if (m is not null)
+        var ev = GetMessage(chatId, messageId)?.Event;
+        if (ev is not null)
         {
-            if (string.IsNullOrEmpty(answer)) m.Responses.Remove(MeId); else m.Responses[MeId] = answer;
+            if (string.IsNullOrEmpty(answer)) ev.Responses.Remove(MeId); else ev.Responses[MeId] = answer;
             Notify();
         }
         await Invoke("RespondEvent", chatId, messageId, answer);
@@ -1979,13 +1979,13 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
     // ── Firma: kontakty osobiste ──
     private bool _savedLoaded;
 
-    private void RegisterChat2Handlers(HubConnection hub)
+    private void RegisterListsAndClearHandlers(HubConnection hub)
     {
         hub.On<List<ChatFolder>>("ListsChanged", lists => { ApplyLists(lists); Notify(); });
         hub.On<string>("ChatCleared", chatId => { List(chatId).Clear(); _historyDone.Add(chatId); Notify(); });
     }
 
-    private void OnSessionStartedChat2()
+    private void OnSessionStartedListsAndHistory()
     {
         _historyDone.Clear();
         Sytara.UI.Components.ChatView.s_done.Clear();

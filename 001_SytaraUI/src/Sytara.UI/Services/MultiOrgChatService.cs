@@ -152,7 +152,7 @@ public sealed class MultiOrgChatService : IChatService
     readonly Dictionary<string, View> _views = new();
     readonly HashSet<string> _wasSignedIn = new();
 
-    View V(string key) => _views[key];
+    View ViewOf(string key) => _views[key];
 
     public event Action? Changed;
     public event Action<string, string>? Typing;
@@ -268,12 +268,12 @@ public sealed class MultiOrgChatService : IChatService
 
     List<SytaraUser> SecUsers(string key)
     {
-        var v = V(key); return v.Users ??= _sec[key].Users.Select(u => Map(key, u)).ToList();
+        var v = ViewOf(key); return v.Users ??= _sec[key].Users.Select(u => Map(key, u)).ToList();
     }
 
     List<Chat> SecChats(string key)
     {
-        var v = V(key); return v.Chats ??= _sec[key].Chats.Select(c => Map(key, c)).ToList();
+        var v = ViewOf(key); return v.Chats ??= _sec[key].Chats.Select(c => Map(key, c)).ToList();
     }
 
     public IReadOnlyList<SytaraUser> Users =>
@@ -284,7 +284,7 @@ public sealed class MultiOrgChatService : IChatService
     public IReadOnlyList<ChatFolder> Lists =>
         _primary.Lists.Concat(_sec.Keys.SelectMany(k =>
         {
-            var v = V(k); return v.Lists ??= MapList(k, _sec[k].Lists).ToList();
+            var v = ViewOf(k); return v.Lists ??= MapList(k, _sec[k].Lists).ToList();
         })).ToList();
 
     public SytaraUser? GetUser(string id) => Sec(id) is var (k, svc)
@@ -296,7 +296,7 @@ public sealed class MultiOrgChatService : IChatService
     public IReadOnlyList<Message> GetMessages(string chatId)
     {
         if (Sec(chatId) is not var (k, svc)) return _primary.GetMessages(chatId);
-        var v = V(k);
+        var v = ViewOf(k);
         if (!v.Messages.TryGetValue(chatId, out var list))
             v.Messages[chatId] = list = MapList(k, svc.GetMessages(Strip(k, chatId)));
         return list;
@@ -529,7 +529,7 @@ public sealed class MultiOrgChatService : IChatService
     {
         if (Sec(userId) is not var (key, svc)) return _primary.OpenDirect(userId);
         var c = Map(key, svc.OpenDirect(Strip(key, userId)));
-        V(key).Invalidate();
+        ViewOf(key).Invalidate();
         if (c.Id.Contains("tmp-")) _pendingTemp[c.Id] = (key, Strip(key, userId));
         return c;
     }
@@ -551,7 +551,7 @@ public sealed class MultiOrgChatService : IChatService
     {
         if (key == null) return c;
         var m = Map(key, c);
-        V(key).Invalidate();
+        ViewOf(key).Invalidate();
         if (m.Id.Contains("tmp-")) _pendingTemp[m.Id] = (key, null);
         return m;
     }
@@ -575,7 +575,7 @@ public sealed class MultiOrgChatService : IChatService
         request.MemberIds.RemoveAll(i => Sec(i)?.Key != t.Key);
         var r = await t.Svc.CreateGroupExAsync(Unmap(t.Key, request));
         var (c, err) = r;
-        V(t.Key).Invalidate();
+        ViewOf(t.Key).Invalidate();
         return (c == null ? null : Map(t.Key, c), err);
     }
 

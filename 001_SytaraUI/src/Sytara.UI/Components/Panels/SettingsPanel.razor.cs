@@ -27,7 +27,7 @@ public class SettingsPanel : ComponentBase, IDisposable
     /// <summary>Wyróżnia wiersz, na który prowadziła wyszukiwarka —
     /// „lądowanie w wierszu” (ADR 0029).</summary>
     private string? _flash;
-    private string F(string id) => _flash == id ? "st-flash" : "";
+    private string FlashClass(string id) => _flash == id ? "st-flash" : "";
 
     private AdvancedSettingsPanel.NavRequest? _advNav;       // drill z wyszukiwarki → wiersz w ustawieniach zaawansowanych (ADR 0029)
 
@@ -100,7 +100,7 @@ public class SettingsPanel : ComponentBase, IDisposable
         {
             builder.OpenElement(30, "button");
             builder.AddAttribute(31, "id", "st-me");
-            builder.AddAttribute(32, "class", "v-card st-me " + F("st-me"));
+            builder.AddAttribute(32, "class", "v-card st-me " + FlashClass("st-me"));
             builder.AddAttribute(33, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenProfile));
             builder.AddAttribute(34, "title", "Profil i konta");
             builder.AddAttribute(35, Scope);
@@ -160,7 +160,7 @@ public class SettingsPanel : ComponentBase, IDisposable
 
         builder.OpenElement(68, "div");
         builder.AddAttribute(69, "id", "row-dnd");
-        builder.AddAttribute(70, "class", "st-row st-col " + F("row-dnd"));
+        builder.AddAttribute(70, "class", "st-row st-col " + FlashClass("row-dnd"));
         builder.AddAttribute(71, Scope);
         builder.OpenElement(72, "span");
         builder.AddAttribute(73, "class", "st-head");
@@ -224,7 +224,7 @@ public class SettingsPanel : ComponentBase, IDisposable
 
         builder.OpenElement(120, "div");
         builder.AddAttribute(121, "id", "row-auto");
-        builder.AddAttribute(122, "class", "st-row " + F("row-auto"));
+        builder.AddAttribute(122, "class", "st-row " + FlashClass("row-auto"));
         builder.AddAttribute(123, Scope);
         builder.OpenElement(124, "span");
         builder.AddAttribute(125, "class", "st-tile");
@@ -274,7 +274,7 @@ public class SettingsPanel : ComponentBase, IDisposable
 
         builder.OpenElement(157, "button");
         builder.AddAttribute(158, "id", "row-work");
-        builder.AddAttribute(159, "class", "st-row st-link " + F("row-work"));
+        builder.AddAttribute(159, "class", "st-row st-link " + FlashClass("row-work"));
         builder.AddAttribute(160, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenAdv("work", null)));
         builder.AddAttribute(161, Scope);
         builder.OpenElement(162, "span");
@@ -313,7 +313,7 @@ public class SettingsPanel : ComponentBase, IDisposable
 
         builder.OpenElement(186, "label");
         builder.AddAttribute(187, "id", "row-notify");
-        builder.AddAttribute(188, "class", "st-row " + F("row-notify"));
+        builder.AddAttribute(188, "class", "st-row " + FlashClass("row-notify"));
         builder.AddAttribute(189, Scope);
         builder.OpenElement(190, "span");
         builder.AddAttribute(191, "class", "st-tile");
@@ -351,7 +351,7 @@ public class SettingsPanel : ComponentBase, IDisposable
 
         builder.OpenElement(213, "label");
         builder.AddAttribute(214, "id", "row-sounds");
-        builder.AddAttribute(215, "class", "st-row " + F("row-sounds"));
+        builder.AddAttribute(215, "class", "st-row " + FlashClass("row-sounds"));
         builder.AddAttribute(216, Scope);
         builder.OpenElement(217, "span");
         builder.AddAttribute(218, "class", "st-tile");
@@ -388,7 +388,7 @@ public class SettingsPanel : ComponentBase, IDisposable
 
         builder.OpenElement(240, "label");
         builder.AddAttribute(241, "id", "row-dark");
-        builder.AddAttribute(242, "class", "st-row " + F("row-dark"));
+        builder.AddAttribute(242, "class", "st-row " + FlashClass("row-dark"));
         builder.AddAttribute(243, Scope);
         builder.OpenElement(244, "span");
         builder.AddAttribute(245, "class", "st-tile");
@@ -468,7 +468,7 @@ public class SettingsPanel : ComponentBase, IDisposable
         // Wylogowanie
         builder.OpenElement(300, "button");
         builder.AddAttribute(301, "id", "row-logout");
-        builder.AddAttribute(302, "class", "v-btn v-btn-danger st-logout " + F("row-logout"));
+        builder.AddAttribute(302, "class", "v-btn v-btn-danger st-logout " + FlashClass("row-logout"));
         builder.AddAttribute(303, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Logout));
         builder.AddAttribute(304, Scope);
         builder.OpenComponent<Icon>(305);
