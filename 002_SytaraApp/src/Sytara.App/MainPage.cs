@@ -38,8 +38,7 @@ public sealed class MainPage : Microsoft.Maui.Controls.ContentPage
 
     private static async System.Threading.Tasks.Task BackAsync()
     {
-        bool handled;
-        try { handled = await NativeBridge.HandleBackAsync(); }
-        catch { handled = false; }
+        try { await NativeBridge.HandleBackAsync(); }
+        catch { }
     }
 }

@@ -193,8 +193,7 @@ public class AdminAudit : ComponentBase
     {
         await Panel.Run(async () =>
         {
-            var res = await Panel.Api.AdminListAuditAsync(1000);
-            entries = res.ToList();
+            entries = (await Panel.Api.AdminListAuditAsync(1000)).ToList();
         });
         entries ??= [];
     }

@@ -57,7 +57,7 @@ public partial class AdminGroups : IDisposable
     async Task Load()
     {
         loadError = null;
-        try { var all = await Panel.Api.AdminListChatsDetailedAsync(); items = all.ToList(); }
+        try { items = (await Panel.Api.AdminListChatsDetailedAsync()).ToList(); }
         catch (Exception ex) { loadError = "Nie udało się wczytać grup: " + ex.Message; items ??= new(); }
         // Odetnij zaznaczenie czatów, których już nie ma (usunięte) – inaczej pasek akcji i „usuń zaznaczone”
         // operowałyby na nieistniejących czatach.

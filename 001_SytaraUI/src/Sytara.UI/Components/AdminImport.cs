@@ -25,8 +25,7 @@ public class AdminImport : ComponentBase
     {
         await Panel.Run(async () =>
         {
-            var all = await Panel.Api.AdminListChatsAsync();
-            chats = all.ToList();
+            chats = (await Panel.Api.AdminListChatsAsync()).ToList();
         });
     }
 

@@ -10,7 +10,6 @@ public class BootLoader : ComponentBase
 
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
-        var markup = new MarkupString(Html);
-        __builder.AddContent(0, markup);
+        __builder.AddContent(0, new MarkupString(Html));
     }
 }

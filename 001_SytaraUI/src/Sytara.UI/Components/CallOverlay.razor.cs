@@ -383,8 +383,7 @@ public class CallOverlay : ComponentBase, IDisposable
         _menu = !_menu;
         if (_menu && Calls is CallService svc)
         {
-            var devs = await svc.ListDevicesAsync();
-            _devices = devs.ToList();
+            _devices = (await svc.ListDevicesAsync()).ToList();
         }
     }
 

@@ -238,8 +238,7 @@ public class CallsPanel : ComponentBase, IDisposable
     async Task Load()
     {
         _loading = true; StateHasChanged();
-        var all = await Calls.GetHistoryAsync(100);
-        _items = all.ToList();
+        _items = (await Calls.GetHistoryAsync(100)).ToList();
         _loading = false; StateHasChanged();
     }
 

@@ -513,8 +513,7 @@ public partial class ChatView : ComponentBase, IAsyncDisposable
             try { if (_mod is not null) await _mod.InvokeVoidAsync("observeTop", _scrollRef, _sentinelRef, _self); }
             catch { }
             // Nothing loaded yet but history exists — fetch the first page.
-            var firstLoad = Chat.GetMessages(ChatId);
-            if (firstLoad.Count == 0 && HasMore)
+            if (Chat.GetMessages(ChatId).Count == 0 && HasMore)
                 _ = InvokeAsync(LoadOlder);
         }
 

@@ -977,8 +977,7 @@ public class Composer : ComponentBase, IDisposable
         {
             try
             {
-                var task = JS.InvokeAsync<AudioMeta?>("sytara.audioInfo", el);
-                meta = await task;
+                meta = await JS.InvokeAsync<AudioMeta?>("sytara.audioInfo", el);
             }
             catch { /* metryki są jedynie podpowiedzią */ }
         }

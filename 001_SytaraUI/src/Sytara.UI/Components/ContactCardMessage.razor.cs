@@ -195,8 +195,7 @@ public class ContactCardMessage : ComponentBase
         {
             var id = Card?.UserId;
             if (id is null || id == Chat.CurrentUser?.Id) return false;
-            var u = Chat.GetUser(id);
-            return u is { IsActive: true };
+            return Chat.GetUser(id) is { IsActive: true };
         }
     }
 

@@ -1084,8 +1084,7 @@ public class ContactInfoPanel : ComponentBase, IDisposable
         _busy = false;
         _adding = false;
         _toast = $"Dodano {FirstName} do „{Chat.GetChat(target)?.Title}”.";
-        var groups = await Chat.GetCommonGroupsAsync(UserId);
-        _groups = groups.ToList();
+        _groups = (await Chat.GetCommonGroupsAsync(UserId)).ToList();
     }
 
     // ---- Eksport + wyczyść + usuń ----

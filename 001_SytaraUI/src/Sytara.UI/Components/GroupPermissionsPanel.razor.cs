@@ -46,8 +46,7 @@ public class GroupPermissionsPanel : ComponentBase, IDisposable
         _perms = ChatObj is { } c ? GroupPermissions.From(c) : Clone(Value ?? new());
         if (ChatId is not null && CanManage)
         {
-            var rs = await Chat.GetJoinRequestsAsync(ChatId);
-            _requests = rs.ToList();
+            _requests = (await Chat.GetJoinRequestsAsync(ChatId)).ToList();
         }
     }
 
@@ -56,8 +55,7 @@ public class GroupPermissionsPanel : ComponentBase, IDisposable
         if (ChatObj is { } c) _perms = GroupPermissions.From(c);
         if (ChatId is not null && CanManage && Chat.PendingJoinRequests(ChatId) != _requests.Count)
         {
-            var rs = await Chat.GetJoinRequestsAsync(ChatId);
-            _requests = rs.ToList();
+            _requests = (await Chat.GetJoinRequestsAsync(ChatId)).ToList();
         }
         StateHasChanged();
     });

@@ -80,8 +80,7 @@ public class IncomingCallToast : ComponentBase, IDisposable
             builder.AddMarkupContent(32, " · ");
             builder.CloseElement();
         }
-        string title = isGroup ? chat!.Title : caller?.DisplayName ?? "Nieznany rozmówca";
-        builder.AddContent(33, title);
+        builder.AddContent(33, isGroup ? chat!.Title : caller?.DisplayName ?? "Nieznany rozmówca");
         builder.AddContent(34, Accounts.IsMulti ? " dzwoni" : "");
         builder.CloseElement();
         builder.AddMarkupContent(35, "\n            ");

@@ -90,8 +90,7 @@ public partial class MediaCallSettings : ComponentBase, IAsyncDisposable
             var mod = await Mod();
             var res = await mod.InvokeAsync<PreviewResult>("startPreview", "mc-prev", "mc-meter", Opts());
             _testError = res.Error;
-            var all = await mod.InvokeAsync<List<Services.MediaDeviceInfo>>("listDevices");
-            _devices = all.ToList();
+            _devices = (await mod.InvokeAsync<List<Services.MediaDeviceInfo>>("listDevices")).ToList();
         }
         catch
         {

@@ -1488,8 +1488,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
             using var resp = await _http.PostAsync("api/files", content);
             if (!resp.IsSuccessStatusCode)
             {
-                var p = await ReadProblemAsync(resp);
-                LastAuthError = p ?? "Nie udało się wysłać zdjęcia";
+                LastAuthError = await ReadProblemAsync(resp) ?? "Nie udało się wysłać zdjęcia";
                 return null;
             }
             var uploaded = await resp.Content.ReadFromJsonAsync<UploadedFileResponse>();
@@ -1786,8 +1785,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
         {
             using var resp = await _http.PostAsJsonAsync(url, body);
             if (resp.IsSuccessStatusCode) return true;
-            var p = await ReadProblemAsync(resp);
-            LastAuthError = p ?? $"Błąd {(int)resp.StatusCode}";
+            LastAuthError = await ReadProblemAsync(resp) ?? $"Błąd {(int)resp.StatusCode}";
         }
         catch (Exception ex)
         {
@@ -1806,8 +1804,7 @@ public sealed class ApiChatService : IChatService, IAsyncDisposable
                 ? await _http.PostAsync(url, null)
                 : await _http.PostAsJsonAsync(url, body);
             if (resp.IsSuccessStatusCode) return await resp.Content.ReadFromJsonAsync<T>();
-            var p = await ReadProblemAsync(resp);
-            LastAuthError = p ?? $"Błąd {(int)resp.StatusCode}";
+            LastAuthError = await ReadProblemAsync(resp) ?? $"Błąd {(int)resp.StatusCode}";
         }
         catch (Exception ex)
         {

@@ -573,8 +573,7 @@ public sealed class MultiOrgChatService : IChatService
         var t = GroupTarget(request.MemberIds);
         if (t.Key == null) return await _primary.CreateGroupExAsync(request);
         request.MemberIds.RemoveAll(i => Sec(i)?.Key != t.Key);
-        var r = await t.Svc.CreateGroupExAsync(Unmap(t.Key, request));
-        var (c, err) = r;
+        var (c, err) = await t.Svc.CreateGroupExAsync(Unmap(t.Key, request));
         ViewOf(t.Key).Invalidate();
         return (c == null ? null : Map(t.Key, c), err);
     }

@@ -118,8 +118,7 @@ public sealed class NotificationCoordinator
     private async Task DeliverAsync(Chat chat, SoundKind kind, string title, string body, bool important, string? tag = null, string? icon = null)
     {
         var me = _chat.CurrentUser!;
-        var muted = IsMuted(chat);
-        if (muted && !important) return;
+        if (IsMuted(chat) && !important) return;
 
         var inWork = me.WorkSchedule?.IsWorkingAt(DateTimeOffset.UtcNow) ?? me.IsWorkingNow;
         if (!inWork && !me.NotifyOutsideWork && !important) return;
