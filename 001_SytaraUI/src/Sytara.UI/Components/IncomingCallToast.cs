@@ -25,7 +25,7 @@ public class IncomingCallToast : ComponentBase, IDisposable
 
         var chat = Chat.GetChat(call.ChatId);
         var caller = Chat.GetUser(call.CallerId);
-        bool isGroup = chat is not null && chat.Kind != default;
+        bool isGroup = chat is not null && chat.Kind != ChatKind.Direct;
         string iconName = call.IsVideo ? "video" : "phone";
 
         builder.OpenElement(0, "div");

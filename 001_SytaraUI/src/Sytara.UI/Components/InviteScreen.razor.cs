@@ -500,7 +500,7 @@ public class InviteScreen : ComponentBase, IAsyncDisposable
         b.OpenElement(188, "p");
         b.AddAttribute(189, "class", "sub");
         b.AddAttribute(190, Scope);
-        b.AddContent(191, "Podaj e-mail – ułatwi odzyskanie konta i powiadomienia");
+        b.AddContent(191, OrgModelText.EmailHint);
         b.CloseElement();
 
         b.AddMarkupContent(193, "<label class=\"lbl mt\" for=\"iphone\" b-eamjw0jqe6>Numer telefonu</label>");

@@ -262,7 +262,7 @@ public class NotificationSettings : ComponentBase, IDisposable
 
     /// <summary>Podgląd dźwięku wiadomości.</summary>
     private Task TestSound() => Sound.PreviewAsync(
-        SoundKind.Message, D.MessageSound == "none" ? "krysztal" : D.MessageSound);
+        SoundKind.Message, D.MessageSound == SoundService.None ? "krysztal" : D.MessageSound);
 
     private async Task TogglePush(ChangeEventArgs e)
     {

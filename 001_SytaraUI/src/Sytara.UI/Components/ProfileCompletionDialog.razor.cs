@@ -307,7 +307,7 @@ public class ProfileCompletionDialog : ComponentBase, IDisposable
         builder.AddMarkupContent(167, "\n");
         builder.OpenElement(168, "small");
         builder.AddAttribute(169, Scope);
-        builder.AddContent(170, "Podaj e-mail – ułatwi odzyskanie konta i powiadomienia");
+        builder.AddContent(170, OrgModelText.EmailHint);
         builder.CloseElement();
         builder.CloseElement();
 

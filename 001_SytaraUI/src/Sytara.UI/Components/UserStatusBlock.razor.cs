@@ -143,7 +143,7 @@ public class UserStatusBlock : ComponentBase
         Presence.Away => "Zaraz wracam",
         _ => s.HasLoggedIn
             ? "Ostatnio widziany(a) " + Format.SeenWhen(s.LastSeen)
-            : "Jeszcze nie korzysta z SYTARA"
+            : Format.NeverSeen
     };
 
     private static string OutlookText(string status) => status switch

@@ -206,7 +206,7 @@ public class VoiceMessage : ComponentBase, IAsyncDisposable
         for (var i = 0; i < Bars; i++)
         {
             unchecked { h ^= h << 13; h ^= h >> 17; h ^= h << 5; }
-            var env = Math.Sin(Math.PI * (i + 0.5) / 48) * 0.5 + 0.5;
+            var env = Math.Sin(Math.PI * (i + 0.5) / Bars) * 0.5 + 0.5;
             peaks[i] = (int)Math.Max(10, (h % 100) * env);
         }
         return peaks;
