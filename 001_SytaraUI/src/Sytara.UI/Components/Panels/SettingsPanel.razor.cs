@@ -21,15 +21,15 @@ public class SettingsPanel : ComponentBase, IDisposable
     private const string Scope = "b-jf9z4o0vmg";
 
     /// <summary>Lokalny widok wewnątrz panelu: null = menu, "font" = rozmiar
-    /// tekstu, "adv" = pełne ustawienia zaawansowane (ADR 0029).</summary>
+    /// tekstu, "adv" = pełne ustawienia zaawansowane.</summary>
     private string? _view;
 
     /// <summary>Wyróżnia wiersz, na który prowadziła wyszukiwarka —
-    /// „lądowanie w wierszu” (ADR 0029).</summary>
+    /// „lądowanie w wierszu”.</summary>
     private string? _flash;
     private string FlashClass(string id) => _flash == id ? "st-flash" : "";
 
-    private AdvancedSettingsPanel.NavRequest? _advNav;       // drill z wyszukiwarki → wiersz w ustawieniach zaawansowanych (ADR 0029)
+    private AdvancedSettingsPanel.NavRequest? _advNav;       // drill z wyszukiwarki → wiersz w ustawieniach zaawansowanych
 
     private SoundService Sound => SoundService.For(JS, Prefs);
 
@@ -509,7 +509,7 @@ public class SettingsPanel : ComponentBase, IDisposable
     private bool _autoBusy;
     private string? _autoErr;
 
-    private async Task ToggleAuto(ChangeEventArgs e)               // szybki przełącznik (ADR 0029)
+    private async Task ToggleAuto(ChangeEventArgs e)               // szybki przełącznik
     {
         if (_auto is null) return;
         _autoBusy = true; _autoErr = null;
@@ -520,7 +520,7 @@ public class SettingsPanel : ComponentBase, IDisposable
         _autoBusy = false;
     }
 
-    // ── Wiersze nowego ugrupowania (ADR 0029) ──────────────────────────
+    // ── Wiersze nowego ugrupowania ──────────────────────────
 
     private void OpenProfile() { Ui.ShowSection(NavSection.Chats); Ui.ShowLeft(LeftPanel.Profile); }
 
@@ -555,10 +555,10 @@ public class SettingsPanel : ComponentBase, IDisposable
     {
         switch (e.Target)
         {
-            case "profile":                                            // zakładka Profil (dane konta; ADR 0015)
+            case "profile":                                            // zakładka Profil (dane konta)
                 OpenProfile();
                 break;
-            case "font":                                               // rozmiar tekstu (ADR 0029 D3)
+            case "font":                                               // rozmiar tekstu
                 _view = "font";
                 break;
             case "basic":                                              // na co dzień → scrolluj + wyróżnij wiersz
@@ -568,7 +568,7 @@ public class SettingsPanel : ComponentBase, IDisposable
             case "adv":                                                // zaawansowane → pokazuje cel (drill)
                 OpenAdv(null, e.Row);
                 break;
-            default:                                                   // sub w zaawansowanych (sound/…) (ADR 0029)
+            default:                                                   // sub w zaawansowanych (sound/…)
                 OpenAdv(e.Target, e.Row.Length == 0 ? null : e.Row);
                 break;
         }
