@@ -248,20 +248,21 @@ public class WorkScheduleEditor : ComponentBase, IDisposable
     private void Load()
     {
         var wh = Chat.CurrentUser?.WorkSchedule;
-        _schedule = wh is null
-            ? Sytara.Shared.WorkSchedule.Default()
-            : new Sytara.Shared.WorkSchedule
-            {
-                Enabled = wh.Enabled,
-                TimeZone = wh.TimeZone,
-                Days = wh.Days.Select(d => new Sytara.Shared.WorkDay { Day = d.Day, Active = d.Active, Start = d.Start, End = d.End }).ToList()
-            };
+        _schedule = wh is null ? Sytara.Shared.WorkSchedule.Default() : Copy(wh);
         // Wszystkie siedem dni zawsze ma być na liście.
         foreach (var d in System.Enum.GetValues<System.DayOfWeek>())
             if (_schedule.Days.All(x => x.Day != d)) _schedule.Days.Add(new Sytara.Shared.WorkDay { Day = d, Active = false });
         _dirty = false;
         _error = null;
     }
+
+    /// <summary>Kopia grafiku: edycja nie zmienia grafiku użytkownika przed zapisem.</summary>
+    private static Sytara.Shared.WorkSchedule Copy(Sytara.Shared.WorkSchedule s) => new()
+    {
+        Enabled = s.Enabled,
+        TimeZone = s.TimeZone,
+        Days = s.Days.Select(d => new Sytara.Shared.WorkDay { Day = d.Day, Active = d.Active, Start = d.Start, End = d.End }).ToList()
+    };
 
     private void SetTime(Sytara.Shared.WorkDay d, bool start, object? v)
     {
@@ -296,16 +297,7 @@ public class WorkScheduleEditor : ComponentBase, IDisposable
             await Chat.SetWorkScheduleAsync(_schedule);
             // Lokalna kopia usera od razu pokazuje nowy status bez czekania na powtórkę od serwera.
             var me = Chat.CurrentUser;
-            if (me is not null)
-            {
-                me.WorkSchedule = new Sytara.Shared.WorkSchedule
-                {
-                    Enabled = _schedule.Enabled,
-                    TimeZone = _schedule.TimeZone,
-                    Days = _schedule.Days.Select(d => new Sytara.Shared.WorkDay { Day = d.Day, Active = d.Active, Start = d.Start, End = d.End }).ToList()
-                };
-                me.IsWorkingNow = _schedule.IsWorkingAt(System.DateTimeOffset.UtcNow);
-            }
+            if (me is not null) { me.WorkSchedule = Copy(_schedule); me.IsWorkingNow = _schedule.IsWorkingAt(System.DateTimeOffset.UtcNow); }
             _dirty = false;
             _saved = true;
             Ui.Notify();
