@@ -784,8 +784,9 @@ public class AdminUsers : ComponentBase, IDisposable
                     bool first = true, moved = false;
                     foreach (var s in sources)
                     {
-                        if (first) { if (!(moved = await Panel.Run(() => Panel.Api.MoveMembersAsync(s.Chat.Id, target.Chat.Id, new[] { u.Id }, addAccess, true)))) break; }
+                        if (first) moved = await Panel.Run(() => Panel.Api.MoveMembersAsync(s.Chat.Id, target.Chat.Id, new[] { u.Id }, addAccess, true));
                         else await Panel.Run(() => Panel.Api.AdminRemoveMemberAsync(s.Chat.Id, u.Id));
+                        if (!moved) break;
                         first = false;
                     }
                     if (moved) Panel.Toast($"{u.DisplayName}: przeniesiono do „{target.Chat.Title}” (usunięto z {sources.Count} grup)");
