@@ -14,7 +14,7 @@ public static partial class AdminChatImportParser
     /// <summary>Wiadomości z pliku; JSON może rzucić <see cref="JsonException"/>.</summary>
     public static List<ImportedMessage> Parse(string fileName, string json) =>
         fileName.EndsWith(".json", StringComparison.OrdinalIgnoreCase)
-            || (json.TrimStart().StartsWith('[') && !WhatsAppLine().IsMatch(json.TrimStart().ReplaceLineEndings("\n").Split('\n')[0]))
+            || (json.TrimStart().StartsWith('[') && !WhatsAppLine().IsMatch(new StringReader(json.TrimStart()).ReadLine() ?? ""))
             ? JsonSerializer.Deserialize<List<ImportedMessage>>(json, new JsonSerializerOptions(JsonSerializerDefaults.Web)) ?? []
             : ParseWhatsApp(json);
 
